@@ -1,0 +1,616 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+
+namespace JalveTia {
+
+    /********************************************************************************/
+
+    public class Extras {
+        /// <summary>
+        /// Every value is kept as text; typed getters convert on each read, so a malformed value is
+        /// only reported when it is read, not when it is stored.
+        /// </summary>
+        private Dictionary<string, string> data_;
+        private readonly object dataLock_ = new object();
+
+        /********************************************************************************/
+
+        public enum Key {
+            /// <summary>
+            /// Members are addressed by name through ToString, so renaming one changes the tag it
+            /// reads from and writes to the settings file.
+            /// </summary>
+            None = -1,
+            Unitialized = 0,
+            WindowState,
+            PosX,
+            PosY,
+            Height,
+            Width,
+            ProgramMode,
+            DeviceType,
+            UdpDataIpAddr,
+            UdpDataPort,
+            UdpControlOutIpAddr,
+            UdpControlOutPort,
+            UdpControlInIpAddr,
+            UdpControlInPort,
+            DeviceIpAddr,
+            TcpDataPort,
+            TcpControlPort,
+            UartPortName,
+            UartBaudRate,
+            UartDataBits,
+            UartStopBits,
+            UartParity,
+            UartTransmitterAddress,
+            UartReceiverAddress,
+            BltstreamFilename,
+            Pon,
+            SequentialNr,
+            FrameMode,
+            FrameQueueLength,
+            FrameQueueMode,
+            AverageWindowLength,
+            LensCalibrationFilename,
+            ZFactorsFilename,
+            Verbosity,
+            LogFilename,
+            InfoEventFilename,
+            FrameRetrieval,
+            LfuPortName,
+            ConnectAtStartup,
+            DownloaderFlashTarget,
+            DownloaderFilenameToFlash,
+            DownloaderFlashAddress,
+            OpenGlPosX,
+            OpenGlPosY,
+            OpenGlPosZ,
+            OpenGlAngleX,
+            OpenGlAngleY,
+            RoiStartX,
+            RoiEndX,
+            RoiStartY,
+            RoiEndY,
+            SlidingAverageCount,
+            ViewType,
+            ChannelId,
+            SequenceNumber,
+            ColorMode,
+            ColorMappingType,
+            ColorMappingName,
+            ColorMapMax,
+            ColorMapMin,
+            ColorMapAdaption,
+            ShowHistogram,
+            OnlyShowRoi,
+            EnlargeToFit,
+            ShrinkToFit,
+            RegisterAddress,
+            AutoGetInterval,
+            GetHexEnabled,
+            Job,
+            WorkingDirectory,
+            ResultsDirectory,
+            FacilityVersion,
+            DeviceRevision,
+            ProductName,
+            BetriebMandant,
+            VisualizerPosX,
+            VisualizerPosY,
+            VisualizerWidth,
+            VisualizerHeight,
+            PrinterName,
+            FilenameLabel,
+            PowerSupply1,
+            PowerSupply2,
+            SequentialNrMin,
+            SequentialNrMax,
+            ModulationFrequencies,
+            PixelErrorCountLimit,
+            FocusAdjusted,
+            FocusTofIntegrationTime,
+            FocusTofFrameRate,
+            FocusTofSharpnessTarget,
+            FocusTofSharpnessTolerance,
+            FocusRgbFrameRate,
+            FocusRgbSharpnessTarget,
+            FocusRgbSharpnessTolerance,
+            LightProofTestFrameRate,
+            LightProofTestIntegrationTime,
+            LightProofTestAmplitude,
+            LightProofTestAmplitudeTolerance,
+            SensorTestModulationFrequency,
+            SensorTestIntegrationTime,
+            SensorTestFrameRate,
+            SensorTestDistance,
+            SensorTestDistanceTolerance,
+            SensorTestAmplitude,
+            SensorTestAmplitudeAvg,
+            SensorTestAmplitudeAvgTolerance,
+            SensorTestAmplitudeTolerance,
+            DoFpnCalibration,
+            FpnModulationFrequency,
+            FpnIntegrationTime,
+            FpnFrameRate,
+            FpnVerificationIntensity,
+            FpnVerificationTolerance,
+            FppnIntegrationTimes,
+            FppnFrameRate,
+            FppnRealWorldDistance,
+            FppnVerificationTolerance,
+            WigglingFilename,
+            WigglingFilenames,
+            OffsetIntegrationTimes,
+            OffsetFrameRate,
+            OffsetRealWorldDistance,
+            OffsetVerificationTolerance,
+            VerifyZFrameRate,
+            VerifyZIntegrationTimes,
+            VerifyZRefPoints,
+            VerifyZTolerances,
+            VerifyBoxesZFrameRate,
+            VerifyBoxesZIntegrationTimes,
+            VerifyBoxesZMidpointZ,
+            VerifyBoxesZBoxesZMin,
+            VerifyBoxesZBoxesZMax,
+            VerifyBoxesZPositions,
+            VerifyBoxesZPositionsTolerance,
+            VerifyBoxesZSampleCount,
+            VerifyBoxesZSampleCountTolerance,
+            LensCalibrationFilenames,
+            FirmwareVersionMin,
+            FirmwareVersionMajor,
+            FirmwareVersionMinor,
+            RegisterMapFilename,
+            FactoryConfigFilename,
+            FactoryConfigAdditionFilename,
+            FirmwareFilename,
+            OtpMacAddress,
+            OtpMaterialNumber,
+            OtpRevision,
+            RegisterCheckNames,
+            RegisterCheckValueNames,
+            RegisterCheckMins,
+            RegisterCheckMaxs,
+            RegisterCheckRawAddresses,
+            RegisterCheckRawMins,
+            RegisterCheckRawMaxs,
+            RegisterCheckStartAddresses,
+            RegisterCheckStartMasks,
+            RegisterCheckStartValuesRaw,
+            RegisterCheckEndAddresses,
+            RegisterCheckEndMasks,
+            RegisterCheckEndValuesRaw,
+            RegisterCheckStatusNames,
+            RefFrameCheckEndIntegrationTime,
+            RefFrameCheckEndFrameRate,
+            RefFrameCheckEndFilename,
+            RefFrameCheckEndTolerance,
+            ExternalProcessFilename,
+            ExternalProcessArgument,
+            XilinxImpactFilename,
+            XilinxImpactArgument,
+            CypressToolFilename,
+            LatticePgrcmdFilename,
+            LatticeXcfFilename,
+            AdCldpFilename,
+            AdCldpDxeFilename,
+            AdCldpLdrFilename,
+            TftpServerExe,
+            SerialPortsToExclude,
+            SecondsPowerup,
+            SecondsBootTime,
+            PoeAvailable,
+            SamplingPointScriptFilename,
+            SamplingPointIllumination,
+            SkipPositionOneAndTwo,
+            comPortPanTilt,
+            IntrinsicFrameRate,
+            IntrinsicModulationFrequency,
+            IntrinsicIntegrationTime,
+            ExtrinsicFrameRate,
+            ExtrinsicModulationFrequency,
+            ExtrinsicIntegrationTime,
+            EdgeCountHor,
+            EdgeCountHorIntrinsic,
+            EdgeCountHorExtrinsic,
+            EdgeCountVert,
+            EdgeCountVertIntrinsic,
+            EdgeCountVertExtrinsic,
+            SquareSizeIntrinsic,
+            LensId,
+            LensIdTof,
+            LensIdRgb,
+            Resolution,
+            ResolutionForOverlay,
+            IntrinsicColorPtFilename,
+            AmplitudeTarget,
+            BrightenRadialFactor,
+            UseFisheyeModel,
+            ObjectPointCorner1,
+            ObjectPointCorner2,
+            ObjectPointCorner3,
+            ObjectPointCorner4,
+            AutoProcessLorvedorStream,
+            IntrinsicDataFilename,
+            ExtrinsicDataFilename,
+            IntrinsicDataFilenameTof,
+            ExtrinsicDataFilenameTof,
+            IntrinsicDataFilenameRgb,
+            ExtrinsicDataFilenameRgb,
+
+            DirectoryAppendix,
+            LimHardwareVersion,
+            TesterDoInitialPowerCheck,
+            TesterDoFirmwareChange,
+            TesterDoFirmwareFlash,
+            TesterDoConfigurationCheck,
+            TesterDoCommunicationCheck,
+            TesterDoPowerCheckOff,
+            TesterDoLightCheckOff,
+            TesterDoPowerCheckModulating,
+            TesterDoLightCheckAllSegments,
+            TesterDoLightCheckSegment1,
+            TesterDoLightCheckSegment2,
+            TesterDoLightCheckPowerOff,
+            TesterDoLightCheckLaserPower,
+            TesterDoFanSignalCheck,
+            TesterDoTemperatureCheck,
+            TesterDoContinuousModulationCheck,
+            TesterDoPowerCheckOld,
+            LimFirmwareName,
+            LimDeviceType,
+            LimNofSegments,
+            ContinuousModulationTimeoutMin,
+            ContinuousModulationTimeoutMax,
+            IllPower100,
+            IllPower50,
+            ContinuousModulationOnThreshold,
+            ContinuousModulationMeasureTime,
+            CurrentPauseBeforeMeasurements,
+            CurrentNumMeasurements,
+            CurrentPauseBetweenMeasurements,
+            PHDPauseBeforeMeasurements,
+            PHDNumMeasurements,
+            PHDPauseBetweenMeasurements,
+            CurrentSenseAmpOffset,
+            PhotodiodeOffset,
+            PhotodiodeMin1Segment,
+            PhotodiodeMax1Segment,
+            PhotodiodeMin2Segment,
+            PhotodiodeMax2Segment,
+            PhotodiodeMin50Power,
+            PhotodiodeMax50Power,
+            PhotodiodeOff,
+            LimPowerOffMin,
+            LimPowerOffMax,
+            LimPowerOnMin,
+            LimPowerOnMax,
+            LimVoltageMin,
+            LimVoltageMax,
+            TemperatureTolerance,
+            FanTestTime,
+            FanTimeMin,
+            FanTimeMax,
+            StatusRegisterContent,
+
+            /// <summary>
+            /// The members from here on are event keys for lens calibration and triggers, not
+            /// settings read from the file.
+            /// </summary>
+            LensCalibCapture,           // string event key for lensCalibration
+            LensCalibCaptureAndCalibrate,
+            LensCalibNextRgbResolution,
+            LensCalibCalibrateIntrinsic,
+            LensCalibCalibrateExtrinsic,
+
+            Trigger1,
+            Trigger2,
+            Trigger3,
+            Trigger4,
+            Trigger5,
+            Trigger6,
+        }
+
+        /********************************************************************************/
+
+        public Extras() {
+            data_ = new Dictionary<string, string>();
+        }
+
+        /// <summary>
+        /// The dictionary passed in is used directly, not copied, so later changes by the caller
+        /// show up here.
+        /// </summary>
+        public Extras(Dictionary<string, string> data) {
+            data_ = data;
+        }
+
+        public static Extras parseConfigFile(string filename) {
+            Extras extras = new Extras();
+            string[] lines;
+            try {
+                lines = File.ReadAllLines(filename);
+            }
+            catch (Exception) {
+                // Any read failure, missing file or access problem, is reported as one general
+                // exception carrying the file name.
+                throw new Exception($"Can't read from configuration file {filename}");
+            }
+
+            int lineCount = 0;
+            while (lineCount < lines.Length) {
+                string lineString = lines[lineCount].Trim();
+                // lineCount is incremented before any check so that error messages carry the
+                // 1-based line number.
+                lineCount++;
+
+                // Remove comments
+                if (lineString.Contains("#")) {
+                    // Everything from the first '#' on is dropped, so a value can never itself
+                    // contain '#'.
+                    lineString = lineString.Substring(0, lineString.IndexOf("#"));
+                }
+                lineString = lineString.Trim();
+                if (lineString == "") { continue; }
+                // Tabs become spaces so either one may separate tag and value; only the first
+                // separator counts and the rest of the line, inner spaces included, is the value.
+                lineString = lineString.Replace("\t", " ");
+
+                // Check if format is valid
+                if (!lineString.Contains(" ")) { throw new Exception($"Parse error: no whitespace to separate tag and value! {filename}, line {lineCount}"); }
+                string tag = lineString.Substring(0, lineString.IndexOf(" ")).Trim();
+                string value = lineString.Substring(lineString.IndexOf(" ") + 1).Trim();
+
+                // Store it
+                if (extras.containsKey(tag)) {
+                    // Each tag may appear only once in the file; a repeat stops the whole parse
+                    // instead of overwriting the first value.
+                    throw new Exception($"Parameter {tag} is defined a second time! {filename}, line {lineCount}");
+                }
+                extras.set(tag, value);
+            }
+            return extras;
+        }
+
+        /********************************************************************************/
+
+        public void set<T>(Key key, T value) {
+            set(key.ToString(), value);
+        }
+        public void set<T>(string key, T value) {
+            lock (dataLock_) {
+                // The value is stored through its string conversion; setList joins items with ";"
+                // so getList and getListOfList can split them again.
+                data_[key] = (string)Convert.ChangeType(value, typeof(string));
+            }
+        }
+
+        /********************************************************************************/
+
+        public void setList<T>(Key key, IEnumerable<T> values) {
+            setList(key.ToString(), values);
+        }
+        public void setList<T>(string key, IEnumerable<T> values) {
+            lock (dataLock_) {
+                List<string> stringList = new List<string>();
+                foreach (var value in values) {
+                    stringList.Add((string)Convert.ChangeType(value, typeof(string)));
+                }
+                // Items that contain ";" themselves cannot be read back as separate items.
+                data_[key] = string.Join(";", stringList);
+            }
+        }
+
+        /********************************************************************************/
+
+        /// <summary>
+        /// Converter string to type T.
+        /// string is temporarily converted to UInt64 in case of hex string. (or throws an exception)
+        /// </summary>
+        /// <typeparam name="T">Destination type.</typeparam>
+        /// <param name="value">String value to be converted.</param>
+        /// <param name="key">Something that can be called within the FormatException</param>
+        private T stringToType<T>(string value, string key) {
+            // if the String contains 0x and the Value is requested as a string, we do not remove the 0x-part
+            if (value.StartsWith("0x") && (typeof(T)) != typeof(string)) {
+                // A "0x" prefix is read as base 16 into a ulong and rewritten in decimal before
+                // the conversion to T, e.g. "0x1F" becomes "31" for get<int>. Only the lowercase
+                // prefix is recognised; "0X1F" goes to the normal conversion unchanged.
+                ulong newValue = Convert.ToUInt64(value, 16);
+                value = newValue.ToString();
+            }
+
+            T returnValue;
+            if (typeof(T).IsEnum) {
+                try {
+                    // Enum.Parse takes member names or their numeric text; hex values have been
+                    // turned into decimal above, so "0x2" also selects member 2.
+                    returnValue = (T)Enum.Parse(typeof(T), value);
+                }
+                catch (Exception) {
+                    throw new FormatException($"getExtra<{typeof(T).Name}>: {value} can't be parsed as {typeof(T).Name} ({key})");
+                }
+            }
+            else
+            {
+                try {
+                    // Convert.ChangeType uses the current culture, so decimal separators in stored
+                    // numbers follow the machine settings.
+                    returnValue = (T)Convert.ChangeType(value, typeof(T));
+                }
+                catch (Exception) {
+                    throw new FormatException($"getExtra<{typeof(T).Name}>: {value} can't be parsed as {typeof(T).Name} ({key})");
+                }
+            }
+            return returnValue;
+        }
+
+        /********************************************************************************/
+
+
+        public T get<T>(Key key) {
+            return get<T>(key.ToString());
+        }
+
+        public T get<T>(Key key, T defaultValue) {
+            // A missing key or a value that fails to convert both yield defaultValue; conversion
+            // errors are swallowed here.
+            if (containsKey(key)) {
+                try {
+                    return get<T>(key);
+                }
+                catch { }
+            }
+            return defaultValue;
+        }
+
+        public T get<T>(string key) {
+            lock (dataLock_) {
+                // A stored null counts as absent, so the getter throws KeyNotFoundException rather
+                // than trying to convert it.
+                if (data_.TryGetValue(key, out string v) && v != null) {
+                    return stringToType<T>(v, key);
+                }
+                throw new KeyNotFoundException($"getExtra<{typeof(T).Name}>: '{key}' not found");
+            }
+        }
+
+        /********************************************************************************/
+
+        public List<T> getList<T>(Key key) {
+            return getList<T>(key.ToString());
+        }
+
+        public List<T> getList<T>(Key key, List<T> defaultValue) {
+            if (containsKey(key)) {
+                try {
+                    return getList<T>(key);
+                }
+                catch { }
+            }
+            return defaultValue;
+        }
+
+        public List<T> getList<T>(string key) {
+            lock (dataLock_) {
+                if (data_.TryGetValue(key, out string v) && v != null) {
+                    // Empty entries are dropped, so "1;;2" gives [1,2] and an empty value gives an
+                    // empty list rather than an error.
+                    string[] vArr = v.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+
+                    List<T> lst = new List<T>();
+                    foreach (string s in vArr) {
+                        lst.Add(stringToType<T>(s.Trim(), key));
+                    }
+                    return lst;
+                }
+                // Unlike the single-value getter, this exception carries no message naming the
+                // key.
+                throw new KeyNotFoundException();
+            }
+        }
+
+        /********************************************************************************/
+
+        public List<List<T>> getListOfList<T>(Key key) {
+            return getListOfList<T>(key.ToString());
+        }
+
+        public List<List<T>> getListOfList<T>(Key key, List<List<T>> defaultValue) {
+            if (containsKey(key)) {
+                try {
+                    return getListOfList<T>(key);
+                }
+                catch { }
+            }
+            return defaultValue;
+        }
+
+        public List<List<T>> getListOfList<T>(string key) {
+            lock (dataLock_) {
+                if (data_.TryGetValue(key, out string v) && v != null) {
+                    List<List<T>> values = new List<List<T>>();
+                    // Two semicolons separate the inner lists, one semicolon separates the items,
+                    // e.g. "1;2;;3" gives [[1,2],[3]]. Empty pieces are not dropped here, unlike
+                    // getList, so a trailing ";" or an empty value makes stringToType see "" and
+                    // throw.
+                    string[] vos = Regex.Split(v, ";;");
+                    foreach (string vo in vos) {
+                        List<T> innerValues = new List<T>();
+                        string[] vis = Regex.Split(vo, ";");
+                        foreach (string vi in vis) {
+                            innerValues.Add(stringToType<T>(vi.Trim(), key));
+                        }
+                        values.Add(innerValues);
+                    }
+                    return values;
+                }
+                throw new KeyNotFoundException();
+            }
+        }
+
+        /********************************************************************************/
+
+        public Extras clone() {
+            lock (dataLock_) {
+                // The copy gets its own dictionary and lock; the strings are shared, which is
+                // harmless because strings are immutable.
+                Extras clone = new Extras(new Dictionary<string, string>(data_));
+                return clone;
+            }
+        }
+
+        public void insert(Extras extras) {
+            lock (dataLock_) {
+                // Entries from the other instance overwrite ones with the same key. Only this
+                // instance's lock is taken, so the other one must not be changed meanwhile.
+                foreach (var key in extras.data_.Keys) {
+                    data_[key] = extras.data_[key];
+                }
+            }
+        }
+
+        public void clear() {
+            // This runs without the lock, unlike set and remove.
+            data_.Clear();
+        }
+
+        public void remove(Key key) {
+            remove(key.ToString());
+        }
+
+        public void remove(string key) {
+            lock (dataLock_) {
+                if (data_.Keys.Contains(key)) {
+                    data_.Remove(key);
+                }
+            }
+        }
+
+        /********************************************************************************/
+
+        public bool isEmpty() {
+            // isEmpty, Keys and containsKey read the dictionary without the lock.
+            return (data_.Count == 0);
+        }
+
+        public IEnumerable<string> Keys {
+            // This returns the live key collection; enumerating it while another thread writes can
+            // throw.
+            get { return data_.Keys; }
+        }
+
+        public bool containsKey(Key key) {
+            return containsKey(key.ToString());
+        }
+
+        public bool containsKey(string key) {
+            return data_.ContainsKey(key);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace CyveTro {
+
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : System.Windows.Application {
+    }
+}
