@@ -133,6 +133,50 @@ namespace JalveTia
         /// </summary>
         [Description("Argos3D - P100")]
         Argos3dP100 = 0xA3C4,
+        /// <summary>
+        /// Threshold, not a device: generic ids lie below, real devices above
+        /// </summary>
+        DefTofTBx = 0x10,
+        [Description("Sentis3D - M520")]
+        Sentis3dM520 = 0x5120,
+        [Description("Sentis3D - P513")]
+        Sentis3dP513 = 0x4513,
+        [Description("TIM-UP-Nano-S3 Eth")]
+        TimUpNanoS3Eth = 0x7960,
+        [Description("TIM-UP-Nano-S3 Eth (P)")]
+        TimUpNanoS3PEth = 0x7961,
+        [Description("TIM-UP-19k-S3 Eth (S)")]
+        TimUp19kS3SEth = 0x7962,
+        [Description("TIM-UP-19k-S3 Eth (SP)")]
+        TimUp19kS3SPEth = 0x7963,
+        [Description("TIM-UP-Nano-S3 Eth (S)")]
+        TimUpNanoS3SEth = 0x7964,
+        [Description("TIM-UP-Nano-S3 Eth (SP)")]
+        TimUpNanoS3SPEth = 0x7965,
+        [Description("TIM-UP-Nano-S3 Eth (TS)")]
+        TimUpNanoS3TSEth = 0x7966,
+        [Description("TIM-UP-Nano-S3 Eth (TSP)")]
+        TimUpNanoS3TSPEth = 0x7967,
+        [Description("Argos3D - P10x")]
+        Argos3dP10x = 0xA3C5,
+        [Description("HRT1")]
+        Hrt1 = 0x4801,
+        [Description("HRT5")]
+        Hrt5 = 0x4805,
+        [Description("TIM02")]
+        Tim02 = 0x5402,
+        [Description("TIM04")]
+        Tim04 = 0x5404,
+        [Description("LIM-Tester V2")]
+        TofLimTesterNew = 0x4C54,
+        [Description("EVK7512x")]
+        MelexisViso = 0x31EE,
+        [Description("P8 Multi")]
+        DaimlerP8_Multi = 0xD801,
+        [Description("P8 Gated Multi")]
+        DaimlerP8Gated_Multi = 0xD802,
+        [Description("3D ToF 1")]
+        VW3DToF1 = 0x3D01,
     }
 
     /// <summary>
@@ -352,6 +396,7 @@ namespace JalveTia
         /// Balance channel
         /// </summary>
         Balance = 1 << 16,
+        IntensityLin = 1 << 17,
         /// <summary>
         /// Custom channel - Custom01
         /// </summary>
@@ -466,6 +511,17 @@ namespace JalveTia
         RegisterLocalError = -0x3e7f,
         // SIC_TOFAPI_SYS specific, negative
         Uninitialized = -1,
+    }
+
+    /// <summary>
+    /// Event ids as the native library reports them with an info event; they share the values of
+    /// Status, to which the receiver casts them.
+    /// </summary>
+    public enum EventId
+    {
+        Ok = Status.Ok,
+        Information = Status.Information,
+        Warning = Status.Warning,
     }
 
     /// <summary>

@@ -908,7 +908,7 @@ namespace JalveTia
                 // The descriptor's pointer flag decides whether the slot holds an allocation.
                 // FreeHGlobal on a zero slot does nothing, so pointer fields that were never set
                 // are harmless.
-                if (Marshal.ReadByte(pCur.pointer, 0) > 0)
+                if (pCur.pointer > 0)
                 {
                     Marshal.FreeHGlobal(Marshal.ReadIntPtr(ptr));
                 }
@@ -1393,6 +1393,27 @@ namespace JalveTia
         internal static void freeIntPtrShallow(IntPtr configPtr)
         {
             Marshal.FreeHGlobal(configPtr);
+        }
+        /// <summary>
+        /// Frees a frame built by LorvedorFrame.toFrameC: every channel with its data and metadata,
+        /// the channel pointer array and the frame itself.
+        /// </summary>
+        internal static unsafe void freeFrameMarshal(FrameC* frame)
+        {
+            for (int i = 0; i < frame->channelsLen; i++)
+            {
+                ChannelC* channel = frame->channels[i];
+                for (int j = 0; j < channel->metadataLen; j++)
+                {
+                    Marshal.FreeHGlobal((IntPtr)channel->metadata[j]->data);
+                    Marshal.FreeHGlobal((IntPtr)channel->metadata[j]);
+                }
+                Marshal.FreeHGlobal((IntPtr)channel->metadata);
+                Marshal.FreeHGlobal((IntPtr)channel->data);
+                Marshal.FreeHGlobal((IntPtr)channel);
+            }
+            Marshal.FreeHGlobal((IntPtr)frame->channels);
+            Marshal.FreeHGlobal((IntPtr)frame);
         }
     }
 }

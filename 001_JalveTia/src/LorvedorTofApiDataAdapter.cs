@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Net.NetworkInformation;
 using System.Threading;
 using JalveTia;
+using ProgressReport = global::JalveTia.JalveTia.ProgressReport;
 
 namespace JalveTia {
     /*

@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Communication.Devices;
 using System.Runtime.CompilerServices;
 
 namespace JalveTia
@@ -101,9 +100,9 @@ namespace JalveTia
 
 		public static string init() {
 
-			// Configuration file is expected beside the entry assembly; GetEntryAssembly can be
-			// null when hosted from unmanaged code.
-			string driversDir = Directory.GetParent(System.Reflection.Assembly.GetEntryAssembly().Location).ToString();
+			// Configuration file is expected beside the entry assembly, or beside this library when
+			// there is none (hosted from unmanaged code or a test runner).
+			string driversDir = Directory.GetParent((System.Reflection.Assembly.GetEntryAssembly() ?? typeof(LorvedorTofApiHelper).Assembly).Location).ToString();
 	
 			string ret;
 
@@ -209,6 +208,27 @@ namespace JalveTia
 
 		private static Dictionary<DeviceType, List<string>> registerConfigurationsGroupsByDeviceType_ = new Dictionary<DeviceType, List<string>>();
 		private static Dictionary<string, List<LorvedorRegisterConfiguration>> registerConfigurationsByGroup_ = new Dictionary<string, List<LorvedorRegisterConfiguration>>();
+
+		/// <summary>
+		/// Loads the register configuration file: "deviceTypes" maps each device type to its
+		/// register groups, "groups" maps each group (including Local and LibParam) to its
+		/// registers. msg is empty on success and tells the error otherwise.
+		/// </summary>
+		public static bool loadRegisterConfiguration(string path, out string msg) {
+			try {
+				var file = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(File.ReadAllText(path), new {
+					deviceTypes = new Dictionary<DeviceType, List<string>>(),
+					groups = new Dictionary<string, List<LorvedorRegisterConfiguration>>() });
+				registerConfigurationsGroupsByDeviceType_ = file.deviceTypes;
+				registerConfigurationsByGroup_ = file.groups;
+				msg = "";
+				return true;
+			}
+			catch (Exception e) {
+				msg = "LorvedorTofApiHelper: register configuration " + path + " could not be loaded: " + e.Message;
+				return false;
+			}
+		}
 
 
 		public static LorvedorChannel.ColorValuePair[] getColorMapping(ChannelId channelId, DeviceType deviceType, string type = null, string name = null)

@@ -3,19 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 
 namespace JalveTia {
-    public class Point3D {
+    public class CaCo {
         public double x;
         public double y;
         public double z;
 
-        public Point3D(double x, double y, double z) {
+        public CaCo(double x, double y, double z) {
             this.x = x;
             this.y = y;
             this.z = z;
         }
 
-        public static List<Point3D> convert(IEnumerable<IEnumerable<double>> listOfList) {
-            var l = new List<Point3D>();
+        public static List<CaCo> convert(IEnumerable<IEnumerable<double>> listOfList) {
+            var l = new List<CaCo>();
             foreach (IEnumerable<double> sequence in listOfList) {
                 // Materialize once so Count and indexing don't re-enumerate; an existing IList is
                 // used directly.
@@ -24,7 +24,7 @@ namespace JalveTia {
                 if (item.Count != 3) {
                     throw new ArgumentException("CaCo: convert: please provide a list of triples");
                 }
-                l.Add(new Point3D(item[0], item[1], item[2]));
+                l.Add(new CaCo(item[0], item[1], item[2]));
             }
             return l;
         }

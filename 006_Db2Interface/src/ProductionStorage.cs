@@ -245,6 +245,7 @@ namespace Db2_Interface
             outSequentialNrParam.Direction = ParameterDirection.Output;
             OleDbParameter inoutMacParam = new OleDbParameter("@inoutMac", OleDbType.BigInt);
             inoutMacParam.Direction = ParameterDirection.InputOutput;
+            inoutMacParam.Value = (Int64)mac;
             OleDbParameter outResultCodeParam = new OleDbParameter("@outResultCode", OleDbType.Integer);
             outResultCodeParam.Direction = ParameterDirection.Output;
 
