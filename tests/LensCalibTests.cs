@@ -166,14 +166,16 @@ namespace CyveTro.Tests
         {
             var r = new[] { 0.25, -0.35, 0.1 };
             var t = Trl(Rot(r), 40, -30, 650);
-            var view = View(fisheye, r, t);
+            // Detected corners are never exact: the pose must come from the given intrinsics,
+            // not from intrinsics refitted to one view.
+            var view = View(fisheye, r, t).Select((p, i) => new PointF(p.X + 0.3f * (float)Math.Sin(7 * i), p.Y + 0.3f * (float)Math.Cos(5 * i))).ToArray();
             var e = new ExtrinsicData(W, H, Nx, Ny, new List<PointF[]> { view, view }, 0.01,
                 new MCvPoint3D32f(0, 0, 0), new MCvPoint3D32f((Nx - 1) * Sq, 0, 0), new MCvPoint3D32f(0, (Ny - 1) * Sq, 0),
                 new MCvPoint3D32f((Nx - 1) * Sq, (Ny - 1) * Sq, 0), Known(fisheye));
             for (int i = 0; i < 3; i++)
             {
-                Near(r[i], e.rotVec.Data[i, 0], 1e-3);
-                Near(t[i], e.trlVec.Data[i, 0], 0.5);
+                Near(r[i], e.rotVec.Data[i, 0], 5e-3);
+                Near(t[i], e.trlVec.Data[i, 0], 1);
             }
             // [R|t] after [R|t]^-1, both as 4x4 with a last row 0 0 0 1, is the identity.
             float[,] m = e.rotTrlMat.Data, inv = e.rotTrlMatInv.Data;

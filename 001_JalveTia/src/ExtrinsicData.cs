@@ -123,8 +123,9 @@ namespace JalveTia
 			}
 		}
 		/// <summary>
-		/// The left 3x3 block is the inverse of R and the last column is the negated translation
-		/// vector. fromRotTrlMatInv reads exactly this layout back.
+		/// The left 3x3 block is the inverse of R and the last column is -R^-1 t, so this undoes
+		/// rotTrlMat (target to camera frame becomes camera to target frame). fromRotTrlMatInv
+		/// reads exactly this layout back.
 		/// </summary>
 		[JsonIgnore]
 		public Matrix<float> rotTrlMatInv
@@ -148,9 +149,11 @@ namespace JalveTia
 					rotTrlMatInv_.set(2, 1, 0, rotMatInv_.get(2, 1, 0));
 					rotTrlMatInv_.set(2, 2, 0, rotMatInv_.get(2, 2, 0));
 
-					rotTrlMatInv_.set(0, 3, 0, -trlVec.get(0, 0, 0));
-					rotTrlMatInv_.set(1, 3, 0, -trlVec.get(1, 0, 0));
-					rotTrlMatInv_.set(2, 3, 0, -trlVec.get(2, 0, 0));
+					Matrix<float> trlVecInv = new Matrix<float>(3, 1, 1);
+					CvInvoke.Gemm(rotMatInv_, trlVec, -1, null, 0, trlVecInv, GemmType.Default);
+					rotTrlMatInv_.set(0, 3, 0, trlVecInv.get(0, 0, 0));
+					rotTrlMatInv_.set(1, 3, 0, trlVecInv.get(1, 0, 0));
+					rotTrlMatInv_.set(2, 3, 0, trlVecInv.get(2, 0, 0));
 				}
 				return rotTrlMatInv_;
 			}
@@ -184,8 +187,8 @@ namespace JalveTia
 		}
 
 		/// <summary>
-		/// Reverses the rotTrlMatInv layout: it inverts the 3x3 block and negates the last column,
-		/// so a value written by rotTrlMatInv reads back as the same pose.
+		/// Reverses the rotTrlMatInv layout: it inverts the 3x3 block to R and takes -R times the
+		/// last column as t, so a value written by rotTrlMatInv reads back as the same pose.
 		/// </summary>
 		public static ExtrinsicData fromRotTrlMatInv(float[] rotTrlMat)
 		{
@@ -208,8 +211,10 @@ namespace JalveTia
 			Mat rotMatMat = new Mat();
 			CvInvoke.Invert(rotMatInv, rotMatMat, DecompMethod.LU);
 			Matrix<float> rotMat = rotMatMat.toMyMat();
+			Matrix<float> trl = new Matrix<float>(3, 1, 1);
+			CvInvoke.Gemm(rotMat, trlVec, 1, null, 0, trl, GemmType.Default);
 
-			return new ExtrinsicData(rotMat, trlVec);
+			return new ExtrinsicData(rotMat, trl);
 		}
 
 		/// <summary>
@@ -290,17 +295,16 @@ namespace JalveTia
 			{
 				try
 				{
-					// Only the pose is wanted here. The intrinsics are used as a starting guess,
-					// skew and K1..K4 are fixed, and one view is passed. An epsilon of
-					// Double.Epsilon is practically never reached, so the 100-iteration cap ends
-					// the solve.
+					// Only the pose is wanted here, from the given intrinsics and one view. No
+					// intrinsic iteration is run (count 0): the pose comes with K and k1..k4 as
+					// given, and the K and D that the call writes back stay unchanged. FixK1..K4
+					// would set k1..k4 to zero.
 					Fisheye.Calibrate(
 						new VectorOfVectorOfPoint3D32F(new VectorOfPoint3D32F[] { new VectorOfPoint3D32F(objectPoints) }),
 						new VectorOfVectorOfPointF(new VectorOfPointF[] { new VectorOfPointF(imagePoints) }),
 						new Size(xRes, yRes), intData.cameraMatrix, intData.distCoeffs, rotVec, trlVec,
-						Fisheye.CalibrationFlag.UseIntrinsicGuess | Fisheye.CalibrationFlag.RecomputeExtrinsic | Fisheye.CalibrationFlag.CheckCond | Fisheye.CalibrationFlag.FixSkew |
-						Fisheye.CalibrationFlag.FixK1 | Fisheye.CalibrationFlag.FixK2 | Fisheye.CalibrationFlag.FixK3 | Fisheye.CalibrationFlag.FixK4,
-						new MCvTermCriteria(100, Double.Epsilon));
+						Fisheye.CalibrationFlag.UseIntrinsicGuess | Fisheye.CalibrationFlag.RecomputeExtrinsic | Fisheye.CalibrationFlag.CheckCond | Fisheye.CalibrationFlag.FixSkew,
+						new MCvTermCriteria(0, Double.Epsilon));
 
 					// The per-view output is reshaped to three rows, so the element reads below
 					// work for both lens models.

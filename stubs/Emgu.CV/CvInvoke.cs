@@ -53,31 +53,28 @@ namespace Emgu.CV
 
     public static class CvInvoke
     {
-        public static void Laplacian(IInputArray src, IOutputArray dst, DepthType ddepth, int ksize = 1, double scale = 1, double delta = 0,
-            BorderType borderType = BorderType.Reflect101)
+        public static void Laplacian(IInputArray src, IOutputArray dst, DepthType ddepth, int ksize, double scale, double delta, BorderType borderType)
         {
             var res = new CvMat();
             Run.Cv(() => Cv2.Laplacian(CvData.In(src), res, (int)ddepth, ksize, scale, delta, (OpenCvSharp.BorderTypes)borderType));
             CvData.Out(dst, res);
         }
 
-        public static void GaussianBlur(IInputArray src, IOutputArray dst, Size ksize, double sigmaX, double sigmaY = 0,
-            BorderType borderType = BorderType.Reflect101)
+        public static void GaussianBlur(IInputArray src, IOutputArray dst, Size ksize, double sigmaX, double sigmaY, BorderType borderType)
         {
             var res = new CvMat();
             Run.Cv(() => Cv2.GaussianBlur(CvData.In(src), res, Run.Size(ksize), sigmaX, sigmaY, (OpenCvSharp.BorderTypes)borderType));
             CvData.Out(dst, res);
         }
 
-        public static void Resize(IInputArray src, IOutputArray dst, Size dsize, double fx = 0, double fy = 0, Inter interpolation = Inter.Linear)
+        public static void Resize(IInputArray src, IOutputArray dst, Size dsize, double fx, double fy, Inter interpolation)
         {
             var res = new CvMat();
             Run.Cv(() => Cv2.Resize(CvData.In(src), res, Run.Size(dsize), fx, fy, (OpenCvSharp.InterpolationFlags)interpolation));
             CvData.Out(dst, res);
         }
 
-        public static bool FindChessboardCorners(IInputArray image, Size patternSize, IOutputArray corners,
-            CalibCbType flags = CalibCbType.AdaptiveThresh | CalibCbType.NormalizeImage)
+        public static bool FindChessboardCorners(IInputArray image, Size patternSize, IOutputArray corners, CalibCbType flags)
         {
             var res = new CvMat();
             bool found = Run.Cv(() => Cv2.FindChessboardCorners(CvData.In(image), Run.Size(patternSize), res, (OpenCvSharp.ChessboardFlags)flags));
@@ -88,9 +85,8 @@ namespace Emgu.CV
         /// <summary>Refines the corners in place.</summary>
         public static void CornerSubPix(IInputArray image, IInputOutputArray corners, Size win, Size zeroZone, MCvTermCriteria criteria)
         {
-            var pts = new float[0];
             var m = CvData.In(corners);
-            pts = new float[m.Total() * 2];
+            var pts = new float[m.Total() * 2];
             CvData.FromMat(m, pts);
             var input = Enumerable.Range(0, pts.Length / 2).Select(i => new OpenCvSharp.Point2f(pts[2 * i], pts[2 * i + 1])).ToArray();
             var refined = Run.Cv(() => Cv2.CornerSubPix(CvData.In(image), input, Run.Size(win), Run.Size(zeroZone), Run.Term(criteria)));
@@ -109,7 +105,7 @@ namespace Emgu.CV
         }
 
         /// <summary>dst = alpha * src1 * src2 + beta * src3 (src3 may be null).</summary>
-        public static void Gemm(IInputArray src1, IInputArray src2, double alpha, IInputArray src3, double beta, IOutputArray dst, GemmType tAbc = GemmType.Default)
+        public static void Gemm(IInputArray src1, IInputArray src2, double alpha, IInputArray src3, double beta, IOutputArray dst, GemmType tAbc)
         {
             var res = new CvMat();
             Run.Cv(() => Cv2.Gemm(CvData.In(src1), CvData.In(src2), alpha, CvData.In(src3) ?? new CvMat(), beta, res, (OpenCvSharp.GemmFlags)tAbc));
@@ -136,7 +132,7 @@ namespace Emgu.CV
 
         /// <summary>Pixels to normalised coordinates (or to P's pixels when P is given).</summary>
         public static void UndistortPoints(IInputArray src, IOutputArray dst, IInputArray cameraMatrix, IInputArray distCoeffs,
-            IInputArray R = null, IInputArray P = null)
+            IInputArray R, IInputArray P)
         {
             var res = new CvMat();
             Run.Cv(() => Cv2.UndistortPoints(CvData.In(src), res, CvData.In(cameraMatrix), CvData.In(distCoeffs), CvData.InOrNone(R), CvData.InOrNone(P)));
@@ -144,19 +140,19 @@ namespace Emgu.CV
         }
 
         public static void ProjectPoints(IInputArray objectPoints, IInputArray rvec, IInputArray tvec, IInputArray cameraMatrix, IInputArray distCoeffs,
-            IOutputArray imagePoints, IOutputArray jacobian = null, double aspectRatio = 0)
+            IOutputArray imagePoints, IOutputArray jacobian, double aspectRatio)
         {
             var res = new CvMat();
             var jac = new CvMat();
             Run.Cv(() => Cv2.ProjectPoints(CvData.In(objectPoints), CvData.In(rvec), CvData.In(tvec), CvData.In(cameraMatrix), CvData.In(distCoeffs),
-                res, jacobian == null ? null : jac, aspectRatio));
+                res, jacobian == null ? null : (OpenCvSharp.OutputArray)jac, aspectRatio));
             CvData.Out(imagePoints, res);
             CvData.Out(jacobian, jac);
         }
 
         /// <summary>Pose of the object points seen at the image points.</summary>
         public static bool SolvePnP(MCvPoint3D32f[] objectPoints, PointF[] imagePoints, IInputArray intrinsicMatrix, IInputArray distortionCoeffs,
-            IOutputArray rotationVector, IOutputArray translationVector, bool useExtrinsicGuess = false, SolvePnpMethod flags = SolvePnpMethod.Iterative)
+            IOutputArray rotationVector, IOutputArray translationVector, bool useExtrinsicGuess, SolvePnpMethod flags)
         {
             var rvec = CvData.In(rotationVector);
             var tvec = CvData.In(translationVector);
@@ -193,8 +189,7 @@ namespace Emgu.CV
         [Flags]
         public enum CalibrationFlag
         {
-            UseIntrinsicGuess = 1, RecomputeExtrinsic = 2, CheckCond = 4, FixSkew = 8,
-            FixK1 = 16, FixK2 = 32, FixK3 = 64, FixK4 = 128
+            UseIntrinsicGuess = 1, RecomputeExtrinsic = 2, CheckCond = 4, FixSkew = 8
         }
 
         /// <summary>Intrinsics (and per-view poses) from several views of a pattern; returns the RMS reprojection error.</summary>
@@ -214,7 +209,7 @@ namespace Emgu.CV
         }
 
         /// <summary>Pixels to normalised coordinates (or to P's pixels when P is given).</summary>
-        public static void UndistorPoints(IInputArray distorted, IOutputArray undistorted, IInputArray K, IInputArray D, IInputArray R = null, IInputArray P = null)
+        public static void UndistorPoints(IInputArray distorted, IOutputArray undistorted, IInputArray K, IInputArray D, IInputArray R, IInputArray P)
         {
             var res = new CvMat();
             Run.Cv(() => Cv2.FishEye.UndistortPoints(CvData.In(distorted), res, CvData.In(K), CvData.In(D), CvData.InOrNone(R), CvData.InOrNone(P)));
@@ -222,12 +217,12 @@ namespace Emgu.CV
         }
 
         public static void ProjectPoints(IInputArray objectPoints, IOutputArray imagePoints, IInputArray rvec, IInputArray tvec,
-            IInputArray K, IInputArray D, double alpha = 0, IOutputArray jacobian = null)
+            IInputArray K, IInputArray D, double alpha, IOutputArray jacobian)
         {
             var res = new CvMat();
             var jac = new CvMat();
             Run.Cv(() => Cv2.FishEye.ProjectPoints(CvData.In(objectPoints), res, CvData.In(rvec), CvData.In(tvec), CvData.In(K), CvData.In(D),
-                alpha, jacobian == null ? null : jac));
+                alpha, jacobian == null ? null : (OpenCvSharp.OutputArray)jac));
             CvData.Out(imagePoints, res);
             CvData.Out(jacobian, jac);
         }

@@ -12,7 +12,7 @@ namespace Emgu.CV.Features2D
 
     public class SimpleBlobDetector : Feature2D
     {
-        public SimpleBlobDetector(SimpleBlobDetectorParams parameters = null)
+        public SimpleBlobDetector(SimpleBlobDetectorParams parameters)
         {
             Detector = OpenCvSharp.SimpleBlobDetector.Create();
         }

@@ -87,7 +87,7 @@ namespace Emgu.CV
     /// <summary>
     /// An OpenCV matrix of any type. Outputs written into it replace its content, as in OpenCV.
     /// </summary>
-    public class Mat : IInputOutputArray, ICvData, IDisposable
+    public class Mat : IInputOutputArray, ICvData
     {
         private OpenCvSharp.Mat cv_;
 
@@ -98,8 +98,8 @@ namespace Emgu.CV
         public int Cols => cv_.Cols;
         public int NumberOfChannels => cv_.Channels();
 
-        /// <summary>Same data seen with cn channels (0: unchanged) and the given rows (0: unchanged).</summary>
-        public Mat Reshape(int cn, int rows = 0) => new Mat(cv_.Reshape(cn, rows));
+        /// <summary>Same data seen with cn channels (0: unchanged) in the given number of rows.</summary>
+        public Mat Reshape(int cn, int rows) => new Mat(cv_.Reshape(cn, rows));
 
         public void CopyTo(IOutputArray dst) => CvData.Out(dst, cv_.Clone());
 
@@ -113,8 +113,6 @@ namespace Emgu.CV
 
         OpenCvSharp.Mat ICvData.ToCv() => cv_;
         void ICvData.FromCv(OpenCvSharp.Mat m) { cv_ = m; }
-
-        public void Dispose() => cv_.Dispose();
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ namespace Emgu.CV.Util
         public void Dispose() { }
     }
 
-    public class VectorOfPoint3D32F : IInputOutputArray, ICvData, IDisposable
+    public class VectorOfPoint3D32F : IInputOutputArray, ICvData
     {
         private readonly List<MCvPoint3D32f> items_ = new List<MCvPoint3D32f>();
 
@@ -70,8 +70,6 @@ namespace Emgu.CV.Util
             for (int i = 0; i + 2 < pts.Length; i += 3)
                 items_.Add(new MCvPoint3D32f(pts[i], pts[i + 1], pts[i + 2]));
         }
-
-        public void Dispose() { }
     }
 
     /// <summary>Points of several views.</summary>
