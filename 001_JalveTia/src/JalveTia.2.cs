@@ -1813,8 +1813,11 @@ namespace JalveTia
 
                     serialPortPanTilt_.Write(cmd, 0, cmd.Length);
                     byte[] b = new byte[7];
-                    // The query reply is read into a local buffer and then dropped.
+                    // The query reply carries the position in its two data bytes; PanTiltResponse
+                    // reads it from here.
                     serialPortPanTilt_.Read(b, 0, 7);
+                    panTiltResponse_ = newLorvedorRegister(LorvedorRegisterName.PanTiltResponse.ToString());
+                    panTiltResponse_.rawValue = (ulong)(b[4] << 8 | b[5]);
                 }
             }
             else

@@ -302,6 +302,14 @@ namespace JalveTia
         /// Program mode: advanced
         /// </summary>
         Expert = 2,
+        /// <summary>
+        /// Program mode: live, registers read-only to the stream
+        /// </summary>
+        Live = 3,
+        /// <summary>
+        /// Program mode: production
+        /// </summary>
+        Production = 4,
     }
 
     /// <summary>
@@ -441,6 +449,16 @@ namespace JalveTia
         /// No channel - used to remove all channels
         /// </summary>
         None = int.MaxValue,
+        // Channel names of 003 (TelbeNix); each has its own id.
+        Pixels = 1 << 18,
+        Rgb = 1 << 19,
+        Sum = 1 << 20,
+        Factory = 1 << 21,
+        TOF = 1 << 22,
+        RGB = 1 << 23,
+        Tof_Distance = 1 << 28,
+        PostprocessedTof = 1 << 29,
+        Colour = 1 << 30,
     }
 
     public enum Unit
@@ -452,7 +470,8 @@ namespace JalveTia
         UnitLess = 0, // e.g. for Raw Phase or intensity using the full 12 bits scaled to 15, no unit, no offset data scaling
         Meter = 1,  // general unit for e.g. distance channels, if offset data scaling = 0
         Millimeter = 3,
-        Unknown = -1
+        Unknown = -1,
+        Amplitude = 4,
     }
 
     public enum DataFormat
@@ -501,6 +520,12 @@ namespace JalveTia
         NotSupported = -0x7ff8,
         CrcError = -0x7ff7,
         Unknown = -0x7ff6,
+        UnDefinedError = -0x7ff5,
+        DeviceTypeNotAllowed = -0x7ff4,
+        /// <summary>
+        /// A register address past the last register of the device.
+        /// </summary>
+        OutOfRange = -0x7ff3,
         // OK
         Ok = 0,
         // WARN, positive
@@ -511,6 +536,9 @@ namespace JalveTia
         RegisterLocalError = -0x3e7f,
         // SIC_TOFAPI_SYS specific, negative
         Uninitialized = -1,
+        OkNag = 0x3,
+        DebugOn = 0x4,
+        Reserved_15 = 0xF,
     }
 
     /// <summary>
@@ -625,6 +653,62 @@ namespace JalveTia
         Status,
         VerticalFOV,
         ModLedEnable,
+        DISTANCE_METRIC,
+        patch_curr_ptr,
+        patch_ctrl,
+        patch_check_reg,
+        // Device registers named by 003 (TelbeNix).
+        AFE_HDR_CTRL,
+        Cfg,
+        ClearBufferStatus,
+        D8_MEM_PATCH_VPH_CFG0,
+        D8_MEM_PATCH_VPH_CFG1,
+        DAC1_BIN_STUFE,
+        DevConfig,
+        DevConfig01,
+        F_94_ElnovexTofCmn_Ch0004_Wert,
+        F_95_ElnovexTofCmn_Ch0005_Wert,
+        F_96_ElnovexTofCmn_Ch0006_Wert,
+        F_97_ElnovexTofCmn_Ch0007_Wert,
+        F_98_ElnovexTofCmn_Ch0008_Wert,
+        F_99_ElnovexTofCmn_Ch0009_Wert,
+        F_100_ElnovexTofCmn_Ch0000_Wert,
+        F_103_ElnovexTofCmn_Ch0003_Wert,
+        F_104_ElnovexTofCmn_Ch0004_Wert,
+        F_105_ElnovexTofCmn_Ch0005_Wert,
+        F_106_ElnovexTofCmn_Ch0006_Wert,
+        F_107_ElnovexTofCmn_Ch0007_Wert,
+        F_108_ElnovexTofCmn_Ch0008_Wert,
+        F_111_ElnovexTofCmn_Ch0011_Wert,
+        FrameCtrl,
+        FreezeRegisters,
+        HostEventFlags,
+        IMX_FRAME_HDR,
+        IMX_FRAME_HEIGHT,
+        IMX_FRAME_TO,
+        IMX_FRAME_TRIGGER,
+        IMX_GP_IN,
+        IMX_GP_OUT,
+        IMX_LEFT_OUT_ENABLE_EDGE_Rising,
+        JpegMiscSetting,
+        MOD_DRV_T_V1_REG,
+        MOD_DRV_V_R,
+        MeasureDeviceCurrent,
+        MeasureDeviceCurrentPeak,
+        MeasureDeviceVoltage,
+        MeasurePwmFan,
+        ModeInfo,
+        OutFactoryResetTim,
+        OutFrameTriggerIn,
+        OutPowerEnableTim,
+        OutPowerTester,
+        OutResetCmImx,
+        OutResetCurrentMeasurementPeak,
+        OutResetTim,
+        OutTriggerLoopback,
+        RgbProperty,
+        RoiAttributes,
+        Trigger0,
     }
 
     public enum FlashTarget
@@ -646,6 +730,30 @@ namespace JalveTia
         GeometricModelParameters,
         OverlayCalibration,
         PredefinedConfig,
+        FlashBlock00,
+        FlashBlock02,
+        FlashBlock03,
+        FlashBlock05,
+        FlashBlock06,
+        FlashBlock07,
+        FlashBlock08,
+        FlashBlock09,
+        FlashBlock10,
+        FlashBlock11,
+        FlashBlock12,
+        FlashBlock13,
+        FlashBlock14,
+        FlashBlock15,
+        FlashSector67,
+        All,
+        FactoryFpn,
+        FactoryFppn,
+        Firmware,
+        Fpnp,
+        LorvedorTofBlackfinFrmwrk,
+        PerMain,
+        SensCal,
+        Uboot,
     }
 
     public enum FlashId
@@ -755,7 +863,13 @@ namespace JalveTia
         Auto,
         AutoOnce,
         Manually,
-        AutoOnceRoi
+        AutoOnceRoi,
+        KeepRatio,
+        Linear,
+        MinMax,
+        Off,
+        auto_,
+        fixedOnZero_,
     }
 
     /// <summary>
@@ -792,6 +906,13 @@ namespace JalveTia
         /// Id for ADC data as metadata. Data type: MLX_ADCData_t.
         /// </summary>
         MlxAdcData = 0xa720b909,
+        /// <summary>
+        /// EVK75123 communication diagnostics blocks; the ids are picked, no file gives them.
+        /// </summary>
+        communication_diagnostics1 = 0xa720b90a,
+        communication_diagnostics2 = 0xa720b90b,
+        communication_diagnostics_end_cycles = 0xa720b90c,
+        communication_diagnostics_independent = 0xa720b90d,
     }
 
     public interface ILorvedorTofApi
@@ -911,5 +1032,55 @@ namespace JalveTia
         DistColor = 10,
         DistAmpBalance = 11,
         XYZColor = 12,
+        Business = 13,
+        BwClockMask_SoftTrigger = 14,
+        Calibration = 15,
+        CalibrationFpn = 16,
+        CalibrationFppn = 17,
+        ContinouesMax = 18,
+        Mode2 = 19,
+        Normal = 20,
+        Off = 21,
+        OnDemand = 22,
+        RawSoftband = 23,
+        Rgb0Nir1 = 24,
+        Rgb1 = 25,
+        SingleCapture = 26,
+        VertexAndRgbSum = 27,
+    }
+
+    /// <summary>
+    /// Format codes of the ImageDataFormat register's Format field (EVK75123). The codes are
+    /// picked in the order the window lists them; no file gives them.
+    /// </summary>
+    public enum LorvedorDataFormat
+    {
+        DistAmp,
+        DistAmpConf,
+        Test,
+        DistAmpBalance,
+        XYZ,
+        XYZAmp,
+        DistXYZ,
+        XAmp,
+        Raw,
+        Dist,
+        RawdistAmp,
+        RawQi,
+    }
+
+    /// <summary>
+    /// Pan-tilt head commands as 003 writes them into the PanTilt register's Command field. The
+    /// values are those of JalveTia.PanTiltCommand, which reads that field; a pan and a tilt
+    /// command can be ORed into one diagonal move.
+    /// </summary>
+    [Flags]
+    public enum PanTiltCommand
+    {
+        STOP_PAN_TILT = 0,
+        PANRIGHT = 2,
+        PANLEFT = 4,
+        TILTUP = 8,
+        TILTDOWN = 16,
     }
 }

@@ -19,6 +19,12 @@ namespace JalveTia
         WhiteMagentaRedYellowGreenCyanBlueBlack,//!< rgb Color Palette white magenta red yellow green cyan blue black
         SaturationHueHueValue,//!< rgb Color Palette hsv saturation hue hue value
         RedOrangeGreen,
-        GreenOrangeRed
+        GreenOrangeRed,
+        HEATMAP,
+        Interpolation,
+        Jet,
+        grayWhiteOnZero_,
+        gray_,
+        None,
     }
 }

@@ -75,7 +75,7 @@ namespace JalveTia {
 		/// Copies all device readings from frame but takes the given channels. The new frame shares
 		/// the channel objects, not copies of them.
 		/// </summary>
-		public LorvedorFrame(LorvedorFrame frame, LorvedorChannel[] channels) {
+		public LorvedorFrame(LorvedorFrame frame, params LorvedorChannel[] channels) {
 			if(channels == null) channels = new LorvedorChannel[0];
 			this.firmwareVersionMajor_ = frame.firmwareVersionMajor_;
 			this.firmwareVersionMinor_ = frame.firmwareVersionMinor_;

@@ -1236,7 +1236,7 @@ namespace JalveTia
                     // extended channel info end
                     chanArr[ch_index] = new LorvedorChannel(null, chan->id, chan->xRes, chan->yRes, unit,
                         (int)chan->integrationTime, (int)chan->modulationFrequency,
-                        dat, valuesToIgnore[chan->id], metaData);
+                        dat, valuesToIgnore.ContainsKey(chan->id) ? valuesToIgnore[chan->id] : new double[0], metaData);
                 }
                 // glue data together
                 LorvedorFrame frameExt = new LorvedorFrame(

@@ -14,7 +14,7 @@ using NorneRex;
 
 namespace VelviDor
 {
-    public partial class Presentation1Window : Window, WindowInterface
+    public partial class Presentation1Window : Window, NorneRex.WindowInterface
     {
         private ILorvedorTofApi jalveTia_;
         private Extras extras_;
@@ -55,8 +55,8 @@ namespace VelviDor
                 WindowState = (WindowState)extras_.get<int>(Extras.Key.WindowState, 0);
                 Left = extras_.get<int>(Extras.Key.WindowLeft, 0);
                 Top = extras_.get<int>(Extras.Key.WindowTop, 0);
-                Width = extras_.get<int>(Extras.Key.WindowWidth, 0);
-                Height = extras_.get<int>(Extras.Key.WindowHeight, 0);
+                Width = extras_.get<int>(Extras.Key.WindowWidth, (int)Width);
+                Height = extras_.get<int>(Extras.Key.WindowHeight, (int)Height);
             }
             catch
             {
@@ -220,7 +220,7 @@ namespace VelviDor
                         LorvedorFrame.drawLine(ref pic0, xResPic, yResPic, centerX + 3, centerY - 8, centerX + 3, centerY + 7, overlayColor_);
 
                         // An RGB channel has no distance, so currentDistance stays 0.
-                        if (channel.id != ChannelId.Rgb)
+                        if (channel.id != ChannelId.Color)
                         {
                             try
                             {
@@ -240,12 +240,12 @@ namespace VelviDor
                     }
 
                     string pic0Name = channel.id.ToString();
-                    if (channel.id == ChannelId.Rgb)
+                    if (channel.id == ChannelId.Color)
                     {
                         pic0Name = "RGB";
                     }
 
-                    if (channel.id != ChannelId.Rgb)
+                    if (channel.id != ChannelId.Color)
                     {
                         // Millimetre values are shown in metres, e.g. min 0 and max 1000 give 0,
                         // 0.5 and 1.
@@ -305,7 +305,7 @@ namespace VelviDor
                     lastChannelId = channel.id;
                     lastColorMode = colorMode_;
 
-                    if (channel.id != ChannelId.Rgb)
+                    if (channel.id != ChannelId.Color)
                     {
                         LorvedorChannel scale = LorvedorChannel.createScale(1, 100, channel.id, 1d);
                         int xResScale = scale.xRes;

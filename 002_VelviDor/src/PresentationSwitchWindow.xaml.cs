@@ -145,6 +145,8 @@ namespace VelviDor
                 media0.Height = h;
                 media0.Width = w;
                 media0.Visibility = Visibility.Visible;
+                // LoadedBehavior is Manual, so the video starts only here.
+                media0.Play();
 
                 // ersten monitor finden und dahin schieben
                 Screen primary = null;
@@ -192,6 +194,7 @@ namespace VelviDor
                 // normaler WIndow-Aufbau
                 
                 media0.Visibility = Visibility.Hidden;
+                media0.Pause();
                 WindowState = WindowState.Normal;
                 Topmost = false;
                 groupConfigurations.Visibility = Visibility.Visible;

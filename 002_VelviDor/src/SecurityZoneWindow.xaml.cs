@@ -23,7 +23,7 @@ namespace VelviDor
     /// <summary>
     /// Interaction logic for SecurityZoneWindow.xaml
     /// </summary>
-    public partial class SecurityZoneWindow : Window, WindowInterface
+    public partial class SecurityZoneWindow : Window, NorneRex.WindowInterface
     {
         private enum Mode
         {
@@ -265,14 +265,14 @@ namespace VelviDor
                     brushSecurityZoneViolation_ = new SolidBrush(Color.FromArgb(75, 255, 128, 128));
                     brushSecurityZoneViolationMono_ = new SolidBrush(Color.FromArgb(75, 255, 0, 0));
 
-                    Bitmap bmp0 = frame.channels[0].generateBmp(LorvedorColorPalette.Gray, 100, 3500, JalveTia.LorvedorTofApiHelper.getColorMapping(frame.channels[0].id, jalveTia_.deviceType, null, null));
+                    Bitmap bmp0 = frame.channels[0].generateBmp(LorvedorColorPalette.Monochrome, 100, 3500, JalveTia.LorvedorTofApiHelper.getColorMapping(frame.channels[0].id, jalveTia_.deviceType, null, null));
                     var hBmp0 = IntPtr.Zero;
                     if (bmp0 != null)
                     {
                         hBmp0 = drawOverlays(bmp0, penBorderLineMono_, brushSecurityZoneViolationMono_, colorIntruderMono_, penObjectMono_, penObjectBoundaryMono_).GetHbitmap();
                     }
 
-                    Bitmap bmp1 = frame.channels[1].generateBmp(LorvedorColorPalette.Gray, 100, 3500, JalveTia.LorvedorTofApiHelper.getColorMapping(frame.channels[1].id, jalveTia_.deviceType, null, null));
+                    Bitmap bmp1 = frame.channels[1].generateBmp(LorvedorColorPalette.Monochrome, 100, 3500, JalveTia.LorvedorTofApiHelper.getColorMapping(frame.channels[1].id, jalveTia_.deviceType, null, null));
                     var hBmp1 = IntPtr.Zero;
                     if (bmp1 != null)
                     {

@@ -12,6 +12,8 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Threading;
 using NorneRex;
+using WindowInterface = NorneRex.WindowInterface;
+using MainWindowInterface = NorneRex.MainWindowInterface;
 using JalveTia;
 using Action = System.Action;
 
@@ -50,7 +52,7 @@ public partial class BatchWorkerWindow : Window, WindowInterface
         { "Plain FPPN", JobPlain.showGuiPlainFppn },
         { "Plain offset", JobPlain.showGuiPlainOffset },
         { "Plain focus", JobPlain.showGuiPlainFocus },
-        { "Add PON into SYSAFEN production storage db", JobPlain.showGuiCreatePonInSysafenDb },
+        { "Add PON into SYSAFEN production storage db", JobPlain.showGuiCreatePonInBbtDb },
 
         { "TIM-UP-19k-S3 Eth station 1", Job19kS3Eth.showGuiStation1 },
         { "TIM-UP-19k-S3 Eth station 2", Job19kS3Eth.showGuiStation2 },

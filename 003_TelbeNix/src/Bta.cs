@@ -6,12 +6,19 @@ using System.Threading;
 using JalveTia;
 using System.Windows.Forms;
 using DrateNo;
+using MlxHelper = DrateNo.ZalrorelHelper;
 
 namespace TelbeNix
 {
 	static partial class Bta
 	{
-		internal static void connect(BatchWorkerWindow bww, LabJack.Pin powerOff = LabJack.Pin.None, double secondsPause = 0, LabJack.Pin powerOn = LabJack.Pin.None, int secondsBootTime = 0, int secondsTimeout = 60, bool waitForImageStream = false, bool logDeviceInfo = false, DeviceType? deviceType = null, string pon = null, int? sequentialNr = null, IEnumerable<int> firmwareVersionMin = null, string macAddress = null, string deviceRevision = null)
+		/// <summary>
+		/// resetDevice resets the device once it is connected and checked, and waits for it again;
+		/// attempts bounds the number of connect attempts within the timeout. openBltstream is
+		/// taken as the caller gives it: the interface (device or bltstream file) is the one the
+		/// main window has chosen.
+		/// </summary>
+		internal static void connect(BatchWorkerWindow bww, LabJack.Pin powerOff = LabJack.Pin.None, double secondsPause = 0, LabJack.Pin powerOn = LabJack.Pin.None, int secondsBootTime = 0, int secondsTimeout = 60, bool waitForImageStream = false, bool logDeviceInfo = false, DeviceType? deviceType = null, string pon = null, int? sequentialNr = null, IEnumerable<int> firmwareVersionMin = null, string macAddress = null, string deviceRevision = null, bool openBltstream = false, bool resetDevice = false, int attempts = int.MaxValue)
 		{
 			Log.beginAction(bww, "Connect");
 
@@ -63,7 +70,7 @@ namespace TelbeNix
 				bww.Dispatcher.Invoke(() =>
 				{
 					Extras extras = new Extras();
-					extras.set(Extras.Key.InfoEventsFilepath, bww.resultFilename + "infoEvents.txt");
+					extras.set(Extras.Key.InfoEventFilename, bww.resultFilename + "infoEvents.txt");
 					bww.cyveTro.setConfigParams(extras);
 				});
 				Log.appendOk(bww);
@@ -74,7 +81,7 @@ namespace TelbeNix
 			// Each connect attempt is retried until the overall timeout. A failed status waits 2
 			// s, and a connection whose device info never arrives within 15 s is closed and
 			// retried.
-			while (DateTime.Now < end)
+			while (DateTime.Now < end && attempts-- > 0)
 			{
 				Log.beginAction(bww, "Connecting to device");
 				Status status = bww.cyveTro.connect();
@@ -156,8 +163,8 @@ namespace TelbeNix
 							if (macAddress != null)
 							{
 								Log.beginAction(bww, "Checking MAC address");
-								Check.equal(bww, bww.lorvedorTofApi.deviceMacAddr.macToUint64(), Utils.parseMac(macAddress), "Device has MAC " + bww.lorvedorTofApi.deviceMacAddr.macToString() + ", but " + macAddress + " is expected");
-								Log.appendResult(bww, bww.lorvedorTofApi.deviceMacAddr.GetAddressBytes().macToString());
+								Check.equal(bww, Utils.macToUint64(bww.lorvedorTofApi.deviceMacAddr), Utils.parseMac(macAddress), "Device has MAC " + Utils.macToString(bww.lorvedorTofApi.deviceMacAddr) + ", but " + macAddress + " is expected");
+								Log.appendResult(bww, Utils.macToString(bww.lorvedorTofApi.deviceMacAddr.GetAddressBytes()));
 							}
 
 							if (deviceRevision != null)
@@ -182,6 +189,8 @@ namespace TelbeNix
 							// Reports the boot wait plus the whole seconds spent from the start of
 							// connecting.
 							Log.appendResult(bww, "Ok (" + secondsBootTime + "s + " + (int)DateTime.Now.Subtract(start).TotalSeconds + ")");
+							if (resetDevice)
+								resetAndWaitForDevice(bww, waitForImageStream, deviceType, pon, sequentialNr, firmwareVersionMin, macAddress);
 							return;
 						}
 						Thread.Sleep(100);
@@ -197,6 +206,17 @@ namespace TelbeNix
 			}
 			// Reached only when no attempt produced device info before the outer timeout.
 			throw new TestFailedException("Bta.connect: Timeout connecting to device");
+		}
+
+		/// <summary>
+		/// The form the P2xx station calls: the supply pin is switched off and on again (none
+		/// leaves it as it is) and the given number of connect attempts bounds the wait. v,
+		/// pinCurrMeasActive, currMeasActiveState, checkGvdd and checkSerial are taken as the
+		/// caller gives them; no code says what they check, so they change nothing here.
+		/// </summary>
+		internal static void connect(BatchWorkerWindow bww, LabJack.Pin power, int v, LabJack.Pin pinCurrMeasActive, int currMeasActiveState, int attempts, bool checkGvdd, bool checkSerial, DeviceType? deviceType = null, string pon = null, int? sequentialNr = null, IEnumerable<int> firmwareVersionMin = null, string macAddress = null)
+		{
+			connect(bww, power, 0, power, 0, int.MaxValue, false, false, deviceType, pon, sequentialNr, firmwareVersionMin, macAddress, attempts: attempts);
 		}
 
 		internal static void disconnect(BatchWorkerWindow bww)
@@ -222,7 +242,7 @@ namespace TelbeNix
 					Extras extras = new Extras();
 					// The info-events path is cleared after disconnect, so the next connect can
 					// set a new one.
-					extras.set(Extras.Key.InfoEventsFilepath, "");
+					extras.set(Extras.Key.InfoEventFilename, "");
 					bww.cyveTro.setConfigParams(extras);
 				});
 
@@ -257,7 +277,7 @@ namespace TelbeNix
 			return registers;
 		}
 
-		internal static void writeRegister(BatchWorkerWindow bww, int address, ulong rawValue, bool readBack, LogEn logEn = LogEn.On)
+		internal static void writeRegister(BatchWorkerWindow bww, int address, ulong rawValue, bool readBack = false, LogEn logEn = LogEn.On)
 		{
 			LorvedorRegister register = bww.lorvedorTofApi.newLorvedorRegister(address);
 			if (register == null)
@@ -267,7 +287,7 @@ namespace TelbeNix
 			writeRegister(bww, register, readBack, logEn);
 		}
 
-		internal static void writeRegister(BatchWorkerWindow bww, string name, string valueName, double value, bool readBack, LogEn logEn = LogEn.On)
+		internal static void writeRegister(BatchWorkerWindow bww, string name, string valueName, double value, bool readBack = false, LogEn logEn = LogEn.On)
 		{
 			if (logEn == LogEn.On) Log.beginAction(bww, "Writing register " + name + "[" + valueName + "] = " + value + (readBack ? " and reading back" : ""));
 			// This is a read-modify-write: the other fields of the register keep their current
@@ -305,26 +325,36 @@ namespace TelbeNix
 			if (logEn == LogEn.On) Log.appendResult(bww, register.getDescriptionWithValues());
 		}
 
-		internal static void writeRegister(BatchWorkerWindow bww, LorvedorRegisterName registerName, double[] values, bool readBack, LogEn logEn = LogEn.On)
+		internal static void writeRegister(BatchWorkerWindow bww, LorvedorRegisterName registerName, double[] values, bool readBack = false, LogEn logEn = LogEn.On)
 		{
 			writeRegister(bww, registerName.ToString(), values, readBack, logEn);
 		}
 
-		internal static void writeRegister(BatchWorkerWindow bww, string nameOrAddress, double[] values, bool readBack, LogEn logEn = LogEn.On)
+		/// <summary>
+		/// With throwIfWriteFails false a rejected write is only logged.
+		/// </summary>
+		internal static void writeRegister(BatchWorkerWindow bww, string nameOrAddress, double[] values, bool readBack = false, LogEn logEn = LogEn.On, bool throwIfWriteFails = true)
 		{
 			LorvedorRegister register = bww.lorvedorTofApi.newLorvedorRegister(nameOrAddress);
 			if (register == null)
 				throw new TestFailedException("Unknown register: " + nameOrAddress);
 			register.parse(values);
-			writeRegister(bww, register, readBack, logEn);
+			try
+			{
+				writeRegister(bww, register, readBack, logEn);
+			}
+			catch (TestFailedException x) when (!throwIfWriteFails)
+			{
+				Log.appendResult(bww, x.Message);
+			}
 		}
 
-		internal static void writeRegister(BatchWorkerWindow bww, LorvedorRegisterName registerName, ulong rawValue, bool readBack, LogEn logEn = LogEn.On)
+		internal static void writeRegister(BatchWorkerWindow bww, LorvedorRegisterName registerName, ulong rawValue, bool readBack = false, LogEn logEn = LogEn.On)
 		{
 			writeRegister(bww, registerName.ToString(), rawValue, readBack, logEn);
 		}
 
-		internal static void writeRegister(BatchWorkerWindow bww, string registerName, ulong rawValue, bool readBack, LogEn logEn = LogEn.On)
+		internal static void writeRegister(BatchWorkerWindow bww, string registerName, ulong rawValue, bool readBack = false, LogEn logEn = LogEn.On)
 		{
 			LorvedorRegister register = bww.lorvedorTofApi.newLorvedorRegister(registerName);
 			if (register == null)
@@ -333,7 +363,7 @@ namespace TelbeNix
 			writeRegister(bww, register, readBack, logEn);
 		}
 
-		internal static void writeRegister(BatchWorkerWindow bww, LorvedorRegister register, bool readBack, LogEn logEn = LogEn.On)
+		internal static void writeRegister(BatchWorkerWindow bww, LorvedorRegister register, bool readBack = false, LogEn logEn = LogEn.On)
 		{
 			if (string.IsNullOrWhiteSpace(register.name))
 			{
@@ -377,12 +407,19 @@ namespace TelbeNix
 			if (logEn == LogEn.On) Log.appendResult(bww, register.getDescriptionWithValues());
 		}
 
-		internal static void setBasics(BatchWorkerWindow bww, float? frameRate = null, FrameMode? frameMode = null, uint? modFreq = null, uint? intTime = null, float? offset = null, LogEn logEn = LogEn.On)
+		/// <summary>
+		/// modulationFrequencyKhz is the modulation frequency in kHz, for callers that give it so;
+		/// it stands in for modFreq (Hz).
+		/// </summary>
+		internal static void setBasics(BatchWorkerWindow bww, float? imgFrequency = null, FrameMode? frameMode = null, uint? modFreq = null, uint? intTime = null, float? offset = null, LogEn logEn = LogEn.On, uint? modulationFrequencyKhz = null)
 		{
-			if (frameRate != null)
+			if (modulationFrequencyKhz != null)
+				modFreq = modulationFrequencyKhz * 1000;
+
+			if (imgFrequency != null)
 			{
-				if (logEn == LogEn.On) Log.beginAction(bww, "Setting frame rate to " + frameRate);
-				setFrameRate(bww, frameRate.Value, LogEn.Off);
+				if (logEn == LogEn.On) Log.beginAction(bww, "Setting frame rate to " + imgFrequency);
+				setFrameRate(bww, imgFrequency.Value, LogEn.Off);
 				if (logEn == LogEn.On) Log.appendOk(bww);
 			}
 
@@ -527,6 +564,31 @@ namespace TelbeNix
 			throw new TestFailedException("Error: integration time is " + integrationTimeActual + "µs, expecting " + integrationTime + "µs");
 		}
 
+		/// <summary>
+		/// Frames carry no frame mode, so this waits until the stream runs on after the change:
+		/// frameCount frames within 15 s. Off sends no frames, so there is nothing to wait for.
+		/// </summary>
+		static void waitForFrameMode(BatchWorkerWindow bww, FrameMode frameMode, int frameCount, LogEn logEn = LogEn.On)
+		{
+			if (logEn == LogEn.On) Log.beginAction(bww, "Waiting until image stream runs in frame mode " + frameMode);
+			if (frameMode == FrameMode.Off)
+			{
+				if (logEn == LogEn.On) Log.appendOk(bww);
+				return;
+			}
+			long endTicks = DateTime.Now.Add(TimeSpan.FromSeconds(15)).Ticks;
+			int counter = 0;
+			while (DateTime.Now.Ticks < endTicks)
+			{
+				if (bww.lorvedorTofApi.getNextFrame(1000) != null && ++counter == frameCount)
+				{
+					if (logEn == LogEn.On) Log.appendOk(bww);
+					return;
+				}
+			}
+			throw new TestFailedException("Error: " + counter + " frames in frame mode " + frameMode + ", expecting " + frameCount);
+		}
+
 		static void setModulationFrequency(BatchWorkerWindow bww, uint modulationFrequency, LogEn logEn = LogEn.On)
 		{
 			if (logEn == LogEn.On) Log.beginAction(bww, "Setting modulation frequency to " + (modulationFrequency / 1e6) + "MHz");
@@ -636,8 +698,8 @@ namespace TelbeNix
 			Log.beginAction(bww, "Writing factory config map to NVM");
 			// The access-control write must come immediately before the command write. The result
 			// is then polled, because the command runs asynchronously on the device.
-			writeRegister(bww, LorvedorRegisterName.ConfigAccessControl, 0x9c65, false, LogEn.Off);
-			writeRegister(bww, LorvedorRegisterName.CommonCmd, 0x19d6, false, LogEn.Off);
+			writeRegister(bww, LorvedorRegisterName.CmdEnablePassword, 0x9c65, false, LogEn.Off);
+			writeRegister(bww, LorvedorRegisterName.CmdExec, 0x19d6, false, LogEn.Off);
 			pollCmdExecResultForOk(bww, LogEn.Off);
 			Log.appendOk(bww);
 		}
@@ -653,8 +715,8 @@ namespace TelbeNix
 		internal static void clearFactoryConfig(BatchWorkerWindow bww)
 		{
 			Log.beginAction(bww, "Clearing factory config map");
-			writeRegister(bww, LorvedorRegisterName.ConfigAccessControl, 0x9c65, false, LogEn.On);
-			writeRegister(bww, LorvedorRegisterName.CommonCmd, 0x31f5, false, LogEn.On);
+			writeRegister(bww, LorvedorRegisterName.CmdEnablePassword, 0x9c65, false, LogEn.On);
+			writeRegister(bww, LorvedorRegisterName.CmdExec, 0x31f5, false, LogEn.On);
 			pollCmdExecResultForOk(bww, LogEn.Off);
 			Log.appendOk(bww);
 		}
@@ -775,7 +837,7 @@ namespace TelbeNix
 			if (modeInfo["BootloaderMode"] != 1)
 			{
 				Log.beginAction(bww, "Booting into bootloader");
-				writeRegister(bww, LorvedorRegisterName.ConfigAccessControl, 0x5e6b, false, LogEn.Off);
+				writeRegister(bww, LorvedorRegisterName.CmdEnablePassword, 0x5e6b, false, LogEn.Off);
 				writeRegister(bww, "Mode0", "RunBootloader", 1, false, LogEn.Off);
 				disconnect(bww);
 				Thread.Sleep(3000);
@@ -793,7 +855,7 @@ namespace TelbeNix
 			if (deviceType != null && sequentialNr != null && macAddress != null)
 			{
 				Log.beginAction(bww, "Flashing device info");
-				Check.truee(bww, JalveTia.deviceTypesSupported.Contains((DeviceType)deviceType), "Bta.flashDeviceInfo: DeviceType not even supported!");
+				Check.truee(bww, global::JalveTia.JalveTia.deviceTypesSupported.Contains((DeviceType)deviceType), "Bta.flashDeviceInfo: DeviceType not even supported!");
 				Check.minMax(bww, (int)sequentialNr, 1, 999999, "Bta.flashDeviceInfo: The sequential number is <1 or >999999!");
 				ulong macAddressUint64 = Utils.parseMac(macAddress);
 				try
@@ -817,7 +879,7 @@ namespace TelbeNix
 					FlashConfig flashConfig = new FlashConfig();
 					flashConfig.target = FlashTarget.Otp;
 					flashConfig.data = LorvedorTofApiHelper.createOtpStream((ushort)deviceType, macAddressUint64, (uint)sequentialNr, 0, 0);
-					Status status = bww.lorvedorTofApi.flashUpdate(flashConfig);
+					Status status = bww.lorvedorTofApi.flashUpdate(flashConfig, null);
 					Check.status(bww, status, "in Bta.flashDeviceInfo: flashUpdate OTP");
 					Log.appendOk(bww);
 				}
@@ -912,7 +974,7 @@ namespace TelbeNix
 			Log.appendOk(bww);
 
 			Log.beginAction(bww, "Creating and flashing binary factory config");
-			Status status = bww.lorvedorTofApi.flashUpdateFactoryConfigBf537(registers);
+			Status status = bww.lorvedorTofApi.flashUpdateFactoryConfigBf537(registers, null);
 			Check.status(bww, status, "in flashUpdateFactoryConfigBf537");
 			Log.appendOk(bww);
 		}
@@ -945,12 +1007,12 @@ namespace TelbeNix
 			FlashConfig config = new FlashConfig();
 			config.target = target;
 			config.data = data;
-			Status status = bww.lorvedorTofApi.flashUpdate(config);
+			Status status = bww.lorvedorTofApi.flashUpdate(config, null);
 			Check.status(bww, status, "in flashUpdate");
 			Log.appendOk(bww);
 		}
 
-		internal static void resetAndWaitForDevice(BatchWorkerWindow bww, bool waitForImageStream, DeviceType? deviceType = null, string pon = null, int? sequentialNr = null, IEnumerable<int> firmwareVersionMin = null, string macAddress = null)
+		internal static void resetAndWaitForDevice(BatchWorkerWindow bww, bool waitForImageStream = false, DeviceType? deviceType = null, string pon = null, int? sequentialNr = null, IEnumerable<int> firmwareVersionMin = null, string macAddress = null)
 		{
 			Log.beginAction(bww, "Reset and wait for device");
 
@@ -1066,19 +1128,19 @@ namespace TelbeNix
 			Log.appendOk(bww);
 		}
 
-		internal static LorvedorFrame getFrame(BatchWorkerWindow bww, int millisecondsTimeout, Action trigger = null, LogEn logEn = LogEn.Off)
+		internal static LorvedorFrame getFrame(BatchWorkerWindow bww, int timeout = 3000, Action trigger = null, LogEn loglevel = LogEn.Off)
 		{
-			if (logEn == LogEn.On) Log.beginAction(bww, "Capturing a frame");
-			LorvedorFrame frame = bww.lorvedorTofApi.getNextFrame(millisecondsTimeout, trigger);
+			if (loglevel == LogEn.On) Log.beginAction(bww, "Capturing a frame");
+			LorvedorFrame frame = bww.lorvedorTofApi.getNextFrame(timeout, trigger);
 			// A null frame after the timeout is turned into a test failure. Callers always get a
 			// frame or an exception.
 			if (frame == null)
 				throw new TestFailedException("Timeout getting a frame");
-			if (logEn == LogEn.On) Log.appendOk(bww);
+			if (loglevel == LogEn.On) Log.appendOk(bww);
 			return frame;
 		}
 
-		internal static List<LorvedorFrame> getFrames(BatchWorkerWindow bww, int count, int millisecondsTimeout, LogEn logEn = LogEn.On)
+		internal static List<LorvedorFrame> getFrames(BatchWorkerWindow bww, int count = 15, int millisecondsTimeout = 3000, LogEn logEn = LogEn.On)
 		{
 			if (logEn == LogEn.On) Log.beginAction(bww, "Capturing " + count + " frames");
 			List<LorvedorFrame> frames = bww.lorvedorTofApi.getNextFrames(count, millisecondsTimeout);

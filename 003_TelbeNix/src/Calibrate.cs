@@ -566,7 +566,7 @@ namespace TelbeNix {
 						}
 
 						if ( chessboardCorners != null ) {
-							channel = new LorvedorChannel( channel, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+							channel = new LorvedorChannel( channel, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 								new[]{ LorvedorMetadata.fromChessboardCorners( chessboardCorners, Color.LawnGreen ) }
 							);
 						}
@@ -914,7 +914,7 @@ namespace TelbeNix {
 							}
 							imagePoints.Add( chessboardCorners.ToArray() );
 
-							channel = new LorvedorChannel( channel, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+							channel = new LorvedorChannel( channel, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 								new[]{ LorvedorMetadata.fromChessboardCorners( chessboardCorners, Color.YellowGreen ) }
 							);
 
@@ -1198,7 +1198,7 @@ namespace TelbeNix {
 
 			var midBoxMinZ = Config.d( Extras.Key.VerifyBoxesZLowerBound,            bww );
 			var midBoxMaxZ = Config.d( Extras.Key.VerifyBoxesZUpperBound,            bww );
-			var relCenter  = Config.fll( Extras.Key.VerifyBoxesZCenters,             bww ).toPointF();
+			var relCenter  = Utils.toPointF( Config.fll( Extras.Key.VerifyBoxesZCenters,             bww ) );
 			var tolerance  = Config.d( Extras.Key.VerifyBoxesZTolerance,             bww );
 
 			// Each box is matched to a quadrant through sameQuadrant. Exactly four centers are
@@ -1266,7 +1266,7 @@ namespace TelbeNix {
 
 				// show our findings
 				var chanZ2 = new LorvedorChannel(
-					chanZ, ChannelId.Sum, -1, -1, Unit.Fingerprint, -1, -1, newValuesToIgnore, null, null
+					chanZ, ChannelId.Sum, -1, -1, Unit.Unknown, -1, -1, newValuesToIgnore, null, null
 				);
 
 				var frame = new LorvedorFrame( frames[0], chanX, chanY, chanZ, chanZ2 );
@@ -1419,24 +1419,24 @@ namespace TelbeNix {
 				var rgbCorners = Cv.findChessBoardCorners( channelRgb   , edgeCountHor, edgeCountVert );
 
 				if ( tofCorners != null ) {
-					channelPixels = new LorvedorChannel( channelPixels, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+					channelPixels = new LorvedorChannel( channelPixels, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 						new[]{ LorvedorMetadata.fromChessboardCorners( tofCorners, Color.Yellow ) }
 					);
 					tofTemp = tofCorners;
 				}
 
 				if ( rgbCorners != null ) {
-					channelRgb = new LorvedorChannel( channelRgb, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+					channelRgb = new LorvedorChannel( channelRgb, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 						new[]{ LorvedorMetadata.fromChessboardCorners( rgbCorners, Color.Yellow ) }
 					);
 					rgbTemp = rgbCorners;
 				}
 
-				var cornerTof = new LorvedorChannel( channelPixels, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+				var cornerTof = new LorvedorChannel( channelPixels, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 					lorvedorMetadataCorners.ToArray()
 				);
 
-				var cornerRgb = new LorvedorChannel( channelRgb, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+				var cornerRgb = new LorvedorChannel( channelRgb, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 					lorvedorMetadataCornersRgb[iRgbResolution].ToArray()
 				);
 
@@ -1454,11 +1454,11 @@ namespace TelbeNix {
 						imagePointsTof.Add( tofCorners.ToArray() );
 						lorvedorMetadataCorners.Add( LorvedorMetadata.fromRectangle( Cv.getChessboardCorners( tofCorners.ToList(), edgeCountHor, edgeCountVert ), Color.YellowGreen ) );
 
-						channelPixels = new LorvedorChannel( channelPixels, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+						channelPixels = new LorvedorChannel( channelPixels, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 							new[]{ LorvedorMetadata.fromChessboardCorners( tofCorners, Color.YellowGreen ) }
 						);
 					} else {
-						channelPixels = new LorvedorChannel( channelPixels, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+						channelPixels = new LorvedorChannel( channelPixels, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 							new[]{ LorvedorMetadata.fromChessboardCorners( tofTemp, Color.Red ) }
 						);
 					}
@@ -1483,7 +1483,7 @@ namespace TelbeNix {
 						isRgbFisheyeAdded = Cv.testFrameForIntrinsicCalibration( bww, channelRgb.xRes, channelRgb.yRes, rgbCorners, imagePointsRgbFisheye[iRgbResolution], edgeCountHor, edgeCountVert, squareSize, true);
 
 						if (isRgbFisheyeAdded) {
-							channelRgb = new LorvedorChannel( channelRgb, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+							channelRgb = new LorvedorChannel( channelRgb, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 								new[]{ LorvedorMetadata.fromChessboardCorners( rgbCorners, Color.YellowGreen ) }
 							);
 							imagePointsRgbFisheye[iRgbResolution].Add( rgbCorners.ToArray() );
@@ -1491,21 +1491,21 @@ namespace TelbeNix {
 							lorvedorMetadataCornersRgb[iRgbResolution].Add( LorvedorMetadata.fromRectangle( Cv.getChessboardCorners( rgbCorners.ToList(), edgeCountHor, edgeCountVert ), Color.YellowGreen ) );
 
 						} else {
-							channelRgb = new LorvedorChannel( channelRgb, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+							channelRgb = new LorvedorChannel( channelRgb, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 								new[]{ LorvedorMetadata.fromChessboardCorners( rgbCorners, Color.Red ) }
 							);
 						}
 					} else {
-						channelRgb = new LorvedorChannel( channelRgb, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+						channelRgb = new LorvedorChannel( channelRgb, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 							new[]{ LorvedorMetadata.fromChessboardCorners( rgbTemp, Color.Red ) }
 						);
 					}
 
-					cornerTof = new LorvedorChannel( channelPixels, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+					cornerTof = new LorvedorChannel( channelPixels, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 						lorvedorMetadataCorners.ToArray()
 					);
 
-					cornerRgb = new LorvedorChannel( channelRgb, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+					cornerRgb = new LorvedorChannel( channelRgb, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 						lorvedorMetadataCornersRgb[iRgbResolution].ToArray()
 					);
 
@@ -1671,11 +1671,11 @@ namespace TelbeNix {
 					if ( corners1 == null || corners2 == null ) {
 						Utils.play( Resources.ding );
 					} else {
-						channelPixels = new LorvedorChannel( channelPixels, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+						channelPixels = new LorvedorChannel( channelPixels, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 							new[]{ LorvedorMetadata.fromChessboardCorners( corners1, Color.YellowGreen ) }
 						);
 
-						channelRgb = new LorvedorChannel( channelRgb, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+						channelRgb = new LorvedorChannel( channelRgb, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 							new[]{ LorvedorMetadata.fromChessboardCorners( corners2, Color.YellowGreen ) }
 						);
 
@@ -1710,13 +1710,13 @@ namespace TelbeNix {
 					// visualize
 
 					if ( corners1 != null ) {
-						channelPixels = new LorvedorChannel( channelPixels, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+						channelPixels = new LorvedorChannel( channelPixels, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 							new[]{ LorvedorMetadata.fromChessboardCorners( corners1, Color.Yellow ) }
 						);
 					}
 
 					if ( corners2 != null ) {
-						channelRgb = new LorvedorChannel( channelRgb, ChannelId.Null, -1, -1, Unit.Fingerprint, -1, -1, null, null,
+						channelRgb = new LorvedorChannel( channelRgb, ChannelId.Unknown, -1, -1, Unit.Unknown, -1, -1, null, null,
 							new[]{ LorvedorMetadata.fromChessboardCorners( corners2, Color.Yellow ) }
 						);
 					}

@@ -7,8 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using WinForms = System.Windows.Forms;
 using JalveTia;
-using JalveTia.Extras;
-using TelbeNix.Services;
+using static JalveTia.Extras;
 using System.Text.RegularExpressions;
 
 // Functions for Checks
@@ -161,7 +160,7 @@ namespace TelbeNix
         /// Every configured status register is read for each frame mode and each check area. The
         /// test fails on the first error flag found with a non-zero value.
         /// </summary>
-        internal static void errorFlags(BatchWorkerWindow bww, IEnumerable<FrameMode> frameModes)
+        internal static void errorFlags(BatchWorkerWindow bww, params FrameMode[] frameModes)
         {
             Log.beginAction(bww, "Checking status registers for error flags");
             List<uint> checkAreas = Config.uil(Key.RegisterCheckAreaAddresses, bww);
@@ -413,7 +412,7 @@ namespace TelbeNix
         {
             // The filename is appended directly to inputDirectory, so inputDirectory must already
             // end with a path separator.
-            if(!File.Exists(bww.inputDirectory + filename))
+            if(!System.IO.File.Exists(bww.inputDirectory + filename))
             {
                 string message = "ERROR: File does not exist: " + filename;
                 Log.comment(bww, Utils.nl + message);

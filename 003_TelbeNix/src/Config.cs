@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Security.AccessControl;
 using JalveTia;
-using JalveTia.Extras;
+using static JalveTia.Extras;
 
 namespace TelbeNix
 {
@@ -125,7 +125,7 @@ namespace TelbeNix
         }
 
 
-        private static T get<T>(this Key key, BatchWorkerWindow bww)
+        static internal T get<T>(this Key key, BatchWorkerWindow bww)
         {
             return get<T>(key.ToString(), bww);
         }

@@ -221,7 +221,7 @@ namespace TelbeNix
         internal static double getChessboardBrightness(LorvedorChannel channel,
             List<System.Drawing.PointF> imagePoints, int edgeCountHor, int edgeCountVert)
         {
-            AvgStdDevCalc aVal = new AvgStdDevCalc(channel.id);
+            AvgStdDevCalc aVal = new AvgStdDevCalc(channel.id, null);
             for (int q = 0; q < edgeCountVert - 1; q++)
             {
                 for (int p = 0; p < edgeCountHor - 1; p++)
@@ -356,7 +356,7 @@ namespace TelbeNix
         /// failed test. Logging happens only with LogEn.On.
         /// </summary>
         internal static IntrinsicData calcIntrinsicData(BatchWorkerWindow bww, int xRes, int yRes, int edgeCountHor, int edgeCountVert,
-            float squareSize, List<System.Drawing.PointF[]> imagePointsList, bool useFisheyeModel, LogEn logEn = LogEn.On)
+            float squareSize, List<System.Drawing.PointF[]> imagePointsList, bool useFisheyeModel = false, LogEn logEn = LogEn.On)
         {
             if (useFisheyeModel)
             {

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JalveTia;
-using JalveTia.Extras;
+using static JalveTia.Extras;
 
 namespace TelbeNix {
     public static class Db {
@@ -68,11 +68,11 @@ namespace TelbeNix {
                 ulong macUint = 0;
                 string ponIn = pon;
                 ProductionStorage ps = new ProductionStorage();
-                bool inserted = ps.generateSequentialNrAndMac(jalrovikSnr, ref pon, out sequentialNr, ref macUint);
+                bool inserted = ps.generateSequentialNrAndMac(jalrovikSnr, ref pon, out sequentialNr, out macUint);
                 ps.close();
                 Check.equal(bww, pon, ponIn,
                     "This camera is already in BBT db under a different PON!!");
-                macAddress = macUint.macToString();
+                macAddress = Utils.macToString(macUint);
                 Log.appendResult(bww, $"{(inserted ? "inserted: " : "already found in db: ")}{pon}-{sequentialNr.ToString("D6")}, {macAddress}");
 
                 Log.beginAction(bww, "Inserting S/N and MAC address to JALROVIK db");
@@ -83,11 +83,11 @@ namespace TelbeNix {
                 // already listed for this unit, so a rerun on the same unit adds nothing twice.
                 // The first branch writes both in one call, and the next two write whichever one
                 // is still missing.
-                if (!slaveIsnr1.Contains(newSnr) && !slaveIsnr2.Any(a => a.parseMac() == macUint))
+                if (!slaveIsnr1.Contains(newSnr) && !slaveIsnr2.Any(a => Utils.parseMac(a) == macUint))
                     writeDataToJalrovikDb(bww, jalrovikSnr, bbtSnr: newSnr, macAddress: macAddress);
                 else if (!slaveIsnr1.Contains(newSnr))
                     writeDataToJalrovikDb(bww, jalrovikSnr, bbtSnr: newSnr);
-                else if (!slaveIsnr2.Any(a => a.parseMac() == macUint))
+                else if (!slaveIsnr2.Any(a => Utils.parseMac(a) == macUint))
                     writeDataToJalrovikDb(bww, jalrovikSnr, macAddress: macAddress);
                 Log.appendOk(bww);
 
@@ -105,7 +105,7 @@ namespace TelbeNix {
             Log.beginAction(bww, $"Generating sequential number, insert MAC in production storage db ({jalrovikSnr}, {pon})");
             try {
                 string ponIn = pon;
-                var macUint1 = macAddress.parseMac();
+                var macUint1 = Utils.parseMac(macAddress);
                 ulong macUint = macUint1;
                 ProductionStorage ps = new ProductionStorage();
                 // macUint goes in holding the caller's MAC and may come back holding the MAC
@@ -124,13 +124,13 @@ namespace TelbeNix {
                 // The lookup runs before this action is begun, so its own log entry comes first.
                 Log.beginAction(bww, $"Inserting missing info into JALROVIK db?");
                 string newSnr = $"{pon}-{sequentialNr.ToString("D6")}";
-                if (!slaveIsnr1.Contains(newSnr) && !slaveIsnr2.Any(a => a.parseMac() == macUint)) {
+                if (!slaveIsnr1.Contains(newSnr) && !slaveIsnr2.Any(a => Utils.parseMac(a) == macUint)) {
                     writeDataToJalrovikDb(bww, jalrovikSnr, bbtSnr: newSnr, macAddress: macAddress);
                     Log.appendResult(bww, $"Inserted {newSnr}, {macAddress}");
                 } else if (!slaveIsnr1.Contains(newSnr)) {
                     writeDataToJalrovikDb(bww, jalrovikSnr, bbtSnr: newSnr);
                     Log.appendResult(bww, $"Inserted {newSnr}");
-                } else if (!slaveIsnr2.Any(a => a.parseMac() == macUint)) {
+                } else if (!slaveIsnr2.Any(a => Utils.parseMac(a) == macUint)) {
                     writeDataToJalrovikDb(bww, jalrovikSnr, macAddress: macAddress);
                     Log.appendResult(bww, $"Inserted {macAddress}");
                 }
@@ -148,7 +148,7 @@ namespace TelbeNix {
                 string ponIn = pon;
                 ProductionStorage ps = new ProductionStorage();
                 ulong macUint;
-                ps.getBbtSnrAndMac(jalrovikSnr, ref pon, out sequentialNr, out macUint);
+                ps.getSysafenSnrAndMac(jalrovikSnr, out pon, out sequentialNr, out macUint);
                 ps.close();
                 // A null pon means the caller has no expected PON, so the PON comes from the
                 // storage db unchecked. It is passed back through the ref parameter.
@@ -181,12 +181,12 @@ namespace TelbeNix {
                 string ponIn = pon;
                 ProductionStorage ps = new ProductionStorage();
                 ulong macUint;
-                ps.getBbtSnrAndMac(jalrovikSnr, ref pon, out sequentialNr, out macUint);
+                ps.getSysafenSnrAndMac(jalrovikSnr, out pon, out sequentialNr, out macUint);
                 ps.close();
                 if (ponIn != null)
                     Check.equal(bww, ponIn, pon,
                         "This camera is already in BBT db under a different PON!!");
-                macAddress = macUint.macToString();
+                macAddress = Utils.macToString(macUint);
                 List<string> slaveIsnr1, slaveIsnr2, jalrovikSnrs;
                 getSlaveIsnrByMasterIsnr(bww, jalrovikSnr, out slaveIsnr1, out slaveIsnr2, out jalrovikSnrs);
                 Check.equal(bww, slaveIsnr1.Count, 1, $"Db.getBbtSnrAndMac: got {slaveIsnr1.Count} bbtSnrs, while expecting a unique one");
@@ -241,7 +241,7 @@ namespace TelbeNix {
         /// </summary>
         internal static string getPonAndDeviceRevision(BatchWorkerWindow bww, string gesamtArtikelnummer, out string deviceRevision) {
             Db2Interface db = new Db2Interface("\\\\fileserver.example\\tracedata\\edi\\PROD_In_Port\\");
-            return db.getPonAndDeviceRevision(gesamtArtikelnummer, Config.s(Key.deviceRevision, bww), out deviceRevision);
+            return db.getPonAndDeviceRevision(gesamtArtikelnummer, Config.s(Key.DeviceRevision, bww), out deviceRevision);
 
         }
 

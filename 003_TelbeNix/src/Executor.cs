@@ -191,7 +191,7 @@ namespace TelbeNix {
         /// filename becomes a prefix: results are saved as resultFilename plus a suffix.
         /// </summary>
         public static void jobStart(BatchWorkerWindow bww, string resultDirectoryOverride, string resultFilenameOverride,
-                string facilityVersion) {
+                string facilityVersion = null) {
             // Ensures a trailing separator, so that joining with resultDirectoryGeneral_ by plain
             // concatenation gives a directory path.
             if(!resultDirectoryOverride.EndsWith(Path.DirectorySeparatorChar.ToString())) {
@@ -209,7 +209,7 @@ namespace TelbeNix {
             Log.fileHeader(bww, "CyveTro:                      " + Assembly.GetEntryAssembly().Location);
             Log.fileHeader(bww, "Working directory:                " + System.IO.Directory.GetCurrentDirectory());
             Log.fileHeader(bww, "CyveTro version:              " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3));
-            Log.fileHeader(bww, "Build time:                       " + JalveTia.retrieveLinkerTimestamp().ToString());
+            Log.fileHeader(bww, "Build time:                       " + global::JalveTia.JalveTia.retrieveLinkerTimestamp().ToString());
             // The facility version line is left out of the header when no value is given.
             if(!string.IsNullOrEmpty(facilityVersion)) {
                 Log.fileHeader(bww, "Facility version:                 " + facilityVersion);
@@ -260,7 +260,7 @@ namespace TelbeNix {
             Log.fileHeader(bww, "CyveTro:                      " + Assembly.GetEntryAssembly().Location);
             Log.fileHeader(bww, "Working directory:                " + System.IO.Directory.GetCurrentDirectory());
             Log.fileHeader(bww, "CyveTro version:              " + Assembly.GetExecutingAssembly().GetName().Version.ToString(3));
-            Log.fileHeader(bww, "Build time:                       " + JalveTia.retrieveLinkerTimestamp().ToString());
+            Log.fileHeader(bww, "Build time:                       " + global::JalveTia.JalveTia.retrieveLinkerTimestamp().ToString());
             Log.fileHeader(bww, "Facility version:                 " + Config.s(Extras.Key.db2_facilityVersion, bww));
             Log.fileHeader(bww, "");
             Log.fileHeader(bww, "");

@@ -1,9 +1,7 @@
 using JalveTia;
-using Communication.Bulk;
-using Db2Interface;
+using Db2_Interface;
 using Microsoft.Win32;
 using DrateNo;
-using DrateNo.CodeFileIo;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -18,7 +16,6 @@ using System.Collections;
 using Emgu.CV.Stitching;
 using Emgu.CV.XObjdetect;
 using Communication.IO.Tools;
-using static TelbeNix.TestXmlCodeExchange;
 
 namespace TelbeNix {
 	static class File {
@@ -126,7 +123,7 @@ namespace TelbeNix {
 			var status = frame.saveToBltstream( filename,
 				deviceType: bww.lorvedorTofApi.deviceType,
 				pon: bww.lorvedorTofApi.pon,
-				sequentialNo: bww.lorvedorTofApi.sequentialNr
+				sequentialNr: bww.lorvedorTofApi.sequentialNr
 			);
 			Check.status( bww, status, "in saveToBltstream" );
 			if( logEn == LogEn.On ) Log.appendOk( bww );
@@ -183,7 +180,7 @@ namespace TelbeNix {
 		internal static byte[] writeLenscalib( BatchWorkerWindow bww, IntrinsicData intData, int hardwareConfig, string filename ) {
 			Log.beginAction( bww, "Writing BBT lenscalib file to " + filename );
 			filename = bww.resultFilename + filename;
-			var res = intData.getLenscalib( hardwareConfig );
+			var res = intData.getLenscalib( hardwareConfig, false );
 			System.IO.File.WriteAllBytes( filename, res );
 			Log.appendOk( bww );
 			return res;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lorvedor_Tof_Api;
 using JalveTia;
 
 namespace TelbeNix

@@ -1,5 +1,7 @@
 using JalveTia;
 using NorneRex;
+using WindowInterface = NorneRex.WindowInterface;
+using MainWindowInterface = NorneRex.MainWindowInterface;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -42,7 +44,7 @@ namespace TelbeNix {
             bww.stackUserInputs.Children.Add(lb);
         }
 
-        internal static void addTextBox(BatchWorkerWindow bww, Extras.Key key, string description, string defaultText) {
+        internal static void addTextBox(BatchWorkerWindow bww, Extras.Key key, string description, string defaultText = null) {
             Label lb = new Label();
             lb.Content = description;
             lb.HorizontalAlignment = HorizontalAlignment.Left;
@@ -76,7 +78,7 @@ namespace TelbeNix {
             bww.stackUserInputs.Children.Add(grid);
         }
 
-        internal static void addExecutor(BatchWorkerWindow bww, string text, Key hotkey, Action<BatchWorkerWindow> execute, Action<BatchWorkerWindow, Exception> cleanup) {
+        internal static void addExecutor(BatchWorkerWindow bww, string text, Key hotkey, Action<BatchWorkerWindow> execute, Action<BatchWorkerWindow, Exception> cleanup = null) {
             isHotkeyAndKeyFree(bww, hotkey, (Extras.Key)(-1));
 
             bww.Dispatcher.BeginInvoke(new Action(() => {
@@ -110,7 +112,7 @@ namespace TelbeNix {
             bww.stackJobExecutors.IsEnabled = true;
         }
 
-        internal static void addFilenameInput(BatchWorkerWindow bww, Extras.Key key, string description, string filter, string defaultFilename) {
+        internal static void addFilenameInput(BatchWorkerWindow bww, Extras.Key key, string description, string filter, string defaultFilename = null) {
             Label lb = new Label();
             lb.Content = description;
             lb.HorizontalAlignment = HorizontalAlignment.Left;
@@ -310,8 +312,8 @@ namespace TelbeNix {
 
         internal static Window showVisualizer(BatchWorkerWindow bww, ILorvedorTofApi lorvedorTofApi, Extras extras) {
             // Dummy values
-            if (!extras.containsKey(Extras.Key.programMode))
-                extras.set(Extras.Key.programMode, bww.programMode_);
+            if (!extras.containsKey(Extras.Key.ProgramMode))
+                extras.set(Extras.Key.ProgramMode, bww.programMode_);
             if (!extras.containsKey(Extras.Key.trigger)) {
                 extras.set(Extras.Key.trigger, "0");
                 extras.set(Extras.Key.triggerDelay, Config.d(Extras.Key.defaultTriggerDelay, bww));
@@ -325,7 +327,7 @@ namespace TelbeNix {
                 extras.set(Extras.Key.imageFilter, "0");
                 extras.set(Extras.Key.colorPalette, LorvedorColorPalette.Interpolation);
                 extras.set(Extras.Key.colorPaletteFilename, "default");
-                extras.set(Extras.Key.colorMapAdaption, ColorMapAdaption.Linear);
+                extras.set(Extras.Key.ColorMapAdaption, ColorMapAdaption.Linear);
                 extras.set(Extras.Key.colorMapAutoColor, "false");
             }
             if (!extras.containsKey(Extras.Key.origMinZ)) {

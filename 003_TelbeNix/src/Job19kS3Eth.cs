@@ -1,6 +1,6 @@
 using JalveTia;
 using Db2_Interface;
-using LabelPrinter;
+using Label_Printer;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,21 +27,21 @@ namespace TelbeNix
 
         private static void registerLabjackPins(BatchWorkerWindow bww)
         {
-            LabJack.registerPin(bww, LabJack.Pin.OutPowerTester, LorvedorRegisterName.LabJackFIO_0);
-            LabJack.registerPin(bww, LabJack.Pin.OutResetCmImx, LorvedorRegisterName.LabJackFIO_1);
+            LabJack.registerPin(bww, LabJack.Pin.OutPowerTester, LorvedorRegisterName.LabJackF0);
+            LabJack.registerPin(bww, LabJack.Pin.OutResetCmImx, LorvedorRegisterName.LabJackF1);
             // This pin is registered with an inverting function. So writing true to
             // OutPowerEnableTim drives the FIO_2 line the opposite way.
-            LabJack.registerPin(bww, LabJack.Pin.OutPowerEnableTim, LorvedorRegisterName.LabJackFIO_2, (bool a) => { return !a; });
-            LabJack.registerPin(bww, LabJack.Pin.MeasurePwmFan, LorvedorRegisterName.LabJackFIO_3);
+            LabJack.registerPin(bww, LabJack.Pin.OutPowerEnableTim, LorvedorRegisterName.LabJackF2, (bool a) => { return !a; });
+            LabJack.registerPin(bww, LabJack.Pin.MeasurePwmFan, LorvedorRegisterName.LabJackF3);
 
-            LabJack.registerPin(bww, LabJack.Pin.OutResetTim, LorvedorRegisterName.LabJackEIO_0);
-            LabJack.registerPin(bww, LabJack.Pin.OutFactoryResetTim, LorvedorRegisterName.LabJackEIO_1);
-            LabJack.registerPin(bww, LabJack.Pin.OutFrameTriggerIn, LorvedorRegisterName.LabJackEIO_2);
-            LabJack.registerPin(bww, LabJack.Pin.OutTriggerLoopback, LorvedorRegisterName.LabJackEIO_3);
-            LabJack.registerPin(bww, LabJack.Pin.OutResetCurrentMeasurementPeak, LorvedorRegisterName.LabJackEIO_4);
-            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceCurrentPeak, LorvedorRegisterName.LabJackEIO_5);
-            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceCurrent, LorvedorRegisterName.LabJackEIO_6);
-            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceVoltage, LorvedorRegisterName.LabJackEIO_7);
+            LabJack.registerPin(bww, LabJack.Pin.OutResetTim, LorvedorRegisterName.LabJackE0);
+            LabJack.registerPin(bww, LabJack.Pin.OutFactoryResetTim, LorvedorRegisterName.LabJackE1);
+            LabJack.registerPin(bww, LabJack.Pin.OutFrameTriggerIn, LorvedorRegisterName.LabJackE2);
+            LabJack.registerPin(bww, LabJack.Pin.OutTriggerLoopback, LorvedorRegisterName.LabJackE3);
+            LabJack.registerPin(bww, LabJack.Pin.OutResetCurrentMeasurementPeak, LorvedorRegisterName.LabJackE4);
+            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceCurrentPeak, LorvedorRegisterName.LabJackE5);
+            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceCurrent, LorvedorRegisterName.LabJackE6);
+            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceVoltage, LorvedorRegisterName.LabJackE7);
             // After registration, the TIM reset, factory reset and both trigger outputs are driven
             // to false. This gives every caller the same known output state.
             LabJack.writeDigital(bww, LabJack.Pin.OutResetTim, false);
@@ -96,14 +96,14 @@ namespace TelbeNix
             string pon;
             string devicerevision;
 
-            str = Gui.getQrCode(bww, "Please scan the 'Begleitzettel'", Db2Interface.isBecomGesamtArtikelnummer);
+            str = Gui.getQrCode(bww, "Please scan the 'Begleitzettel'", Db2Interface.isJalrovikGesamtArtikelnummer);
             pon = Db.getPonAndDeviceRevision(bww, str, out devicerevision);
             // Both checks stop the job before printing if the scanned PON or device revision does
             // not match this job's configuration.
             Check.equal(bww, pon, Config.s(Extras.Key.Pon, bww), "This batch job is not compatible with the PON scanned from 'Begleitzettel'");
             Check.equal(bww, devicerevision, Config.s(Extras.Key.DeviceRevision, bww), "This batch job is not compatible with the device revision scanned from 'Begleitzettel'");
 
-            str = Gui.getQrCode(bww, "Please scan the qr code on the camera", Db2Interface.isBecomSnr);
+            str = Gui.getQrCode(bww, "Please scan the qr code on the camera", Db2Interface.isJalrovikSnr);
             // pon is passed by ref, so the value read from the camera's code can replace the one
             // from the 'Begleitzettel' before the job starts.
             Db.getSerialNrAndMac(bww, str, ref pon, out sqnr, out mac);

@@ -1,5 +1,5 @@
 using JalveTia;
-using JalveTia.Extras;
+using static JalveTia.Extras;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -124,7 +124,7 @@ namespace TelbeNix {
 
             // A serial number is written only for supported device types. A sequential number of 0
             // skips it, although the bounds check above already requires 1..999999.
-            if (JalveTia.deviceTypesSupported.Contains(deviceType) && sequentialNum != 0) {
+            if (global::JalveTia.JalveTia.deviceTypesSupported.Contains(deviceType) && sequentialNum != 0) {
                 Log.beginAction(bww, "Write serial number");
                 uint partNumber;
                 // The part number fills the bits above the 20-bit sequential field. The largest

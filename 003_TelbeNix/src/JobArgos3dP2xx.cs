@@ -1,5 +1,5 @@
 using JalveTia;
-using JalveTia.Extras;
+using static JalveTia.Extras;
 using Db2_Interface;
 using System;
 using System.Linq;
@@ -12,7 +12,6 @@ using static TelbeNix.LabJack;
 using static TelbeNix.Check;
 using static TelbeNix.Calibrate;
 using static TelbeNix.Log;
-using static TelbeNix.Common;
 using static TelbeNix.Printer;
 using static TelbeNix.Bta;
 using static TelbeNix.Executor;
@@ -75,8 +74,8 @@ namespace TelbeNix
     static void printLabel(BatchWorkerWindow bww) {
       var bom = getQrCode(bww, "Please scan the 'Begleitzettel'", Db2Interface.isJalrovikGesamtArtikelnummer);
       var pon = getPonAndDeviceRevision(bww, bom, out string dr);
-      Check.equal(bww, pon, s(Key.PON, bww), "This batch job is not compatible with the PON scanned from 'Begleitzettel'");
-      Check.equal(bww, dr, s(Key.REV, bww), "This batch job is not compatible with the device revision scanned from 'Begleitzettel'");
+      Check.equal(bww, pon, Config.s(Key.Pon, bww), "This batch job is not compatible with the PON scanned from 'Begleitzettel'");
+      Check.equal(bww, dr, Config.s(Key.REV, bww), "This batch job is not compatible with the device revision scanned from 'Begleitzettel'");
 
       string snr = getQrCode(bww, "Please scan the qr code on the camera", Db2Interface.isJalrovikSnr);
       int seqNr;
@@ -98,8 +97,8 @@ namespace TelbeNix
       writeDigital(bww, Pin.OutPowerDeviceCommon, false, LogEn.On);
       string bom = getQrCode(bww, "Please scan the 'Begleitzettel'", Db2Interface.isJalrovikGesamtArtikelnummer);
       string pon = getPonAndDeviceRevision(bww, bom, out string dr);
-      Check.equal(bww, pon, s(Key.PON, bww), "This batch job is not compatible with the PON scanned from 'Begleitzettel'");
-      Check.equal(bww, dr, s(Key.REV, bww), "This batch job is not compatible with the device revision scanned from 'Begleitzettel'");
+      Check.equal(bww, pon, Config.s(Key.Pon, bww), "This batch job is not compatible with the PON scanned from 'Begleitzettel'");
+      Check.equal(bww, dr, Config.s(Key.REV, bww), "This batch job is not compatible with the device revision scanned from 'Begleitzettel'");
 
       // Produced device identifier
       string snr = getQrCode(bww, "Please scan the qr code on the camera", Db2Interface.isJalrovikSnr);
@@ -108,7 +107,7 @@ namespace TelbeNix
         showMessage(bww, "- Connect camera");
         // The first connect runs with Pin.None, so this call does not switch the supply pin. It
         // allows 40 attempts and checks GVDD and the serial link.
-        connect(bww, Pin.None, v: 0, pinCurrMeasActive: Pin.OutPowerDeviceCommon, currMeasActiveState: 0, attempts: 40, checkGvdd: true, checkSerial: true, dt(Key.DeviceInTest, bww));
+        connect(bww, Pin.None, v: 0, pinCurrMeasActive: Pin.OutPowerDeviceCommon, currMeasActiveState: 0, attempts: 40, checkGvdd: true, checkSerial: true, Config.dt(Key.DeviceInTest, bww));
 
         Log.beginAction(bww, "Reading out MAC address");
         string mac = macToString(getDeviceInfo(bww, LogEn.Off).deviceMacAddr);
@@ -146,7 +145,7 @@ namespace TelbeNix
         // still up, because the bootloader and full flash follow.
         flashUpdateFactoryConfigBf537(bww); // flash factory config before device info is known, because later the device is disconnected and bltsensorreset needed
         runBootloader(bww);
-        flashUpdate(bww, FlashTarget.All, s(Key.RemoteFlashBinary, bww));
+        flashUpdate(bww, FlashTarget.All, Config.s(Key.RemoteFlashBinary, bww));
 
         // for the following measurements, the optical shield must be closed:
         writeDigital(bww, Pin.OutRangeConfig0CurrentMeasurement, true, LogEn.On);
@@ -165,12 +164,12 @@ namespace TelbeNix
 
         // The device info is written after flashing and before the reconnect, so the startup
         // connect can check the assigned pon, seqNr and mac.
-        flashDeviceInfo(bww, dt(Key.DeviceInTest, bww), pon, seqNr, mac, dr);
+        flashDeviceInfo(bww, Config.dt(Key.DeviceInTest, bww), pon, seqNr, mac, dr);
 
         // startup
-        connect(bww, Pin.OutPowerDeviceCommon, v: 0, pinCurrMeasActive: Pin.OutPowerDeviceCommon, currMeasActiveState: 0, attempts: 60, checkGvdd: false, checkSerial: false, dt(Key.DeviceInTest, bww), pon, seqNr, null, mac);
+        connect(bww, Pin.OutPowerDeviceCommon, v: 0, pinCurrMeasActive: Pin.OutPowerDeviceCommon, currMeasActiveState: 0, attempts: 60, checkGvdd: false, checkSerial: false, Config.dt(Key.DeviceInTest, bww), pon, seqNr, null, mac);
         // The error flags are checked before any imaging settings change.
-        Check.errorFlags(bww, LorvedorApi.Frame_Mode_None);
+        Check.errorFlags(bww, FrameMode.CurrentConfig);
         setBasics(bww, imgFrequency: 10, null, null, 5000);
         // The peak detector is reset again after setBasics, so #PeakCurrent reflects operation at
         // 10 Hz and not the inrush.
@@ -191,7 +190,7 @@ namespace TelbeNix
         connect(bww, Pin.OutPowerDeviceCommon, v: 0, pinCurrMeasActive: Pin.OutPowerDeviceCommon, currMeasActiveState: 0, attempts: 60, checkGvdd: true, checkSerial: false);
         // The internal config registers must be loaded before the offset calibration, so that the
         // offset is calibrated against them.
-        registersFromFileToDevice(bww, s(Key.ConfigFlashIntern, bww));
+        registersFromFileToDevice(bww, Config.s(Key.ConfigFlashIntern, bww));
         offsetViaCalibCommand(bww);
         // A reconnect follows, so the verification runs on the values stored in flash and not on
         // the ones still in RAM.

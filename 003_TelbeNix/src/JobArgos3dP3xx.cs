@@ -4,14 +4,10 @@ using NorneRex;
 using TelbeNix.Properties;
 using static JalveTia.Extras;
 using static JalveTia.Utils;
-using NorneRex.Log;
-using NorneRex.Module;
-using static NorneRex.Module.Cmd;
-using static NorneRex.Internal;
 using System.Windows;
 using System.IO;
 using Db2_Interface;
-using LabelPrinter;
+using Label_Printer;
 using Emgu.CV.Structure;
 using System.Drawing;
 using System.Threading;
@@ -725,7 +721,7 @@ namespace TelbeNix
           if( lensconfs[ i ].channelId == ChannelId.Tof_Distance && !intrinsicDataList[ i ].isFisheyeModel )
           {
             byte[] lorvedor_lenscalib = File.writeLenscalib( bww, intrinsicDataList[ i ], tofLensId, $"lenscalib_{channelStr}_{tofLensId}.bin" );
-            Bta.flashUpdate( bww, FlashTarget.Lenscalib, lorvedor_lenscalib );
+            Bta.flashUpdate( bww, FlashTarget.LensCalibration, lorvedor_lenscalib );
           }
         }
 
@@ -758,13 +754,13 @@ namespace TelbeNix
         {
           string geommodelfile = "geomModel_" + tofLensId + ".bin";
           byte[] geommodel = File.writeGeomModel( bww, tofLensId, intrinsicDataList[ 0 ], 0, null, extrinsics[ 0 ], null, geommodelfile );
-          Bta.flashUpdate( bww, FlashTarget.GeomModel, geommodel );
+          Bta.flashUpdate( bww, FlashTarget.GeometricModelParameters, geommodel );
         }
         else if( lensconfs.Count == 2 )
         {
           string geommodelfile = "geomModel_" + tofLensId + "_" + rgbLensId + "_" + intrinsicDataList[ 1 ].xRes + "_" + intrinsicDataList[ 1 ].yRes + ".bin";
           byte[] geommodel = File.writeGeomModel( bww, tofLensId, intrinsicDataList[ 0 ], rgbLensId, intrinsicDataList[ 1 ], extrinsics[ 0 ], extrinsics[ 1 ], geommodelfile );
-          Bta.flashUpdate( bww, FlashTarget.GeomModel, geommodel );
+          Bta.flashUpdate( bww, FlashTarget.GeometricModelParameters, geommodel );
         }
         else
         {

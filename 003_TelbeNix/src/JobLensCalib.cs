@@ -4,7 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Threading;
 using JalveTia;
-using LabJack;
+using static TelbeNix.LabJack;
 using Key = JalveTia.Extras.Key;
 using InputKey = System.Windows.Input.Key;
 using System.Drawing.Drawing2D;
@@ -12,11 +12,9 @@ using Emgu.CV;
 using Emgu.CV.Structure;
 using TelbeNix.Properties;
 using static JalveTia.ExtensionMethods;
-using static TelbeNix.Common;
 using static TelbeNix.Config;
 using static TelbeNix.Bta;
 using static TelbeNix.Cv;
-using static TelbeNix.Dbg;
 using static TelbeNix.Calibrate;
 using static TelbeNix.Gui;
 using static TelbeNix.Check;
@@ -172,15 +170,13 @@ namespace TelbeNix {
               var corners = findChessBoardCorners(channel, w, h);
               if (corners != null) {
                 // A copy of the channel carries the corners as green overlay metadata so the
-                // visualizer can draw them. The -1, INVALID and null arguments appear to mean
+                // visualizer can draw them. The -1, Unknown and null arguments appear to mean
                 // "keep the original value", since this channel keeps being used for its
                 // resolution.
                 channel = new LorvedorChannel(
-                  channel, idNew: ChannelId.INVALID,
-                  xResNew: -1, yResNew: -1, unitNew: Unit.INVALID,
-                  sizeInBytesNew: -1,
-                  ignoreCount: -1, radialVector: null, rotationMatrix: null,
-                  metadatas: new[] {
+                  channel, id: ChannelId.Unknown,
+                  xRes: -1, yRes: -1, unit: Unit.Unknown,
+                  metadata: new[] {
                     LorvedorMetadata.fromChessboardCorners(
                       corners, Color.LawnGreen),
                   });
@@ -258,11 +254,9 @@ namespace TelbeNix {
               var corners = findChessBoardCorners(channel, w, h);
               if (corners != null) {
                 channel = new LorvedorChannel(
-                  channel, idNew: ChannelId.INVALID,
-                  xResNew: -1, yResNew: -1, unitNew: Unit.INVALID,
-                  sizeInBytesNew: -1,
-                  ignoreCount: -1, radialVector: null, rotationMatrix: null,
-                  metadatas: new[] {
+                  channel, id: ChannelId.Unknown,
+                  xRes: -1, yRes: -1, unit: Unit.Unknown,
+                  metadata: new[] {
                     LorvedorMetadata.fromChessboardCorners(
                       corners, Color.LawnGreen),
                   });
@@ -468,11 +462,9 @@ namespace TelbeNix {
             var corners = findChessBoardCorners(channel, w, h);
             if (corners != null) {
               channel = new LorvedorChannel(
-                channel, idNew: ChannelId.INVALID,
-                xResNew: -1, yResNew: -1, unitNew: Unit.INVALID,
-                sizeInBytesNew: -1,
-                ignoreCount: -1, radialVector: null, rotationMatrix: null,
-                metadatas: new[] {
+                channel, id: ChannelId.Unknown,
+                xRes: -1, yRes: -1, unit: Unit.Unknown,
+                metadata: new[] {
                   LorvedorMetadata.fromChessboardCorners(
                     corners, Color.LawnGreen),
                 });
@@ -526,11 +518,9 @@ namespace TelbeNix {
               Utils.play(Resources.ding);
             } else {
               channel = new LorvedorChannel(
-                channel, idNew: ChannelId.INVALID,
-                xResNew: -1, yResNew: -1, unitNew: Unit.INVALID,
-                sizeInBytesNew: -1,
-                ignoreCount: -1, radialVector: null, rotationMatrix: null,
-                metadatas: new[] {
+                channel, id: ChannelId.Unknown,
+                xRes: -1, yRes: -1, unit: Unit.Unknown,
+                metadata: new[] {
                   LorvedorMetadata.fromChessboardCorners(
                     corners, Color.LawnGreen),
                 });
@@ -560,11 +550,9 @@ namespace TelbeNix {
           } else {
             if (corners != null) {
               channel = new LorvedorChannel(
-                channel, idNew: ChannelId.INVALID,
-                xResNew: -1, yResNew: -1, unitNew: Unit.INVALID,
-                sizeInBytesNew: -1,
-                ignoreCount: -1, radialVector: null, rotationMatrix: null,
-                metadatas: new[] {
+                channel, id: ChannelId.Unknown,
+                xRes: -1, yRes: -1, unit: Unit.Unknown,
+                metadata: new[] {
                   LorvedorMetadata.fromChessboardCorners(
                     corners, Color.LawnGreen),
                 });
@@ -674,12 +662,12 @@ namespace TelbeNix {
       var filenamePrefix = DateTime.Now.ToString("yyyy-MM-dd_HHmmss") + "_";
       jobStart(bww, outDirectory, filenamePrefix, null);
       Log.beginAction(bww, "Parse inputs");
-      var tofLensId = get<int>(Key.TofLensId, bww, 0);
-      var tofJsonFilename = get<string>(Key.TofIntrinsicfilename, bww);
-      var tofExtrinsicFilename = get<string>(Key.TofExtrinsicFilename, bww);
-      var rgbLensId = get<int>(Key.RgbLensId, bww, 0);
-      var rgbJsonFilename = get<string>(Key.RgbIntrinsicFilename, bww);
-      var rgbExtrinsicFilename = get<string>(Key.RgbExtrinsicFilename, bww);
+      var tofLensId = Config.get<int>(Key.TofLensId, bww, 0);
+      var tofJsonFilename = Config.get<string>(Key.TofIntrinsicfilename, bww);
+      var tofExtrinsicFilename = Config.get<string>(Key.TofExtrinsicFilename, bww);
+      var rgbLensId = Config.get<int>(Key.RgbLensId, bww, 0);
+      var rgbJsonFilename = Config.get<string>(Key.RgbIntrinsicFilename, bww);
+      var rgbExtrinsicFilename = Config.get<string>(Key.RgbExtrinsicFilename, bww);
       IntrinsicData tofIntrinsicData = null;
       IntrinsicData rgbIntrinsicData = null;
       ExtrinsicData tofExtrinsicData = null;

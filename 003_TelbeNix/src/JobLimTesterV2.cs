@@ -1,8 +1,7 @@
 using System;
 using System.Diagnostics;
 using JalveTia;
-using JalveTia.Extras;
-using JalveTia.IlluminationUnit;
+using static JalveTia.Extras;
 using NorneRex;
 using System.IO;
 
@@ -672,11 +671,11 @@ namespace TelbeNix {
             } finally {
                 // The header is written only when the file is new. Its 21 columns must stay in the
                 // same order as the three row builders below.
-                if (!File.Exists(csvPath))
+                if (!System.IO.File.Exists(csvPath))
                     {
                     // Create a file to write to.
                     string createText = "Date; Time; SequentialNr; CurrentInitial; VoltageInitial; PhotodiodeInitial; CurrentNoModulation; VoltageNoModulation; PhotodiodeNoModulation; CurrentDefault; VoltageDefault; CurrentOld; PhotodiodeSegmentsAll; PhotodiodeSegment1; PhotodiodeSegment2; PhotodiodePENoff; PhotodiodeLaserPower; ContinuousModulationTimeout; TemperatureDifference; FanOnTime; Result";
-                    File.AppendAllText(csvPath, createText + Utils.nl);
+                    System.IO.File.AppendAllText(csvPath, createText + Utils.nl);
                     }
 
                 // All three rows are the same apart from their final status. A new column has to
@@ -690,7 +689,7 @@ namespace TelbeNix {
                     + ";" +  photodiodeSeg2.ToString() + ";" + photodiodePENoff.ToString() + ";" + photodiodeLaserPower.ToString() 
                     + ";" + continuousModulationTimeout.ToString() + ";" + Tdifference.ToString() + ";" + fanOnTime.ToString()
                     + "; CANCELED";
-                    File.AppendAllText( csvPath, text + Utils.nl);
+                    System.IO.File.AppendAllText( csvPath, text + Utils.nl);
                     Log.beginAction( bww, "TEST CANCELED" );
                 }
                 else if( testCompleted ) {
@@ -703,7 +702,7 @@ namespace TelbeNix {
                     + ";" +  photodiodeSeg2.ToString() + ";" + photodiodePENoff.ToString() + ";" + photodiodeLaserPower.ToString() 
                     + ";" + continuousModulationTimeout.ToString() + ";" + Tdifference.ToString() + ";" + fanOnTime.ToString()
                     + "; PASS";
-                    File.AppendAllText( csvPath, text + Utils.nl);
+                    System.IO.File.AppendAllText( csvPath, text + Utils.nl);
                     //Number update
                     Log.beginAction( bww, "Incrementing sequential number");
                     // The sequential number is incremented for both PASS and FAIL, so every tested
@@ -722,7 +721,7 @@ namespace TelbeNix {
                     + ";" +  photodiodeSeg2.ToString() + ";" + photodiodePENoff.ToString() + ";" + photodiodeLaserPower.ToString() 
                     + ";" + continuousModulationTimeout.ToString() + ";" + Tdifference.ToString() + ";" + fanOnTime.ToString()
                     + "; FAIL";
-                    File.AppendAllText( csvPath, text + Utils.nl);
+                    System.IO.File.AppendAllText( csvPath, text + Utils.nl);
                     //Number update
                     Log.beginAction( bww, "Incrementing sequential number");
                     bww.incrementGuiInput( Key.IluTestSerialNumberInt );

@@ -1,9 +1,10 @@
 using JalveTia;
 using static JalveTia.Extras;
 using NorneRex;
-using LabJack;
+using static TelbeNix.LabJack;
 using Microsoft.Win32;
 using DrateNo;
+using MlxHelper = DrateNo.ZalrorelHelper;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -290,7 +291,7 @@ namespace TelbeNix
             Calibrate.fppnViaCalibCommand(bww);
 
             Log.beginAction(bww, "Flash LensCalib");
-            Bta.flashUpdate(bww, FlashTarget.LensCalib, filenamesLensCalib);
+            Bta.flashUpdate(bww, FlashTarget.LensCalibration, filenamesLensCalib);
 
             Log.beginAction(bww, "Set Lens File");
             Bta.writeRegister(bww, 0x0b, lensId, true);

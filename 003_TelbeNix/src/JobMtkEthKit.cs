@@ -1,7 +1,7 @@
 using JalveTia;
 using static JalveTia.Extras;
 using NorneRex;
-using LabJack;
+using static TelbeNix.LabJack;
 using Microsoft.Win32;
 using DrateNo;
 using System;

@@ -151,17 +151,21 @@ namespace TelbeNix {
             }
         }
 
-        internal static double readAnalog(BatchWorkerWindow bww, Pin pin, LogEn logEn = LogEn.On, string token = null) {
-            return readAnalog(bww, pin, (x) => x, logEn, token);
+        internal static double readAnalog(BatchWorkerWindow bww, Pin pin, LogEn logEn = LogEn.On, string csvTag = null) {
+            return readAnalog(bww, pin, (x) => x, logEn, csvTag);
+        }
+
+        internal static double readAnalog(BatchWorkerWindow bww, Pin pin, Func<double, double> f, string customSuffix, LogEn logEn = LogEn.On) {
+            return readAnalog(bww, pin, f, logEn, customSuffix);
         }
 
         /// <summary>
         /// f converts the raw register value, for example millivolts to amperes. The converted
         /// value is what gets logged and returned.
         /// </summary>
-        internal static double readAnalog(BatchWorkerWindow bww, Pin pin, Func<double, double> f, LogEn logEn = LogEn.On, string token = null) {
+        internal static double readAnalog(BatchWorkerWindow bww, Pin pin, Func<double, double> f, LogEn logEn = LogEn.On, string csvTag = null) {
             var registerName = getPin(bww, pin);
-            if (logEn == LogEn.On) Log.beginAction(bww, (token == null ? "" : token + " ") + "Labjack: Reading " + pin + " (" + registerName + ") ");
+            if (logEn == LogEn.On) Log.beginAction(bww, (csvTag == null ? "" : csvTag + " ") + "Labjack: Reading " + pin + " (" + registerName + ") ");
 
             var timeoutDateTime = DateTime.Now.Add(TimeSpan.FromSeconds(5));
 
@@ -195,7 +199,7 @@ namespace TelbeNix {
         /// The channel is configured once with the same analog setup as readAnalog. The samples
         /// then use the API directly to skip the per-call retry and logging.
         /// </summary>
-        internal static void analogToCsv(BatchWorkerWindow bww, Pin pin, Func<double, double> f, double secondsDuration, string filename) {
+        internal static void analogToCsv(BatchWorkerWindow bww, Pin pin, Func<double, double> f, double secondsDuration, string filename = "currentMeasurment.csv") {
             var registerName = getPin(bww, pin);
             Log.beginAction(bww, "Logging for " + secondsDuration + "s: " + pin + " (" + registerName + ") to CSV " + filename);
 

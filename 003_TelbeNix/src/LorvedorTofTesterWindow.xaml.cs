@@ -1,7 +1,10 @@
 using JalveTia;
 using NorneRex;
+using WindowInterface = NorneRex.WindowInterface;
+using MainWindowInterface = NorneRex.MainWindowInterface;
 using Communication.IO.Tools;
-using Db2Interface;
+using CyveTro;
+using Db2_Interface;
 using DrateNo;
 using Microsoft.Win32;
 using Newtonsoft.Json;
@@ -82,10 +85,10 @@ namespace TelbeNix
                 // The password must be written first, and the flash command goes out 300 ms later.
                 // If either write fails, the code falls through to the connection-issue message at
                 // the end.
-                Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.ApplyPwd, 0x7B1C);
+                Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdEnablePassword, 0x7B1C);
                 if (status == Status.Ok) {
                     Thread.Sleep(300);
-                    status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.FlashApplyPwd, 0xA176);
+                    status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdExec, 0xA176);
                     if (status == Status.Ok) {
                         LorvedorRegister cmdExecResult;
                         int numTries = 5;
@@ -93,7 +96,7 @@ namespace TelbeNix
                         // pending, and a read failure stops polling at once.
                         do {
                             Thread.Sleep(300);
-                            status = lorvedorTofApi_.readRegister(LorvedorRegisterName.AppCmdExecResult, out cmdExecResult);
+                            status = lorvedorTofApi_.readRegister(LorvedorRegisterName.CmdExecResult, out cmdExecResult);
                             if (status != Status.Ok) break;
                         } while (cmdExecResult.rawValue == 0 && --numTries > 0);
 
@@ -139,7 +142,7 @@ namespace TelbeNix
         }
 
         private void button2_Click(object sender, RoutedEventArgs e) {
-            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.ApplyPwd, 0x4877) != Status.Ok) {
+            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdEnablePassword, 0x4877) != Status.Ok) {
                 MessageBox.Show("Error writing pwd: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -149,7 +152,7 @@ namespace TelbeNix
         /// seconds while the flash result is polled.
         /// </summary>
         private void button5_Click(object sender, RoutedEventArgs e) {
-            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.FlashApplyPwd, 0xC2AE) != Status.Ok) {
+            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdExec, 0xC2AE) != Status.Ok) {
                 MessageBox.Show("Error deleting reg map from flash: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
@@ -160,7 +163,7 @@ namespace TelbeNix
             LorvedorRegister flashCmdExecRegister;
             do {
                 Thread.Sleep(300);
-                if (lorvedorTofApi_.readRegister(LorvedorRegisterName.AppCmdExecResult, out flashCmdExecRegister) != Status.Ok) {
+                if (lorvedorTofApi_.readRegister(LorvedorRegisterName.CmdExecResult, out flashCmdExecRegister) != Status.Ok) {
                     MessageBox.Show("Error deleting reg map from flash: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 } if (timeout-- <= 0) {
@@ -179,14 +182,14 @@ namespace TelbeNix
         }
 
         private void button6_Click(object sender, RoutedEventArgs e) {
-            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.ApplyPwd, 0x9C65) != Status.Ok) {
+            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdEnablePassword, 0x9C65) != Status.Ok) {
                 MessageBox.Show("Error writing pwd: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
         }
 
         private void button3_Click(object sender, RoutedEventArgs e) {
-            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.FlashApplyPwd, 0x19D6) != Status.Ok) {
+            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdExec, 0x19D6) != Status.Ok) {
                 MessageBox.Show("Error saving reg map: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
@@ -197,7 +200,7 @@ namespace TelbeNix
             LorvedorRegister flashCmdExecRegister;
             do {
                 Thread.Sleep(300);
-                if (lorvedorTofApi_.readRegister(LorvedorRegisterName.AppCmdExecResult, out flashCmdExecRegister) != Status.Ok) {
+                if (lorvedorTofApi_.readRegister(LorvedorRegisterName.CmdExecResult, out flashCmdExecRegister) != Status.Ok) {
                     MessageBox.Show("Error saving reg map: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 } if (timeout-- <= 0) {
@@ -214,18 +217,18 @@ namespace TelbeNix
         }
 
         private void button4_Click(object sender, RoutedEventArgs e) {
-            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.FlashApplyPwd, 0x31F5) != Status.Ok) {
+            if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdExec, 0x31F5) != Status.Ok) {
                 MessageBox.Show("Error deleting reg map from flash: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
             // This uses the same polling as the other flash commands, but with a different command
-            // value written to FlashApplyPwd.
+            // value written to CmdExec.
             int timeout = 5;
             LorvedorRegister flashCmdExecRegister;
             do {
                 Thread.Sleep(300);
-                if (lorvedorTofApi_.readRegister(LorvedorRegisterName.AppCmdExecResult, out flashCmdExecRegister) != Status.Ok) {
+                if (lorvedorTofApi_.readRegister(LorvedorRegisterName.CmdExecResult, out flashCmdExecRegister) != Status.Ok) {
                     MessageBox.Show("Error deleting reg map from flash: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 } if (timeout-- <= 0) {
@@ -287,7 +290,7 @@ namespace TelbeNix
         }
 
         private void bttnCrkInit_Click(object sender, RoutedEventArgs e) {
-            Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.OmniCrkInit, new[] { 1.0 });
+            Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.CrkInit, new[] { 1.0 });
             if (status != Status.Ok) {
                 MessageBox.Show("error");
             }
@@ -309,13 +312,13 @@ namespace TelbeNix
 
             // The port is opened again before every command, so each button press works on its own
             // without a separate connect step.
-            Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.OmniCrkOpenPort, new[] { port });
+            Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.PanTiltPortname, new[] { port });
             if (status != Status.Ok) {
                 MessageBox.Show("error open");
                 return;
             }
 
-            status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.OmniCrkWriteCommand, new[] { addr, command, panSpeed, tiltSpeed });
+            status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.PanTilt, new[] { addr, command, panSpeed, tiltSpeed });
             if (status != Status.Ok) {
                 MessageBox.Show("error write");
                 return;
@@ -332,7 +335,7 @@ namespace TelbeNix
                 return;
             }
 
-            Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.OmniCrkOpenPort, new[] { port });
+            Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.PanTiltPortname, new[] { port });
             if (status != Status.Ok) {
                 MessageBox.Show("error open");
                 return;
@@ -340,7 +343,7 @@ namespace TelbeNix
 
             // Preset commands reuse the four-value layout; the preset number takes the pan-speed
             // slot and the last value is 0.
-            status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.OmniCrkWriteCommand, new[] { addr, command, preset, 0 });
+            status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.PanTilt, new[] { addr, command, preset, 0 });
             if (status != Status.Ok) {
                 MessageBox.Show("error write");
                 return;
@@ -355,14 +358,14 @@ namespace TelbeNix
                 return;
             }
 
-            Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.OmniCrkOpenPort, new[] { port });
+            Status status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.PanTiltPortname, new[] { port });
             if (status != Status.Ok) {
                 MessageBox.Show("error open");
                 return;
             }
 
             // Command 81 is sent with no speeds. This handler does not read a reply.
-            status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.OmniCrkWriteCommand, new[] { addr, 81, 0, 0 });
+            status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.PanTilt, new[] { addr, 81, 0, 0 });
             if (status != Status.Ok) {
                 MessageBox.Show("error write");
                 return;
@@ -372,7 +375,7 @@ namespace TelbeNix
         private void bttnMatlabFileLoad_Click(object sender, RoutedEventArgs e) {
             string[] lines;
             try {
-                lines = File.ReadAllLines(tbMatlabFrameFilename.Text);
+                lines = System.IO.File.ReadAllLines(tbMatlabFrameFilename.Text);
             } catch (Exception ex) {
                 MessageBox.Show(ex.Message);
                 return;
@@ -408,9 +411,9 @@ namespace TelbeNix
                 return;
             }
 
-            var xChannel = new LorvedorChannel(null, ChannelId.X, 160, 120, Unit.DistanceMillimeter, 0, 0, x);
-            var yChannel = new LorvedorChannel(null, ChannelId.Y, 160, 120, Unit.DistanceMillimeter, 0, 0, y);
-            var zChannel = new LorvedorChannel(null, ChannelId.Z, 160, 120, Unit.DistanceMillimeter, 0, 0, z);
+            var xChannel = new LorvedorChannel(null, ChannelId.X, 160, 120, Unit.Millimeter, 0, 0, x);
+            var yChannel = new LorvedorChannel(null, ChannelId.Y, 160, 120, Unit.Millimeter, 0, 0, y);
+            var zChannel = new LorvedorChannel(null, ChannelId.Z, 160, 120, Unit.Millimeter, 0, 0, z);
             var aChannel = new LorvedorChannel(null, ChannelId.Amplitude, 160, 120, Unit.Amplitude, 0, 0, a);
 
             var fakeFrame = new LorvedorFrame(0, 0, 0, 0, 0, 0, 0, 0, 0, new LorvedorChannel[] { xChannel, yChannel, zChannel, aChannel }, DateTime.Now);
@@ -429,7 +432,7 @@ namespace TelbeNix
         private void bttnCalibFileLoad_Click(object sender, RoutedEventArgs e) {
             byte[] file;
             try {
-                file = File.ReadAllBytes(tbCalibFileFilename.Text);
+                file = System.IO.File.ReadAllBytes(tbCalibFileFilename.Text);
             } catch (Exception ex) {
                 MessageBox.Show(ex.Message);
                 return;
@@ -461,9 +464,9 @@ namespace TelbeNix
                 for (int x = 0; x < xRes; ++x)
                     zData[x + y * xRes] = 1000.0 * valuesX[x, y];
 
-            var xChannel = new LorvedorChannel(null, ChannelId.X, xRes, yRes, Unit.DistanceMillimeter, 0, 0, xData);
-            var yChannel = new LorvedorChannel(null, ChannelId.Y, xRes, yRes, Unit.DistanceMillimeter, 0, 0, yData);
-            var zChannel = new LorvedorChannel(null, ChannelId.Z, xRes, yRes, Unit.DistanceMillimeter, 0, 0, zData);
+            var xChannel = new LorvedorChannel(null, ChannelId.X, xRes, yRes, Unit.Millimeter, 0, 0, xData);
+            var yChannel = new LorvedorChannel(null, ChannelId.Y, xRes, yRes, Unit.Millimeter, 0, 0, yData);
+            var zChannel = new LorvedorChannel(null, ChannelId.Z, xRes, yRes, Unit.Millimeter, 0, 0, zData);
 
             // The frame header values are all zero and the timestamp is the local load time, so
             // this frame is not tied to any capture.
@@ -654,7 +657,7 @@ namespace TelbeNix
                     // plus a "geommodel" or "lenscalib" substring, compared case-insensitively.
                     if(openFileDialog.FileName.ToLowerInvariant().EndsWith(".bin") && openFileDialog.FileName.ToLowerInvariant().Contains("geommodel")) {
                         int i = 0;
-                        byte[] file = File.ReadAllBytes(openFileDialog.FileName);
+                        byte[] file = System.IO.File.ReadAllBytes(openFileDialog.FileName);
                         ushort vendorId = BitConverter.ToUInt16(file, i);
                         i += 2;
                         ushort productId = BitConverter.ToUInt16(file, i);
@@ -779,7 +782,7 @@ namespace TelbeNix
                     } else if(openFileDialog.FileName.ToLowerInvariant().EndsWith(".bin") && openFileDialog.FileName.ToLowerInvariant().Contains("lenscalib")) {
                         ushort xRes, yRes, hwConf, lensId;
                         double[,] valuesX, valuesY, valuesZ;
-                        byte[] file = File.ReadAllBytes(openFileDialog.FileName);
+                        byte[] file = System.IO.File.ReadAllBytes(openFileDialog.FileName);
 
                         yRes = xRes = hwConf = lensId = 0;
                         valuesX = valuesY = valuesZ = null;
@@ -842,7 +845,7 @@ namespace TelbeNix
                         }
                         lorvedorTofApi_.intData = new IntrinsicData(valuesView.AsReadOnly());
                     } else if(openFileDialog.FileName.ToLowerInvariant().EndsWith("json")) {
-                        var jsonString = File.ReadAllText(openFileDialog.FileName);
+                        var jsonString = System.IO.File.ReadAllText(openFileDialog.FileName);
                         lorvedorTofApi_.intData = JsonConvert.DeserializeObject<IntrinsicData>(jsonString);
                     } else {
                         MessageBox.Show("file type not recognized!!!");

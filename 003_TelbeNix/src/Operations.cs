@@ -245,6 +245,40 @@ namespace TelbeNix
             }
         }
 
+        /// <summary>
+        /// The operator turns the lens while the status line shows the live focus value of the
+        /// chosen channel (mean absolute Laplacian of the image), and presses the trigger when it
+        /// is best. The frame rate and integration time are set first where their keys are given
+        /// (a key that is not in the inputs is left out). The focus must then reach the share
+        /// keyFactor of keyTarget; the value is logged with csvTag.
+        /// </summary>
+        internal static void adjustFocus(BatchWorkerWindow bww, ChannelId channelId, Extras.Key keyFrameRate, Extras.Key keyIntegrationTime,
+            Extras.Key keyTarget, Extras.Key keyFactor, string csvTag)
+        {
+            float? frameRate = keyFrameRate.exists(bww) ? Config.f(keyFrameRate, bww) : (float?)null;
+            uint? integrationTime = keyIntegrationTime.exists(bww) ? Config.ui(keyIntegrationTime, bww) : (uint?)null;
+            double target = Config.d(keyTarget, bww);
+            double factor = Config.d(keyFactor, bww);
+            Bta.setBasics(bww, frameRate, null, null, integrationTime);
+
+            Gui.addTrigger(bww, "Focus ok", System.Windows.Input.Key.Space, Extras.Key.FocusAdjusted);
+            double focus = 0;
+            while (Gui.triggerPressed != Extras.Key.FocusAdjusted)
+            {
+                LorvedorChannel channel = Frame.retain(bww, Bta.getFrame(bww), channelId, LogEn.Off).channels[0];
+                focus = channel.laplace().abs().avg;
+                Gui.setStatus(bww, "Turn the lens to the best focus, then press Focus ok" + Utils.nl +
+                    "Focus " + focus.ToString("G4") + " (" + (focus / target * 100).ToString("F0") + " % of " + target + ")", LogEn.Off);
+            }
+            Gui.removeTrigger(bww, Extras.Key.FocusAdjusted);
+            Gui.clearTriggerPressed(bww);
+            Gui.setStatus(bww);
+
+            Log.beginAction(bww, csvTag + " Focus " + channelId);
+            Check.minMax(bww, focus, target * factor, double.MaxValue, "Focus " + focus.ToString("G4") + " is below " + factor + " of " + target);
+            Log.appendResult(bww, focus.ToString("G4"));
+        }
+
         internal static void wait(BatchWorkerWindow bww, TimeSpan timeSpan, LogEn logEn = LogEn.On)
         {
             // A zero span returns at once, without logging.

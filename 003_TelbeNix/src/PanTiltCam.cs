@@ -152,12 +152,12 @@ internal class PanTiltCam {
 
     internal void setPreset(int index) {
 
-        // Every command first writes the serial port to Register_25, then writes the head address
-        // and command to Register_26.
-        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_25, new double[] { serialPort_ });
+        // Every command first writes the serial port to PanTiltPortname, then writes the head address
+        // and command to PanTilt.
+        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltCam: setPreset: open COM" + serialPort_ + ": " + s);
 
-        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, 3, index, 0 });
+        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 3, index, 0 });
         Check.status(bww_, s, "PanTiltCam: setPreset: write 2: " + s);
 
         Log.beginAction(bww_, "PanTiltCam: setPreset " + index);
@@ -173,10 +173,10 @@ internal class PanTiltCam {
 
         Log.beginAction(bww_, "PanTiltCam: goToPreset " + index);
 
-        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_25, new double[] { serialPort_ });
+        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltCam: gotoPreset: open COM" + serialPort_ + ": " + s);
 
-        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, 7, index, 0 });
+        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 7, index, 0 });
         Check.status(bww_, s, "PanTiltCam: goToPreset: write 2: " + s);
     }
 
@@ -534,7 +534,7 @@ internal class PanTiltCam {
         double speedX = Math.Round(64 * Math.Abs(rightNotLeft));
         double speedY = Math.Round(32 * Math.Abs(downNotUp));
 
-        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_25, new double[] { serialPort_ });
+        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltCam: move: open COM" + serialPort_ + ": " + s);
 
         bool upd = false;
@@ -542,12 +542,12 @@ internal class PanTiltCam {
 
         if (cmdX == JalveTia.PanTiltCommand.STOP_PAN_TILT || cmdY == JalveTia.PanTiltCommand.STOP_PAN_TILT) {
 
-            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, 0 /*stop*/, 0, 0 });
+            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 0 /*stop*/, 0, 0 });
             Check.status(bww_, s, "PanTiltCam: move: write 1: " + address_ + ": " + s);
 
             Thread.Sleep(2);
 
-            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, 0 /*stop*/, 0, 0 });
+            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 0 /*stop*/, 0, 0 });
             Check.status(bww_, s, "PanTiltCam: move: write 5: " + address_ + ": " + s);
 
             // upd forces the other axis's move to be re-sent after a stop, even when unchanged.
@@ -562,7 +562,7 @@ internal class PanTiltCam {
             // bit flags.
             JalveTia.PanTiltCommand cmd = cmdX | cmdY;
 
-            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, (int)cmd, speedX, speedY });
+            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)cmd, speedX, speedY });
             Check.status(bww_, s, "PanTiltCam: move: write 4: " + address_ + ", " + cmd + ", " + speedX + ", " + speedY + ": " + s);
         
             updStop = true;
@@ -578,7 +578,7 @@ internal class PanTiltCam {
                     // sent before Y.
                     if ((int)cmdX > 0 && (upd || cmdX != cmdXPrev_ || DateTime.Now > timeRepeatCmd_)) {
 
-                        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, (int)cmdX, speedX, speedY });
+                        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)cmdX, speedX, speedY });
                         Check.status(bww_, s, "PanTiltCam: move: write 2: " + address_ + ", " + cmdX + ", " + speedX + ", " + speedY + ": " + s);
 
                         updStop = true;
@@ -588,7 +588,7 @@ internal class PanTiltCam {
 
                     if ((int)cmdY > 0 && (upd || cmdY != cmdYPrev_ || DateTime.Now > timeRepeatCmd_)) {
 
-                        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, (int)cmdY, speedX, speedY });
+                        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)cmdY, speedX, speedY });
                         Check.status(bww_, s, "PanTiltCam: move: write 3: " + address_ + ", " + cmdY + ", " + speedX + ", " + speedY + ": " + s);
 
                         updStop = true;

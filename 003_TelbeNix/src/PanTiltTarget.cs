@@ -35,19 +35,19 @@ internal class PanTiltTarget {
 
     internal void setPreset(int index) {
 
-        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_25, new double[] { serialPort_ });
+        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltTarget: setPreset: open COM" + serialPort_ + ": " + s);
 
-        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, 3, index, 0 });
+        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 3, index, 0 });
         Check.status(bww_, s, "PanTiltTarget: setPreset: write 2: " + s);
     }
 
     internal void goToPreset(int index) {
         
-        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_25, new double[] { serialPort_ });
+        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltTarget: goToPreset: open COM" + serialPort_ + ": " + s);
 
-        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, 7, index, 0 });
+        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 7, index, 0 });
         Check.status(bww_, s, "PanTiltTarget: goToPreset: write 2: " + s);
     }
 
@@ -145,10 +145,10 @@ internal class PanTiltTarget {
         double speed = Math.Round(64 * Math.Abs(direction));
         double index = 0;
 
-        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_25, new double[] { serialPort_ });
+        Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltTarget: turn: open COM" + serialPort_ + ": " + s);
 
-        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.Register_26, new double[] { address_, (int)cmd, speed, index });
+        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)cmd, speed, index });
         Check.status(bww_, s, "PanTiltTarget: move: write: " + s);
     }
 }

@@ -8,8 +8,6 @@ using System.Threading;
 
 using Newtonsoft.Json.Linq;
 
-using Lorvedor;
-using Lorvedor_Tof_Api;
 using JalveTia;
 
 namespace TelbeNix
@@ -356,7 +354,7 @@ namespace TelbeNix
         }
 
         // reset, return the current prompt string
-        internal static string reset(BatchWorkerWindow bww, SerialPort serialPort, string currentPrompt, bool bootToUboot = false)
+        internal static string reset(BatchWorkerWindow bww, SerialPort serialPort, string currentPrompt, bool stopAtProductionMode = false)
         {
             // The current prompt decides how to reset: "reset" from U-Boot, or "reboot" from Linux
             // after logging in when needed. Any other prompt fails.
@@ -402,7 +400,7 @@ namespace TelbeNix
 
             // To stop in U-Boot, ctrl-C is hit right through the boot output until the U-Boot
             // prompt appears.
-            if (bootToUboot)
+            if (stopAtProductionMode)
             {
                 var newPrompt = readUntilPrompt(bww, serialPort, 20, promptUboot, hitCtrlC:true, logEn:LogEn.On);
                 return newPrompt;

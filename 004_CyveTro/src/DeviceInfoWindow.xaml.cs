@@ -159,10 +159,10 @@ namespace CyveTro
                 LorvedorRegister factoryMacLow, factoryMacMid, factoryMacHigh;
                 // The three statuses are OR-ed bitwise with '|', not '||', so every register is
                 // always read and the out values are always assigned; the block runs only when the
-                // combined value equals Status.OK.
-                if ((lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryMacHigh, out factoryMacHigh) |
-                    lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryMacMid, out factoryMacMid) |
-                    lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryMacLow, out factoryMacLow)) == Status.OK)
+                // combined value equals Status.Ok.
+                if ((lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryMacAddr_5_4, out factoryMacHigh) |
+                    lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryMacAddr_3_2, out factoryMacMid) |
+                    lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryMacAddr_1_0, out factoryMacLow)) == Status.Ok)
                 {
                     try
                     {
@@ -180,17 +180,17 @@ namespace CyveTro
                 LorvedorRegister assemblyYear, assemblyMonthDay, assemblyHourMin, assemblyTimezone;
                 // The Month register also supplies the Day field and the Hour register the Minute
                 // field, so each register variable carries two parts of the date.
-                if ((lorvedorTofApi_.readRegister(LorvedorRegisterName.AssemblyYear, out assemblyYear) |
-                    lorvedorTofApi_.readRegister(LorvedorRegisterName.AssemblyMonth, out assemblyMonthDay) |
-                    lorvedorTofApi_.readRegister(LorvedorRegisterName.AssemblyHour, out assemblyHourMin) |
-                    lorvedorTofApi_.readRegister(LorvedorRegisterName.AssemblyTimezone, out assemblyTimezone)) == Status.OK)
+                if ((lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryYear, out assemblyYear) |
+                    lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryMonthDay, out assemblyMonthDay) |
+                    lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryHourMinute, out assemblyHourMin) |
+                    lorvedorTofApi_.readRegister(LorvedorRegisterName.FactoryTimezone, out assemblyTimezone)) == Status.Ok)
                 {
                     try
                     {
                         // A register field out of DateTime range throws; the empty catch then
                         // leaves "N.a." instead of ending the worker thread.
-                        assemblyDate = new DateTime((int)assemblyYear["Year"], (int)assemblyMonthDay["Month"], (int)assemblyMonthDay["Day"],
-                        (int)assemblyHourMin["Hour"], (int)assemblyHourMin["Minute"], 0).ToString(System.Globalization.CultureInfo.CurrentCulture) + " (" + assemblyTimezone["Timezone"] + ")";
+                        assemblyDate = new DateTime((int)assemblyYear["FactoryYear"], (int)assemblyMonthDay["Month"], (int)assemblyMonthDay["Day"],
+                        (int)assemblyHourMin["Hour"], (int)assemblyHourMin["Minute"], 0).ToString(System.Globalization.CultureInfo.CurrentCulture) + " (" + assemblyTimezone["FactoryTimezone"] + ")";
                     }
                     catch { };
                 }
@@ -198,9 +198,9 @@ namespace CyveTro
                 //firmware build date
                 string firmwareBuildDate = "N.a.";
                 LorvedorRegister firmwareBuildDateYearMonth, firmwareBuildDateDayHour, firmwareBuildDateMinSec;
-                if ((lorvedorTofApi_.readRegister(LorvedorRegisterName.FirmwareBuildDateYear, out firmwareBuildDateYearMonth) |
-                    lorvedorTofApi_.readRegister(LorvedorRegisterName.FirmwareBuildDateMonth, out firmwareBuildDateDayHour) |
-                    lorvedorTofApi_.readRegister(LorvedorRegisterName.FirmwareBuildDateTime, out firmwareBuildDateMinSec)) == Status.OK)
+                if ((lorvedorTofApi_.readRegister(LorvedorRegisterName.BuildYearMonth, out firmwareBuildDateYearMonth) |
+                    lorvedorTofApi_.readRegister(LorvedorRegisterName.BuildDayHour, out firmwareBuildDateDayHour) |
+                    lorvedorTofApi_.readRegister(LorvedorRegisterName.BuildMinuteSecond, out firmwareBuildDateMinSec)) == Status.Ok)
                 {
                     try
                     {
@@ -216,7 +216,7 @@ namespace CyveTro
                 // CPLD version
                 string cpldVersion = "N.a.";
                 LorvedorRegister cpldVersionValue;
-                if (lorvedorTofApi_.readRegister(LorvedorRegisterName.CpldVersion, out cpldVersionValue) == Status.OK)
+                if (lorvedorTofApi_.readRegister(LorvedorRegisterName.CpldVersion, out cpldVersionValue) == Status.Ok)
                 {
                     try
                     {
@@ -254,7 +254,7 @@ namespace CyveTro
             List<IntrinsicData> intrinsics;
             List<ExtrinsicData> extrinsics;
             Status status = lorvedorTofApi_.getLensParameters(out intrinsics, out extrinsics);
-            if (status != Status.OK)
+            if (status != Status.Ok)
             {
                 System.Windows.MessageBox.Show("Error reading lens parameters: " + status, "Error", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 return;

@@ -14,7 +14,7 @@ namespace NorneRex
     public partial class LorvedorTofDownloaderWindow : Window, WindowInterface
     {
         /// <summary>
-        /// Value written to the EnablePasswd register before Mode0 may be changed to start the
+        /// Value written to the CmdEnablePassword register before Mode0 may be changed to start the
         /// bootloader.
         /// </summary>
         const ushort CMD_ENABLE_PASSWD = 0x5E6B;
@@ -180,7 +180,7 @@ namespace NorneRex
             {
                 // A successful report at 0 % marks the start. It restores the normal colours after
                 // an earlier failure and shows the bar.
-                if (percentage == 0 && status == Status.Success)
+                if (percentage == 0 && status == Status.Ok)
                 {
                     this.progressBar.Background = Brushes.White;
                     this.progressBar.Foreground = Brushes.Green;
@@ -188,7 +188,7 @@ namespace NorneRex
                 }
                 // A successful report at 100 % marks the end; the bar is hidden before the result
                 // message.
-                if (percentage == 100 && status == Status.Success)
+                if (percentage == 100 && status == Status.Ok)
                 {
                     this.progressBar.Visibility = Visibility.Hidden;
                     MessageBox.Show("Flash operation finished successfully", "Flash operation finished", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -196,7 +196,7 @@ namespace NorneRex
                 this.progressBar.Value = percentage;
                 // Any non-success status turns the bar orange/red and leaves it visible. This
                 // holds whatever the percentage is.
-                if (status != Status.Success)
+                if (status != Status.Ok)
                 {
                     this.progressBar.Background = Brushes.Orange;
                     this.progressBar.Foreground = Brushes.Red;
@@ -268,7 +268,7 @@ namespace NorneRex
                     this.lbFlashId.Visibility = Visibility.Visible;
                     this.comboFlashId.Visibility = Visibility.Visible;
                     break;
-                case FlashTarget.OTP:
+                case FlashTarget.Otp:
                     this.lbOtpDeviceType.Visibility = Visibility.Visible;
                     this.tbOtpDeviceType.Visibility = Visibility.Visible;
                     this.lbOtpMacAddr.Visibility = Visibility.Visible;
@@ -353,7 +353,7 @@ namespace NorneRex
                 case FlashTarget.FlashSector67:
                 case FlashTarget.FlashBlock02:
                 case FlashTarget.FlashBlock03:
-                case FlashTarget.OTP:
+                case FlashTarget.Otp:
                 case FlashTarget.FlashBlock05:
                 case FlashTarget.FlashBlock06:
                 case FlashTarget.FlashBlock07:
@@ -402,8 +402,8 @@ namespace NorneRex
 
             Status status;
             // The password write must succeed first; each later step aborts on the first failure.
-            status = jalveTia_.writeRegister(LorvedorRegisterName.EnablePasswd.ToString(), CMD_ENABLE_PASSWD);
-            if (status != Status.Success)
+            status = jalveTia_.writeRegister(LorvedorRegisterName.CmdEnablePassword.ToString(), CMD_ENABLE_PASSWD);
+            if (status != Status.Ok)
             {
                 MessageBox.Show(status.ToString(), "Failed writing password");
                 return;
@@ -413,21 +413,21 @@ namespace NorneRex
             // Read-modify-write: Mode0 is read so that only RunBootloader changes and its other
             // fields are written back as read.
             status = jalveTia_.readRegister("Mode0", out lorvedorRegister);
-            if (status != Status.Success)
+            if (status != Status.Ok)
             {
                 MessageBox.Show(status.ToString(), "Failed reading Mode0");
                 return;
             }
 
             status = lorvedorRegister.set("RunBootloader", 1);
-            if (status != Status.Success)
+            if (status != Status.Ok)
             {
                 MessageBox.Show(status.ToString(), "Failed changing Mode0");
                 return;
             }
 
             status = jalveTia_.writeRegister(lorvedorRegister);
-            if (status != Status.Success)
+            if (status != Status.Ok)
             {
                 MessageBox.Show(status.ToString(), "Failed writing Mode0");
             }
@@ -442,7 +442,7 @@ namespace NorneRex
             }
 
             var status = jalveTia_.sendReset();
-            if (status != Status.Success)
+            if (status != Status.Ok)
             {
                 MessageBox.Show(status.ToString(), "Failed", MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -551,7 +551,7 @@ namespace NorneRex
                 this.IsEnabled = true;
                 return;
             }
-            if (flashConfig.target == FlashTarget.OTP)
+            if (flashConfig.target == FlashTarget.Otp)
             {
                 try
                 {
@@ -654,7 +654,7 @@ namespace NorneRex
                 {
                     // flashRead fills flashConfig.data through the ref parameter. On failure,
                     // nothing is written to the file.
-                    if (jalveTia_.flashRead(ref flashConfig, this.progressReport) != Status.Success)
+                    if (jalveTia_.flashRead(ref flashConfig, this.progressReport) != Status.Ok)
                     {
                         this.Dispatcher.Invoke(new Action(delegate ()
                         {
@@ -720,9 +720,9 @@ namespace NorneRex
                     LorvedorRegister year, day, time;
                     // The non-short-circuit "|" runs all three reads so year, day and time are all
                     // assigned. The combined status is then compared with Success.
-                    if ((jalveTia_.readRegister(LorvedorRegisterName.DevYearMonth.ToString(), out year) |
-                        jalveTia_.readRegister(LorvedorRegisterName.DevDayHour.ToString(), out day) |
-                        jalveTia_.readRegister(LorvedorRegisterName.DevMinuteSecond.ToString(), out time)) == Status.Success)
+                    if ((jalveTia_.readRegister(LorvedorRegisterName.BuildYearMonth.ToString(), out year) |
+                        jalveTia_.readRegister(LorvedorRegisterName.BuildDayHour.ToString(), out day) |
+                        jalveTia_.readRegister(LorvedorRegisterName.BuildMinuteSecond.ToString(), out time)) == Status.Ok)
                     {
                         try
                         {

@@ -169,14 +169,14 @@ namespace NorneRex
 
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    if (status != Status.ok)
+                    if (status != Status.Ok)
                     {
                         signalBad(status.ToString());
                         return;
                     }
                     // For an unknown device the typed text is kept rather than replaced by the
                     // register's address/name string.
-                    if (lorvedorTofApi_.deviceType != LorvedorTofApi.LorvedorTofDeviceType.unknown)
+                    if (lorvedorTofApi_.deviceType != DeviceType.Unknown)
                     {
                         comboRegisterAddress.Text = register.addressNameString;
                     }
@@ -248,7 +248,7 @@ namespace NorneRex
                 
                 // A failed auto read is ignored here: no error label is shown and the last good
                 // value stays on screen.
-                if (status == Status.ok)
+                if (status == Status.Ok)
                 {
                     // Text and tooltip are built off the UI thread from the hex and
                     // registerNameOrAdress fields, because the timer thread may not touch the
@@ -302,7 +302,7 @@ namespace NorneRex
                 Status status = lorvedorTofApi_.writeRegister(register);
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    if (status != Status.ok)
+                    if (status != Status.Ok)
                     {
                         signalBad(status.ToString());
                         return;

@@ -151,10 +151,13 @@ namespace NorneRex
             {
                 LorvedorRegister register;
 
-                jalveTia_.readRegister (registerNameOrAddress_,
-                                            out register);
-
-                displayValue (register);
+                // Only a successful read is shown: a failed one leaves register null (no valid
+                // register entered yet) or unread.
+                if (jalveTia_.readRegister (registerNameOrAddress_,
+                                            out register) == Status.Ok)
+                {
+                    displayValue (register);
+                }
             }
         }
 

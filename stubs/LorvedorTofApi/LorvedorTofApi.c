@@ -17,10 +17,10 @@
 /* Status values (JalveTia.3.cs) */
 enum { OK = 0, INFORMATION = 1, INVALID_PARAMETER = -0x8000, ILLEGAL_OPERATION = -0x7fff, TIMEOUT = -0x7ffe,
        DEVICE_UNREACHABLE = -0x7ffd, INVALID_VERSION = -0x7ffb, OUT_OF_MEMORY = -0x7ff9, NOT_SUPPORTED = -0x7ff8,
-       OUT_OF_RANGE = -0x7ff5 };
+       OUT_OF_RANGE = -0x7ff3 };
 /* ChannelId, DataFormat and Unit values (JalveTia.3.cs) */
 enum { CH_DIST = 1, CH_AMP = 2, CH_X = 4, CH_Y = 8, CH_Z = 16, CH_FLAGS = 64, CH_P0 = 128, CH_P90 = 256,
-       CH_P180 = 512, CH_P270 = 1024, CH_COLOR = 4096, CH_GRAY = 1 << 15, CH_BALANCE = 1 << 16 };
+       CH_P180 = 512, CH_P270 = 1024, CH_COLOR = 4096, CH_BALANCE = 1 << 16, CH_INTENSITY = 1 << 17 };
 enum { DF_UINT16 = 18, DF_UINT32 = 20, DF_SINT16 = 34, DF_RGB24 = 67 };
 enum { UNITLESS = 0, MILLIMETER = 3 };
 /* the simulated camera: an Argos3dP320 */
@@ -102,7 +102,7 @@ static pthread_mutex_t mx = PTHREAD_MUTEX_INITIALIZER;
 static const int32_t modeChannels[13][6] = {
     { 0 }, { CH_DIST, CH_AMP }, { CH_Z, CH_AMP }, { CH_DIST, CH_AMP, CH_FLAGS }, { CH_X, CH_Y, CH_Z },
     { CH_X, CH_Y, CH_Z, CH_AMP }, { CH_DIST, CH_AMP, CH_COLOR }, { CH_X, CH_Y, CH_Z, CH_AMP, CH_FLAGS },
-    { CH_P0, CH_P90, CH_P180, CH_P270 }, { CH_GRAY }, { CH_DIST, CH_COLOR }, { CH_DIST, CH_AMP, CH_BALANCE },
+    { CH_P0, CH_P90, CH_P180, CH_P270 }, { CH_INTENSITY }, { CH_DIST, CH_COLOR }, { CH_DIST, CH_AMP, CH_BALANCE },
     { CH_X, CH_Y, CH_Z, CH_COLOR } };
 
 typedef struct {
@@ -252,7 +252,7 @@ static FrameC *makeFrame(Dev *d) {
         ChannelC *ch = f->channels[c] = newChannel(ids[c]);
         for (int y = 0, i = 0; y < YRES; y++) for (int x = 0; x < XRES; x++, i++) {
             int dist = 1000 + (x + y + n) % 2000, amp = 100 + (x * y + n) % 1000;
-            int v = ids[c] == CH_DIST || ids[c] == CH_Z ? dist : ids[c] == CH_AMP || ids[c] == CH_GRAY ? amp
+            int v = ids[c] == CH_DIST || ids[c] == CH_Z ? dist : ids[c] == CH_AMP || ids[c] == CH_INTENSITY ? amp
                 : ids[c] == CH_X ? (int)((x - (XRES - 1) / 2.0f) * dist / FX)
                 : ids[c] == CH_Y ? (int)((y - (YRES - 1) / 2.0f) * dist / FX)
                 : ids[c] == CH_BALANCE ? (x - y + (int)n) % 100
@@ -639,7 +639,7 @@ int32_t BTArestoreDefaultConfig(void *handle) {
     return OK;
 }
 
-/* ---- flash: one memory per FlashTarget, written in steps that are reported ---- */
+/* ---- flash: one image per FlashTarget, which an update writes from its address to its end, in reported steps ---- */
 static void copyReported(uint8_t *dst, const uint8_t *src, uint32_t len, ProgressReport progress) {
     uint32_t step = len / 10 ? len / 10 : 1;
     for (uint32_t off = 0; off < len; off += step) {
@@ -653,11 +653,10 @@ static void copyReported(uint8_t *dst, const uint8_t *src, uint32_t len, Progres
 static int32_t flashWrite(int32_t target, uint32_t address, const uint8_t *data, uint32_t len, ProgressReport progress) {
     if (target < 0 || target >= FT_COUNT || (!data && len)) return INVALID_PARAMETER;
     pthread_mutex_lock(&mx);
-    if (address + len > cam.flashLen[target]) {
-        cam.flash[target] = realloc(cam.flash[target], address + len);
-        memset(cam.flash[target] + cam.flashLen[target], 0xFF, address + len - cam.flashLen[target]);
-        cam.flashLen[target] = address + len;
-    }
+    uint32_t had = cam.flashLen[target];
+    cam.flash[target] = realloc(cam.flash[target], address + len + 1);
+    if (address > had) memset(cam.flash[target] + had, 0xFF, address - had);
+    cam.flashLen[target] = address + len;
     copyReported(cam.flash[target] + address, data, len, progress);
     pthread_mutex_unlock(&mx);
     return OK;
@@ -801,7 +800,7 @@ int32_t BTAstartGrabbing(void *handle, GrabbingConfigC *config) {
     return s;
 }
 
-/* ---- lens: one ToF lens, pinhole model matching the X and Y channels ---- */
+/* ---- lens: one ToF lens, pinhole model with a little distortion; the X and Y channels use its focal length ---- */
 int32_t BTAgetLensParameters(void *handle, IntrinsicDataC *intData, uint32_t *intDataLen,
                                  ExtrinsicDataC *extData, uint32_t *extDataLen) {
     if (!handle || !intDataLen || !extDataLen) return INVALID_PARAMETER;
@@ -811,6 +810,7 @@ int32_t BTAgetLensParameters(void *handle, IntrinsicDataC *intData, uint32_t *in
     memset(intData, 0, sizeof *intData);
     intData->xRes = XRES; intData->yRes = YRES; intData->fx = intData->fy = FX;
     intData->cx = (XRES - 1) / 2.0f; intData->cy = (YRES - 1) / 2.0f; intData->lensId = 1;
+    intData->k1 = -0.2f; intData->k2 = 0.05f; intData->k3 = -0.001f; intData->p1 = 0.0005f; intData->p2 = -0.0003f;
     memset(extData, 0, sizeof *extData);
     extData->rot[0] = extData->rot[4] = extData->rot[8] = 1;
     return OK;

@@ -11,7 +11,7 @@ namespace DrateNo {
         /// </summary>
         internal static string getFrameTableInd(ILorvedorTofApi lorvedorTofApi, bool active) {
             var status = lorvedorTofApi.readRegister("adc_delay_ft", out var regAdcDelayFt);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 MessageBox.Show(status + " reading register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return null;
             }
@@ -33,7 +33,7 @@ namespace DrateNo {
         /// </summary>
         internal static string copyActiveFrameTable(ILorvedorTofApi lorvedorTofApi) {
             var status = lorvedorTofApi.readRegister("adc_delay_ft", out var regAdcDelayFt);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return null;
             }
@@ -60,7 +60,7 @@ namespace DrateNo {
             registersLength--;
             status = lorvedorTofApi.readRegisters(srcTable, registersLength, out var registers);
 
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return null;
             }
@@ -74,7 +74,7 @@ namespace DrateNo {
             }
 
             status = lorvedorTofApi.writeRegisters(inactiveRegisters);
-            if(status != Status.SUCCESS) {
+            if(status != Status.Ok) {
                 MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return null;
             }
@@ -88,7 +88,7 @@ namespace DrateNo {
         /// </summary>
         internal static bool switchTable(ILorvedorTofApi lorvedorTofApi) {
             var status = lorvedorTofApi.readRegister("adc_delay_ft", out var regAdcDelayFt);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
@@ -101,7 +101,7 @@ namespace DrateNo {
             }
 
             status = lorvedorTofApi.writeRegister(regAdcDelayFt);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;
             }
@@ -123,7 +123,7 @@ namespace DrateNo {
         /// </summary>
         internal static List<ModFreq> getAllPossibleModulationFrequencies(ILorvedorTofApi lorvedorTofApi) {
             var status = lorvedorTofApi.readRegister("TimClockCurrent", out var regTimClockCurrent);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 MessageBox.Show(status + " reading register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return null;
             }
@@ -132,7 +132,7 @@ namespace DrateNo {
                 return null;
             }
             status = lorvedorTofApi.readRegister("t" + tableInd + "_mode", out var regTmode);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 MessageBox.Show(status + " reading register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return null;
             }
@@ -171,17 +171,17 @@ namespace DrateNo {
                 tableInd = getFrameTableInd(lorvedorTofApi, true);
                 if(tableInd == null) {
                     rDiv = nDiv = 0;
-                    return Status.E_API_UNKNOWN;
+                    return Status.Unknown;
                 }
             }
-            Status ss = Status.SUCCESS;
+            Status ss = Status.Ok;
             // Status values are combined with OR, so any failing read makes the result differ from
-            // SUCCESS.
+            // Ok.
             ss |= lorvedorTofApi.readRegister("TimClockCurrent", out var regTimClockCurrent);
             ss |= lorvedorTofApi.readRegister("t" + tableInd + "_mode", out var regTmode);
-            if (ss != Status.SUCCESS) {
+            if (ss != Status.Ok) {
                 rDiv = nDiv = 0;
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
             rDiv = (int)((regTmode.rawValue & 0b11100000000) >> 9) + 3;
             // The N field is bits 6 to 8 of tN_mode, also offset by 3.
@@ -189,7 +189,7 @@ namespace DrateNo {
 
             modulationFrequency = (uint)(1000000.0 * regTimClockCurrent.value / 2d * nDiv / rDiv);
 
-            return Status.SUCCESS;
+            return Status.Ok;
         }
 
         /// <summary>
@@ -216,20 +216,20 @@ namespace DrateNo {
             }
             if(minInd == -1) {
                 nDiv = rDiv = 0;
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
             var tableNumStr = copyActiveFrameTable(lorvedorTofApi);
             if(tableNumStr == null) {
                 nDiv = rDiv = 0;
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
             // Maps the idle table number to the other table (1 to 2, 2 to 1), which is the active
             // one, so the mode is read from the active table.
             int tableInd = 1 - (int.Parse(tableNumStr) - 1) + 1;
             var tableIndStr = tableInd.ToString();
             var status = lorvedorTofApi.readRegister("t" + tableIndStr + "_mode", out var regTmode);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 nDiv = rDiv = 0;
                 return status;
             }
@@ -237,7 +237,7 @@ namespace DrateNo {
             var regTmodeInact = lorvedorTofApi.newLorvedorRegister("t" + tableNumStr + "_mode");
             if (regTmodeInact == null) {
                 nDiv = rDiv = 0;
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
             // Clears bits 6 to 11, the N and R fields, and keeps every other mode bit before the
             // new dividers are set.
@@ -246,21 +246,21 @@ namespace DrateNo {
             regTmodeInact.rawValue |= (uint)(mfs[minInd].nDiv << 6);
 
             status = lorvedorTofApi.writeRegister(regTmodeInact);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 nDiv = rDiv = 0;
                 return status;
             }
 
             if (!switchTable(lorvedorTofApi)) {
                 nDiv = rDiv = 0;
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
             // Outputs are the real divider values, the stored fields plus 3.
             rDiv = mfs[minInd].rDiv + 3;
             nDiv = mfs[minInd].nDiv + 3;
 
-            return Status.SUCCESS;
+            return Status.Ok;
         }
 
         /// <summary>
@@ -273,7 +273,7 @@ namespace DrateNo {
                 return 0;
             }
             var status = lorvedorTofApi.readRegister("t" + tableInd + "_settings", out var regTsettings);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 MessageBox.Show(status + " reading register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return 0;
             }
@@ -291,33 +291,33 @@ namespace DrateNo {
 
             var inds = getFrameTableInd(lorvedorTofApi, true);
             if (inds == null) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
             var ss = getModulationFrequency(lorvedorTofApi, out uint modulationFrequency, out _, out _, inds);
-            if (ss != Status.SUCCESS) {
+            if (ss != Status.Ok) {
                 return ss;
             }
 
             var phasesCount = getPhaseCount(lorvedorTofApi, inds);
             if (phasesCount == 0) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
 
             integrationTimes = new uint[phasesCount];
             for (int p = 0; p < phasesCount; p++) {
-                ss = Status.SUCCESS;
+                ss = Status.Ok;
                 ss |= lorvedorTofApi.readRegister("t" + inds + "_p" + p + "_int0", out var regTpInt0);
                 ss |= lorvedorTofApi.readRegister("t" + inds + "_p" + p + "_int1", out var regTpInt1);
-                if (ss != Status.SUCCESS) {
+                if (ss != Status.Ok) {
                     return ss;
                 }
                 // Example: 50 000 cycles at 50 MHz gives 1000 µs.
                 integrationTimes[p] = (uint)Math.Round((regTpInt1.rawValue << 16 | regTpInt0.rawValue) * 1000000.0 / modulationFrequency);
             }
 
-            return Status.SUCCESS;
+            return Status.Ok;
         }
 
         /// <summary>
@@ -328,18 +328,18 @@ namespace DrateNo {
 
             var copyTable = copyActiveFrameTable(lorvedorTofApi);
             if (copyTable == null) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
             var inactiveTable = (1 - (int.Parse(copyTable) - 1) + 1).ToString();
 
             var ss = getModulationFrequency(lorvedorTofApi, out uint mf, out _, out _, inactiveTable);
-            if(ss != Status.SUCCESS) {
+            if(ss != Status.Ok) {
                 return ss;
             }
             var phasesCount = getPhaseCount(lorvedorTofApi, inactiveTable);
             if (phasesCount == 0) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
             // Cycles = µs * Hz / 1e6, truncated. Example: 1000 µs at 50 MHz gives 50 000 cycles.
@@ -348,18 +348,18 @@ namespace DrateNo {
             ulong iIntHigh = integrationCycles >> 16;
 
             for (int p = 0; p < phasesCount; p++) {
-                ss = Status.SUCCESS;
+                ss = Status.Ok;
                 ss |= lorvedorTofApi.writeRegister("t" + copyTable + "_p" + p + "_int0", iIntLow);
                 ss |= lorvedorTofApi.writeRegister("t" + copyTable + "_p" + p + "_int1", iIntHigh);
-                if (ss != Status.SUCCESS) {
+                if (ss != Status.Ok) {
                     return ss;
                 }
             }
             if (!switchTable(lorvedorTofApi)) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
-            return Status.SUCCESS;
+            return Status.Ok;
         }
 
         /// <summary>
@@ -372,11 +372,11 @@ namespace DrateNo {
 
             var inds = getFrameTableInd(lorvedorTofApi, true);
             if (inds == null) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
             var ss = lorvedorTofApi.readRegister("t" + inds + "_mode", out var regTmode);
-            if (ss != Status.SUCCESS) {
-                return Status.E_API_UNKNOWN;
+            if (ss != Status.Ok) {
+                return Status.Unknown;
             }
 
             if ((regTmode.rawValue & 0b11)  == 0) {
@@ -386,27 +386,27 @@ namespace DrateNo {
                 continuousMode = false;
             }
             else {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
-            return Status.SUCCESS;
+            return Status.Ok;
         }
 
         public static Status setContinuousMode(ILorvedorTofApi lorvedorTofApi, bool continuousMode) {
 
             var copyInd = copyActiveFrameTable(lorvedorTofApi);
             if (copyInd == null) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
             var inactiveTable = (1 - (int.Parse(copyInd) - 1) + 1).ToString();
 
             var regTmodeInactive = lorvedorTofApi.newLorvedorRegister("t" + copyInd + "_mode");
             if (regTmodeInactive == null) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
             var ss = lorvedorTofApi.readRegister("t" + inactiveTable + "_mode", out var regTmode);
-            if (ss != Status.SUCCESS) {
-                return Status.E_API_UNKNOWN;
+            if (ss != Status.Ok) {
+                return Status.Unknown;
             }
 
             if (continuousMode) {
@@ -419,13 +419,13 @@ namespace DrateNo {
                 regTmodeInactive.rawValue |= 1;
             }
 
-            if (lorvedorTofApi.writeRegister(regTmodeInactive) != Status.SUCCESS) {
-                return Status.E_API_UNKNOWN;
+            if (lorvedorTofApi.writeRegister(regTmodeInactive) != Status.Ok) {
+                return Status.Unknown;
             }
             if (!switchTable(lorvedorTofApi)) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
-            return Status.SUCCESS;
+            return Status.Ok;
         }
 
 
@@ -439,26 +439,26 @@ namespace DrateNo {
             frameRate = float.NaN;
             var inds = getFrameTableInd(lorvedorTofApi, true);
             if (inds == null) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
             
             var ss = getModulationFrequency(lorvedorTofApi, out var mf, out _, out _, inds);
-            if(ss != Status.SUCCESS) {
+            if(ss != Status.Ok) {
                 return ss;
             }
             var phasesCount = getPhaseCount(lorvedorTofApi, inds);
             if (phasesCount == 0) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
-            ss = Status.SUCCESS;
+            ss = Status.Ok;
             ss |= lorvedorTofApi.readRegister("TimClockCurrent", out var regTimClockCurrent);
             ss |= lorvedorTofApi.readRegister("t" + inds + "_settings", out var regTsettings);
             ss |= lorvedorTofApi.readRegister("t" + inds + "_idletime0", out var regTIdleTime0);
             ss |= lorvedorTofApi.readRegister("t" + inds + "_idletime1", out var regTIdleTime1);
             ss |= lorvedorTofApi.readRegister("t" + inds + "_roi_size", out var regRoiSize);
 
-            if (ss != Status.SUCCESS) {
+            if (ss != Status.Ok) {
                 return ss;
             }
 
@@ -473,13 +473,13 @@ namespace DrateNo {
             ulong modCycles2 = 0;
 
             for (int p = 0; p< phasesCount; p++) {
-                ss = Status.SUCCESS;
+                ss = Status.Ok;
                 ss |= lorvedorTofApi.readRegister("t" + inds + "_p" + p + "_int0", out var regTpInt0);
                 ss |= lorvedorTofApi.readRegister("t" + inds + "_p" + p + "_int1", out var regTpInt1);
                 ss |= lorvedorTofApi.readRegister("t" + inds + "_p" + p + "_idle", out var regTpIdle);
                 ss |= lorvedorTofApi.readRegister("t" + inds + "_p" + p + "_setup", out var regTpSetup);
 
-                if (ss != Status.SUCCESS) {
+                if (ss != Status.Ok) {
                     return ss;
                 }
                 
@@ -520,7 +520,7 @@ namespace DrateNo {
 
             frameRate = 1000000000f / modCycles2;
 
-            return Status.SUCCESS;
+            return Status.Ok;
         }
 
         /// <summary>
@@ -535,25 +535,25 @@ namespace DrateNo {
 
             var copyInd = copyActiveFrameTable(lorvedorTofApi);
             if (copyInd == null) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
             var inactiveTable = (1 - (int.Parse(copyInd) - 1) + 1).ToString();
             var ss = getModulationFrequency(lorvedorTofApi, out var mf, out _, out _, inactiveTable);
-            if (ss != Status.SUCCESS) {
+            if (ss != Status.Ok) {
                 return ss;
             }
             var phasesCount = getPhaseCount(lorvedorTofApi, inactiveTable);
             if (phasesCount == 0) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
-            ss = Status.SUCCESS;
+            ss = Status.Ok;
             ss |= lorvedorTofApi.readRegister("TimClockCurrent", out var regTimClockCurrent);
             ss |= lorvedorTofApi.readRegister("t" + inactiveTable + "_settings", out var regTsettings);
             ss |= lorvedorTofApi.readRegister("t" + inactiveTable + "_roi_size", out var regRoiSize);
 
-            if (ss != Status.SUCCESS) {
+            if (ss != Status.Ok) {
                 return ss;
             }
 
@@ -563,13 +563,13 @@ namespace DrateNo {
             ulong adcCycles = 0;
             ulong modCycles2 = 0;
             for (int p = 0; p < phasesCount; p++) {
-                ss = Status.SUCCESS;
+                ss = Status.Ok;
                 ss |= lorvedorTofApi.readRegister("t" + inactiveTable + "_p" + p + "_int0", out var regTpInt0);
                 ss |= lorvedorTofApi.readRegister("t" + inactiveTable + "_p" + p + "_int1", out var regTpInt1);
                 ss |= lorvedorTofApi.readRegister("t" + inactiveTable + "_p" + p + "_idle", out var regTpIdle);
                 ss |= lorvedorTofApi.readRegister("t" + inactiveTable + "_p" + p + "_setup", out var regTpSetup);
 
-                if (ss != Status.SUCCESS) {
+                if (ss != Status.Ok) {
                     return ss;
                 }
 
@@ -613,26 +613,26 @@ namespace DrateNo {
             var regTIdle0 = lorvedorTofApi.newLorvedorRegister("t" + copyInd + "_idletime0");
             var regTIdle1 = lorvedorTofApi.newLorvedorRegister("t" + copyInd + "_idletime1");
             if (regTIdle0 == null || regTIdle1 == null) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
             regTIdle0.rawValue = iIdleCycles & 0xFFFF;
             // Only 32 bits are stored, in two 16-bit halves.
             regTIdle1.rawValue = (iIdleCycles >> 16) & 0xFFFF;
 
-            // ss is SUCCESS here because of the check after the reads.
+            // ss is Ok here because of the check after the reads.
             ss |= lorvedorTofApi.writeRegister(regTIdle0);
             ss |= lorvedorTofApi.writeRegister(regTIdle1);
 
-            if (ss != Status.SUCCESS) {
+            if (ss != Status.Ok) {
                 return ss;
             }
 
 
             if (!switchTable(lorvedorTofApi)) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
-            return Status.SUCCESS;
+            return Status.Ok;
         }
 
         /// <summary>
@@ -643,11 +643,11 @@ namespace DrateNo {
         public static Status resetTofCc(ILorvedorTofApi lorvedorTofApi) {
 
             var status = lorvedorTofApi.writeRegister(LorvedorRegisterName.patch_curr_ptr, 0x1E5E);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 return status;
             }
             status = lorvedorTofApi.writeRegister(LorvedorRegisterName.patch_ctrl, 0xE5E1);
-            if (status != Status.SUCCESS) {
+            if (status != Status.Ok) {
                 return status;
             }
 
@@ -655,17 +655,17 @@ namespace DrateNo {
             LorvedorRegister reg;
             do {
                 if (timeout-- <= 0) {
-                    return Status.E_API_TIMEOUT_EXPIRED;
+                    return Status.Timeout;
                 }
                 System.Threading.Thread.Sleep(1000);
                 status = lorvedorTofApi.readRegister(LorvedorRegisterName.patch_check_reg.ToString(), out reg);
-            } while (status != Status.SUCCESS || reg.rawValue == 0);
+            } while (status != Status.Ok || reg.rawValue == 0);
 
             if(reg.rawValue != 1) {
-                return Status.E_API_UNKNOWN;
+                return Status.Unknown;
             }
 
-            return Status.SUCCESS;
+            return Status.Ok;
         }
     }
 }

@@ -47,11 +47,11 @@ namespace EVK75123_Tools {
                     // size and position. Values come from extras_, with the saved settings passed
                     // as defaults.
                     WindowState = (WindowState)extras_.get<
-                        int>(Extras.Key.windowState, EVK75123_Tools.Properties.Settings.Default.evkWindowState);
-                    Left = extras_.get<double>(Extras.Key.windowPosXleft, EVK75123_Tools.Properties.Settings.Default.evkPosX);
-                    Top = extras_.get<double>(Extras.Key.windowPosYtop, EVK75123_Tools.Properties.Settings.Default.evkPosY);
-                    Width = extras_.get<double>(Extras.Key.windowWidth, EVK75123_Tools.Properties.Settings.Default.evkWidth);
-                    Height = extras_.get<double>(Extras.Key.windowHeight, EVK75123_Tools.Properties.Settings.Default.evkHeight);
+                        int>(Extras.Key.WindowState, EVK75123_Tools.Properties.Settings.Default.evkWindowState);
+                    Left = extras_.get<double>(Extras.Key.WindowLeft, EVK75123_Tools.Properties.Settings.Default.evkPosX);
+                    Top = extras_.get<double>(Extras.Key.WindowTop, EVK75123_Tools.Properties.Settings.Default.evkPosY);
+                    Width = extras_.get<double>(Extras.Key.WindowWidth, EVK75123_Tools.Properties.Settings.Default.evkWidth);
+                    Height = extras_.get<double>(Extras.Key.WindowHeight, EVK75123_Tools.Properties.Settings.Default.evkHeight);
                 } catch {}
             }
 
@@ -457,7 +457,7 @@ namespace EVK75123_Tools {
             Status statusStatus2 = lorvedorTofApi_.readRegister("Status2", out regStatus2);
 
             Dispatcher.BeginInvoke(new Action(() => {
-                if (statusMainboardTemp == Status.lorvedorTypes_Status_OK) {
+                if (statusMainboardTemp == Status.Ok) {
                     // Exactly -0.01 is treated as no reading; any other value is shown in both
                     // units.
                     if (regMainboardTemp.value == -0.01) {
@@ -479,7 +479,7 @@ namespace EVK75123_Tools {
                     lbTempSensor.Opacity = 0.3;
                     lbTempSensor.Foreground = Brushes.Black;
                 }
-                if (statusLedboardTemp == Status.lorvedorTypes_Status_OK) {
+                if (statusLedboardTemp == Status.Ok) {
                     if (regLedboardTemp.value == -0.01) {
                         lbTempIllumination.Content = "N.a.";
                         lbTempIllumination.Opacity = 0.3;
@@ -497,7 +497,7 @@ namespace EVK75123_Tools {
                     lbTempIllumination.Opacity = 0.3;
                     lbTempIllumination.Foreground = Brushes.Black;
                 }
-                if (statusBaseboardTemp == Status.lorvedorTypes_Status_OK) {
+                if (statusBaseboardTemp == Status.Ok) {
                     if (regBaseboardTemp.value == -0.01) {
                         lbTempTofCc.Content = "N.a.";
                         lbTempTofCc.Opacity = 0.3;
@@ -515,7 +515,7 @@ namespace EVK75123_Tools {
                     lbTempTofCc.Opacity = 0.3;
                     lbTempTofCc.Foreground = Brushes.Black;
                 }
-                if (statusProcessorStatus == Status.lorvedorTypes_Status_OK) {
+                if (statusProcessorStatus == Status.Ok) {
                     // UInt16.MaxValue >> 8 is 255; a processor temperature field of 255 is treated
                     // as no reading.
                     if (regProcessorStatus["Temperature [°C]"] == UInt16.MaxValue >> 8) {
@@ -539,10 +539,10 @@ namespace EVK75123_Tools {
                 // ImgProcConfig, ImageDataFormat) to succeed; otherwise all three go grey. Each
                 // label is grey when its gating condition is off, red when its status bit is set,
                 // and green otherwise.
-                if (statusCalibStatus == Status.lorvedorTypes_Status_OK) {
-                    if (statusCalibStatus2 == Status.lorvedorTypes_Status_OK) {
-                        if (statusProcConfig == Status.lorvedorTypes_Status_OK) {
-                            if (statusImageDataFormat == Status.lorvedorTypes_Status_OK) {
+                if (statusCalibStatus == Status.Ok) {
+                    if (statusCalibStatus2 == Status.Ok) {
+                        if (statusProcConfig == Status.Ok) {
+                            if (statusImageDataFormat == Status.Ok) {
                                 // FPPN is rated only while ImgProcConfig bit 7 is set; CalibStatus
                                 // bit 12 then turns it red.
                                 if ((regImgProcConfig.rawValue & (1 << 7)) != 0) {
@@ -614,8 +614,8 @@ namespace EVK75123_Tools {
                 // This block is gated on the CalibStatus and Status2 read results. Status bit 11
                 // marks illumination and bit 15 TofCC. Status2 bit 0 marks SerDes and bit 1
                 // capture. Any of Status bits 3, 4 or 14 (mask 0x4018) marks temperature.
-                if (statusCalibStatus == Status.lorvedorTypes_Status_OK) {
-                    if (statusStatus2 == Status.lorvedorTypes_Status_OK) {
+                if (statusCalibStatus == Status.Ok) {
+                    if (statusStatus2 == Status.Ok) {
                         if ((regStatus.rawValue & (1 << 11)) != 0) {
                             lbErrorIllumination.Foreground = Brushes.Red;
                             lbErrorIllumination.Opacity = 1;
@@ -678,7 +678,7 @@ namespace EVK75123_Tools {
 
                 UInt32[] integrationTimes;
                 Status status = ZalrorelHelper.getIntegrationTimes(lorvedorTofApi_, out integrationTimes);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " in getIntegrationTime", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -728,7 +728,7 @@ namespace EVK75123_Tools {
                 }
 
                 Status status = ZalrorelHelper.setIntegrationTime(lorvedorTofApi_, integrationTime);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " in setIntegrationTime", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -751,7 +751,7 @@ namespace EVK75123_Tools {
 
                 bool isContinuousMode;
                 Status status = ZalrorelHelper.getContinuousMode(lorvedorTofApi_, out isContinuousMode);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " in getContinuousMode", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -787,7 +787,7 @@ namespace EVK75123_Tools {
                 }
 
                 Status status = ZalrorelHelper.setContinuousMode(lorvedorTofApi_, comboContinuousMode.SelectedIndex == 0);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " in setContinuousMode", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboContinuousMode.SelectedItem = null;
                     return;
@@ -811,7 +811,7 @@ namespace EVK75123_Tools {
 
                 float frameRate;
                 Status status = ZalrorelHelper.getFrameRate(lorvedorTofApi_, out frameRate);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " in getFrameRate", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -839,7 +839,7 @@ namespace EVK75123_Tools {
                 }
 
                 Status status = ZalrorelHelper.setFrameRate(lorvedorTofApi_, frameRate);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " in setFrameRate", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -859,10 +859,10 @@ namespace EVK75123_Tools {
                 }
 
                 LorvedorRegister reg;
-                // CmdFrameCapture is read first so that setting SoftwareTrigger keeps its other
+                // Mode0 is read first so that setting SoftwareTrigger keeps its other
                 // fields.
-                var status = lorvedorTofApi_.readRegister(LorvedorRegisterName.CmdFrameCapture, out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                var status = lorvedorTofApi_.readRegister(LorvedorRegisterName.Mode0, out reg);
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -875,7 +875,7 @@ namespace EVK75123_Tools {
                 }
 
                 status = lorvedorTofApi_.writeRegister(reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -926,7 +926,7 @@ namespace EVK75123_Tools {
                 UInt32 modFreq;
                 int rDiv, nDiv;
                 var status = ZalrorelHelper.getModulationFrequency(lorvedorTofApi_, out modFreq, out rDiv, out nDiv);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " in getModulationFrequency", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -970,7 +970,7 @@ namespace EVK75123_Tools {
                 // truncates toward zero. Formatting and parsing both use the current culture, so
                 // the round trip matches.
                 var status = ZalrorelHelper.setModulationFrequency(lorvedorTofApi_, (uint)(modFreq * 1000000), out rDiv, out nDiv);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " in setModulationFrequency", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboModulationFrequency.SelectedItem = null;
                     return;
@@ -998,7 +998,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 var status = lorvedorTofApi_.readRegister("IllPower", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1030,8 +1030,8 @@ namespace EVK75123_Tools {
                     return;
                 }
 
-                var status = lorvedorTofApi_.writeRegister("IllPower", illuminationPower);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                var status = lorvedorTofApi_.writeRegister("IllPower", new[] { illuminationPower });
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1058,7 +1058,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 var status = lorvedorTofApi_.readRegister("TimClockCurrent", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1117,8 +1117,8 @@ namespace EVK75123_Tools {
 
                 // TimClock is written before the frame table mode field. A null table number or a
                 // failure below leaves TimClock changed and the mode field as it was.
-                var status = lorvedorTofApi_.writeRegister("TimClock", frequency);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                var status = lorvedorTofApi_.writeRegister("TimClock", new[] { frequency });
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboTimClock.SelectedItem = null;
                     return;
@@ -1132,7 +1132,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + activeFrameTableNumber + "_mode", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1142,7 +1142,7 @@ namespace EVK75123_Tools {
                 reg.rawValue &= ~(7UL << 9);
                 reg.rawValue |= (uint)((int)((frequency / 8) - 3) << 9);
                 status = lorvedorTofApi_.writeRegister(reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1170,7 +1170,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 var status = lorvedorTofApi_.readRegister("MixhVoltage", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1232,14 +1232,14 @@ namespace EVK75123_Tools {
                 // CmdEnablePassword is written before MixhVoltage; if that write fails, the
                 // voltage is not written.
                 var status = lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdEnablePassword, 0xEB27UL);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing CmdEnablePassword", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboMixhVoltage.SelectedItem = null;
                     return;
                 }
 
-                status = lorvedorTofApi_.writeRegister("MixhVoltage", frequency);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                status = lorvedorTofApi_.writeRegister("MixhVoltage", new[] { frequency });
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboMixhVoltage.SelectedItem = null;
                     return;
@@ -1270,7 +1270,7 @@ namespace EVK75123_Tools {
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + activeFrameTableNumberString + "_settings", out reg);
 
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1315,7 +1315,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + otherFrameTableNumberString + "_settings", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboFlipMirror.SelectedItem = null;
                     return;
@@ -1336,7 +1336,7 @@ namespace EVK75123_Tools {
                 // mirror") becomes 3 << 6 = 0xC0. The XAML item order must match these codes.
                 modFreqC.rawValue |= (uint)((comboFlipMirror.SelectedIndex << 6) & 0xC0);
                 status = lorvedorTofApi_.writeRegister(modFreqC);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboFlipMirror.SelectedItem = null;
                     return;
@@ -1371,7 +1371,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + activeFrameTableNumberString + "_roi_start", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1416,7 +1416,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + otherFrameTableNumberString + "_roi_start", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1433,7 +1433,7 @@ namespace EVK75123_Tools {
                 modFreqC.rawValue = reg.rawValue & ~0xFFUL;
                 modFreqC.rawValue |= roiStartX;
                 status = lorvedorTofApi_.writeRegister(modFreqC);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1466,7 +1466,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + activeFrameTableNumberString + "_roi_start", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1507,7 +1507,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + otherFrameTableNumberString + "_roi_start", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1524,7 +1524,7 @@ namespace EVK75123_Tools {
                 // survives the OR.
                 modFreqC.rawValue |= (UInt16)(roiStartY << 8);
                 status = lorvedorTofApi_.writeRegister(modFreqC);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1558,7 +1558,7 @@ namespace EVK75123_Tools {
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + activeFrameTableNumberString + "_roi_size", out reg);
 
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1601,7 +1601,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + otherFrameTableNumberString + "_roi_size", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1616,7 +1616,7 @@ namespace EVK75123_Tools {
                 modFreqC.rawValue = reg.rawValue & ~0xFFUL;
                 modFreqC.rawValue |= roiSizeX;
                 status = lorvedorTofApi_.writeRegister(modFreqC);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1649,7 +1649,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + activeFrameTableNumberString + "_roi_size", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1689,7 +1689,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + otherFrameTableNumberString + "_roi_size", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1705,7 +1705,7 @@ namespace EVK75123_Tools {
                 // The Y size is a plain count in bits 8–15, so bits 0–7 keep the partner's X size.
                 modFreqC.rawValue |= (UInt16)(roiSizeY << 8);
                 status = lorvedorTofApi_.writeRegister(modFreqC);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1738,7 +1738,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + activeFrameTableNumberString + "_upper_limit", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1780,7 +1780,7 @@ namespace EVK75123_Tools {
                 // The limit replaces the whole register word of the returned table, with no
                 // read-modify-write.
                 status = lorvedorTofApi_.writeRegister("t" + activeFrameTableNumberString + "_upper_limit", (UInt64)statisticsLimitUpper);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1814,7 +1814,7 @@ namespace EVK75123_Tools {
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + activeFrameTableNumberString + "_lower_limit", out reg);
 
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1853,7 +1853,7 @@ namespace EVK75123_Tools {
                 string otherFrameTableNumberString = (1 - (int.Parse(activeFrameTableNumberString) - 1) + 1).ToString();
 
                 status = lorvedorTofApi_.writeRegister("t" + activeFrameTableNumberString + "_lower_limit", (UInt64)statisticsLimitLower);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -1938,7 +1938,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 var status = lorvedorTofApi_.readRegister("ImageDataFormat", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -2049,7 +2049,7 @@ namespace EVK75123_Tools {
                 }
 
                 var status = lorvedorTofApi_.writeRegister(reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboImageMode.SelectedItem = null;
                     return;
@@ -2112,7 +2112,7 @@ namespace EVK75123_Tools {
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + activeFrameTableNumberString + "_settings", out reg);
 
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -2149,7 +2149,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 status = lorvedorTofApi_.readRegister("t" + otherFrameTableNumberString + "_settings", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboMetadata2.SelectedItem = null;
                     return;
@@ -2168,7 +2168,7 @@ namespace EVK75123_Tools {
                 // remaining bits.
                 modFreqC.rawValue |= (UInt16)((comboMetadata2.SelectedIndex << 11) & 0x800);
                 status = lorvedorTofApi_.writeRegister(modFreqC);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing registers", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboMetadata2.SelectedItem = null;
                     return;
@@ -2197,7 +2197,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 Status status = lorvedorTofApi_.readRegister("BX_LATCH", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     comboGainMode.SelectedItem = null;
                     MessageBox.Show(status + " reading register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
@@ -2236,7 +2236,7 @@ namespace EVK75123_Tools {
 
                 LorvedorRegister reg;
                 Status status = lorvedorTofApi_.readRegister("BX_LATCH", out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " reading register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboGainMode.SelectedItem = null;
                     return;
@@ -2247,7 +2247,7 @@ namespace EVK75123_Tools {
                 reg.rawValue &= ~(3UL << 10);
                 reg.rawValue |= (UInt64)comboGainMode.SelectedIndex << 10;
                 status = lorvedorTofApi_.writeRegister(reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     comboGainMode.SelectedItem = null;
                     return;
@@ -2256,7 +2256,7 @@ namespace EVK75123_Tools {
                 // The new BX_LATCH value is followed by resetTofCc; a non-OK status is reported as
                 // a timeout.
                 status = ZalrorelHelper.resetTofCc(lorvedorTofApi_);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show("Timeout waiting for response", "Reset failed", MessageBoxButton.OK, MessageBoxImage.Warning);
                     comboGainMode.SelectedItem = null;
                     return;
@@ -2277,17 +2277,17 @@ namespace EVK75123_Tools {
                 }
 
                 LorvedorRegister reg;
-                Status status = lorvedorTofApi_.readRegister(LorvedorRegisterName.CmdFrameCapture, out reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                Status status = lorvedorTofApi_.readRegister(LorvedorRegisterName.Mode0, out reg);
+                if (status != Status.Ok) {
                     MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
-                // Sets bit 6 of CmdFrameCapture, the bit this button uses to clear errors, and
+                // Sets bit 6 of Mode0 (ClearStatusReg), the bit this button uses to clear errors, and
                 // writes the other bits back as read.
                 reg.rawValue |= 1 << 6;
                 status = lorvedorTofApi_.writeRegister(reg);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show(status + " writing register", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
@@ -2321,7 +2321,7 @@ namespace EVK75123_Tools {
                 }
 
                 Status status = ZalrorelHelper.resetTofCc(lorvedorTofApi_);
-                if (status != Status.lorvedorTypes_Status_OK) {
+                if (status != Status.Ok) {
                     MessageBox.Show("Timeout waiting for response", "Reset failed", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
