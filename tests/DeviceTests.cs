@@ -27,7 +27,7 @@ public class DeviceTests : IDisposable
     {
         Assert.Equal(Status.Ok, api.open(new Config { deviceType = DeviceType.GenericEth, frameMode = frameMode,
             useFrameArrived = useFrameArrived, frameQueueMode = QueueMode.DropOldest, frameQueueLength = 4 }));
-        Assert.NotNull(api.getDeviceInfo());
+        Assert.True(SpinWait.SpinUntil(() => api.deviceType == DeviceType.Argos3dP320, 5000));
     }
 
     void openStream(string filename)

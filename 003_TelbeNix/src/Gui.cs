@@ -1,7 +1,6 @@
 using JalveTia;
 using NorneRex;
 using WindowInterface = NorneRex.WindowInterface;
-using MainWindowInterface = NorneRex.MainWindowInterface;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;

@@ -21,20 +21,20 @@ namespace TelbeNix {
         }
 
         private static void registerLabjackPins(BatchWorkerWindow bww) {
-            LabJack.registerPin(bww, LabJack.Pin.OutPowerTester, LorvedorRegisterName.OutPowerTester);
-            LabJack.registerPin(bww, LabJack.Pin.OutResetCmImx, LorvedorRegisterName.OutResetCmImx);
+            LabJack.registerPin(bww, LabJack.Pin.OutPowerTester, LorvedorRegisterName.LabJackF0);
+            LabJack.registerPin(bww, LabJack.Pin.OutResetCmImx, LorvedorRegisterName.LabJackF1);
             // This pin is registered with an inverting mapping, so logical true drives the pin
             // low.
-            LabJack.registerPin(bww, LabJack.Pin.OutPowerEnableTim, LorvedorRegisterName.OutPowerEnableTim, a => !a);
-            LabJack.registerPin(bww, LabJack.Pin.MeasurePwmFan, LorvedorRegisterName.MeasurePwmFan);
-            LabJack.registerPin(bww, LabJack.Pin.OutResetTim, LorvedorRegisterName.OutResetTim);
-            LabJack.registerPin(bww, LabJack.Pin.OutFactoryResetTim, LorvedorRegisterName.OutFactoryResetTim);
-            LabJack.registerPin(bww, LabJack.Pin.OutFrameTriggerIn, LorvedorRegisterName.OutFrameTriggerIn);
-            LabJack.registerPin(bww, LabJack.Pin.OutTriggerLoopback, LorvedorRegisterName.OutTriggerLoopback);
-            LabJack.registerPin(bww, LabJack.Pin.OutResetCurrentMeasurementPeak, LorvedorRegisterName.OutResetCurrentMeasurementPeak);
-            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceCurrentPeak, LorvedorRegisterName.MeasureDeviceCurrentPeak);
-            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceCurrent, LorvedorRegisterName.MeasureDeviceCurrent);
-            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceVoltage, LorvedorRegisterName.MeasureDeviceVoltage);
+            LabJack.registerPin(bww, LabJack.Pin.OutPowerEnableTim, LorvedorRegisterName.LabJackF2, a => !a);
+            LabJack.registerPin(bww, LabJack.Pin.MeasurePwmFan, LorvedorRegisterName.LabJackF3);
+            LabJack.registerPin(bww, LabJack.Pin.OutResetTim, LorvedorRegisterName.LabJackE0);
+            LabJack.registerPin(bww, LabJack.Pin.OutFactoryResetTim, LorvedorRegisterName.LabJackE1);
+            LabJack.registerPin(bww, LabJack.Pin.OutFrameTriggerIn, LorvedorRegisterName.LabJackE2);
+            LabJack.registerPin(bww, LabJack.Pin.OutTriggerLoopback, LorvedorRegisterName.LabJackE3);
+            LabJack.registerPin(bww, LabJack.Pin.OutResetCurrentMeasurementPeak, LorvedorRegisterName.LabJackE4);
+            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceCurrentPeak, LorvedorRegisterName.LabJackE5);
+            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceCurrent, LorvedorRegisterName.LabJackE6);
+            LabJack.registerPin(bww, LabJack.Pin.MeasureDeviceVoltage, LorvedorRegisterName.LabJackE7);
             // These control outputs are driven low right after registration, so no reset, factory
             // reset or trigger is asserted when a job starts.
             LabJack.writeDigital(bww, LabJack.Pin.OutResetTim, false);
@@ -100,8 +100,8 @@ namespace TelbeNix {
             Log.beginAction(bww, "Flashing Spartan6");
             // Tester power pattern: same as resetTimTester's "on" state. OutResetTim is written
             // next, before the FPGA programmer runs.
-            Bta.writeRegister(bww, LorvedorRegisterName.OutPowerTester, new double[] { 0, 1, 0, 1 });
-            Bta.writeRegister(bww, LorvedorRegisterName.OutResetTim, new double[] { 0, 1, 0, 0 });
+            Bta.writeRegister(bww, LorvedorRegisterName.LabJackF0, new double[] { 0, 1, 0, 1 });
+            Bta.writeRegister(bww, LorvedorRegisterName.LabJackE0, new double[] { 0, 1, 0, 0 });
             Operations.startProcess(bww, "Flashing Spartan6", spartan6PathWrite, spartan6File, 180, out List<string> processOutput, out int processExitCode);
 
             // The exit code is not used. Success is recognised only by this exact line in the
@@ -295,15 +295,15 @@ namespace TelbeNix {
             Bta.disconnect(bww);
             // Cleanup runs after success or failure. It disconnects first, then drops tester power
             // so the module can be removed unpowered.
-            Bta.writeRegister(bww, LorvedorRegisterName.OutPowerTester, new double[] { 0, 1, 0, 0 });
+            Bta.writeRegister(bww, LorvedorRegisterName.LabJackF0, new double[] { 0, 1, 0, 0 });
         }
 
         private static void resetTimTester(BatchWorkerWindow bww) {
             // Power is removed, held off for 3 s and restored. Everything that must reload flash
             // or firmware relies on this full cycle.
-            Bta.writeRegister(bww, LorvedorRegisterName.OutPowerTester, new double[] { 0, 1, 0, 0 });
+            Bta.writeRegister(bww, LorvedorRegisterName.LabJackF0, new double[] { 0, 1, 0, 0 });
             Thread.Sleep(3000);
-            Bta.writeRegister(bww, LorvedorRegisterName.OutPowerTester, new double[] { 0, 1, 0, 1 });
+            Bta.writeRegister(bww, LorvedorRegisterName.LabJackF0, new double[] { 0, 1, 0, 1 });
         }
 
         internal static void showGuiStation2(BatchWorkerWindow bww) {
@@ -362,8 +362,8 @@ namespace TelbeNix {
 
             // OutResetTim is set before power is enabled, so the device comes up with reset in a
             // known state.
-            Bta.writeRegister(bww, LorvedorRegisterName.OutResetTim, new double[] { 0, 1, 0, 0 });
-            Bta.writeRegister(bww, LorvedorRegisterName.OutPowerTester, new double[] { 0, 1, 0, 1 });
+            Bta.writeRegister(bww, LorvedorRegisterName.LabJackE0, new double[] { 0, 1, 0, 0 });
+            Bta.writeRegister(bww, LorvedorRegisterName.LabJackF0, new double[] { 0, 1, 0, 1 });
 
             Bta.connect(bww, openBltstream: true, resetDevice: true);
             Check.registersMaskedValue(bww, Key.RegCheckStartAddresses, Key.RegCheckStartMasks, Key.RegCheckStartValuesRaw, "#regcheckstart");
@@ -468,7 +468,7 @@ namespace TelbeNix {
         private static void cleanUpStation2(BatchWorkerWindow bww, Exception jobException) {
             Bta.disconnect(bww);
             // Same as station 1: disconnect, then power off, whatever the job outcome.
-            Bta.writeRegister(bww, LorvedorRegisterName.OutPowerTester, new double[] { 0, 1, 0, 0 });
+            Bta.writeRegister(bww, LorvedorRegisterName.LabJackF0, new double[] { 0, 1, 0, 0 });
         }
     }
 }

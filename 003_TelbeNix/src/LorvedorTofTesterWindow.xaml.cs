@@ -1,7 +1,6 @@
 using JalveTia;
 using NorneRex;
 using WindowInterface = NorneRex.WindowInterface;
-using MainWindowInterface = NorneRex.MainWindowInterface;
 using Communication.IO.Tools;
 using CyveTro;
 using Db2_Interface;

@@ -52,6 +52,12 @@ namespace CyveTro
             }
             comboProgramMode.SelectionChanged += (s, a) => setProgramMode((ProgramMode)comboProgramMode.SelectedItem);
             comboProgramMode.SelectedItem = extras_.get(Extras.Key.ProgramMode, ProgramMode.Expert);
+
+            // A job on the command line starts the batch worker with it.
+            if (extras_.containsKey(Extras.Key.job))
+            {
+                bttnBatchWorker_Click(null, null);
+            }
         }
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
@@ -303,6 +309,25 @@ namespace CyveTro
         private void bttnEvk75123_Click(object sender, RoutedEventArgs e)
         {
             showWindow(new Evk75123ConfigurationWindow(api_, extras_));
+        }
+
+        /// <summary>
+        /// The batch worker reads the command-line keys job, inputDirectory,
+        /// resultDirectoryGeneral and defaultWindow* from these Extras.
+        /// </summary>
+        private void bttnBatchWorker_Click(object sender, RoutedEventArgs e)
+        {
+            showWindow(new TelbeNix.BatchWorkerWindow(api_, extras_, this));
+        }
+
+        private void bttnTester_Click(object sender, RoutedEventArgs e)
+        {
+            showWindow(new TelbeNix.LorvedorTofTesterWindow(api_, extras_));
+        }
+
+        private void bttnRegisterConfigurationEditor_Click(object sender, RoutedEventArgs e)
+        {
+            showWindow(new TelbeNix.LorvedorRegisterConfigurationEditorWindow(api_, extras_));
         }
     }
 }

@@ -341,6 +341,7 @@ static void *captureRun(void *arg) {
 
         pthread_mutex_lock(&mx);
         FrameC *f = d->stop || d->paused ? NULL : d->stream ? streamFrame(d) : makeFrame(d);
+        if (f && d->grab) grabFrame(d, f);
         pthread_mutex_unlock(&mx);
         if (!f) continue;
         if (d->frameArrivedEx) d->frameArrivedEx(d, f);
@@ -348,7 +349,6 @@ static void *captureRun(void *arg) {
         pthread_mutex_lock(&mx);
         d->framesProduced++;
         for (int i = 0; i < f->channelsLen; i++) d->bytesProduced += f->channels[i]->dataLen;
-        if (d->grab) grabFrame(d, f);
         if (d->queueMode != 0 && d->queueLen > 0 && (d->queueCount < d->queueLen || d->queueMode == 1)) {
             if (d->queueCount == d->queueLen) {
                 freeFrameDeep(d->queue[0]);
