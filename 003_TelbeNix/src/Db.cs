@@ -237,11 +237,11 @@ namespace TelbeNix {
         }
 
         /// <summary>
-        /// The device revision passed in is taken from the configuration for this batch window.
+        /// The Betrieb-Mandant passed in is taken from the configuration for this batch window.
         /// </summary>
         internal static string getPonAndDeviceRevision(BatchWorkerWindow bww, string gesamtArtikelnummer, out string deviceRevision) {
             Db2Interface db = new Db2Interface("\\\\fileserver.example\\tracedata\\edi\\PROD_In_Port\\");
-            return db.getPonAndDeviceRevision(gesamtArtikelnummer, Config.s(Key.DeviceRevision, bww), out deviceRevision);
+            return db.getPonAndDeviceRevision(gesamtArtikelnummer, Config.s(Key.BetriebMandant, bww), out deviceRevision);
 
         }
 

@@ -96,19 +96,16 @@ namespace TelbeNix {
                 try {
                     Log.init(bww_);
 
-                    // With no input directory, extrasInput_ is not replaced here and keeps
-                    // whatever it held before.
-                    if(bww_.inputDirectory != "") {
-                        bww_.extrasInput_ = Extras.parseConfigFile(Path.Combine(bww_.inputDirectory, "job.cfg"));
+                    // With no input directory, the job gets only the GUI inputs.
+                    bww_.extrasInput_ = bww_.inputDirectory != "" ? Extras.parseConfigFile(Path.Combine(bww_.inputDirectory, "job.cfg")) : new Extras();
 
-                        // GUI values win over job.cfg. Each key goes into extrasInput_, with a
-                        // warning when the config file also set it.
-                        foreach(string key in bww_.extrasInputGui_.Keys) {
-                            if(bww_.extrasInput_.containsKey(key)) {
-                                MessageBox.Show("Input parameter " + key + " from the config file is overridden by GUI input");
-                            }
-                            bww_.extrasInput_.set(key, bww_.extrasInputGui_.get<string>(key));
+                    // GUI values win over job.cfg. Each key goes into extrasInput_, with a
+                    // warning when the config file also set it.
+                    foreach(string key in bww_.extrasInputGui_.Keys) {
+                        if(bww_.extrasInput_.containsKey(key)) {
+                            MessageBox.Show("Input parameter " + key + " from the config file is overridden by GUI input");
                         }
+                        bww_.extrasInput_.set(key, bww_.extrasInputGui_.get<string>(key));
                     }
 
                     jobStarted = true;
@@ -192,13 +189,13 @@ namespace TelbeNix {
         /// </summary>
         public static void jobStart(BatchWorkerWindow bww, string resultDirectoryOverride, string resultFilenameOverride,
                 string facilityVersion = null) {
-            // Ensures a trailing separator, so that joining with resultDirectoryGeneral_ by plain
-            // concatenation gives a directory path.
+            // Ensures a trailing separator, so that the override is a directory path. Callers
+            // already put resultDirectoryGeneral_ in front of it.
             if(!resultDirectoryOverride.EndsWith(Path.DirectorySeparatorChar.ToString())) {
                 resultDirectoryOverride += Path.DirectorySeparatorChar;
             }
 
-            bww.resultDirectory = bww.resultDirectoryGeneral_ + resultDirectoryOverride;
+            bww.resultDirectory = resultDirectoryOverride;
             Directory.CreateDirectory(bww.resultDirectory);
             bww.resultFilename = Path.Combine(
                 bww.resultDirectory,

@@ -420,7 +420,7 @@ namespace TelbeNix {
 		internal static void readGeomModel(BatchWorkerWindow bww, string filename, out IntrinsicData intDataTof,
 			out IntrinsicData intDataRgb, out ExtrinsicData extDataTof, out ExtrinsicData extDataRgb)
 		{
-			filename = bww.inputDirectory + filename;
+			filename = Path.Combine( bww?.inputDirectory ?? "", filename );
 			int readPtr = 0;
 			byte[] file = System.IO.File.ReadAllBytes( filename );
 			// Header.
@@ -643,6 +643,7 @@ namespace TelbeNix {
 			crcTool.Init( CRCTool.CRCCode.CRC_32 );
 			uint crc32 = (uint)crcTool.crctablefast( list.ToArray() );
 			list.AddRange( BitConverter.GetBytes( (uint)crc32 ) );
+			System.IO.File.WriteAllBytes( filename, list.ToArray() );
 			Log.appendOk( bww );
 		}
 

@@ -154,8 +154,11 @@ namespace TelbeNix
             else
             {
                 // Without printing, the printer keys are still marked as used.
-                Config.mockUsage(bww, Extras.Key.LabelPrinterPrinterName);
-                Config.mockUsage(bww, Extras.Key.LabelPrinterLableName);
+                Config.mockUsage(bww, Extras.Key.FilenameLabel);
+                Config.mockUsage(bww, Extras.Key.PrinterName);
+                Config.mockUsage(bww, Extras.Key.ProductName);
+                Config.mockUsage(bww, Extras.Key.PowerSupply1);
+                Config.mockUsage(bww, Extras.Key.PowerSupply2);
 
                 Gui.showMessage(bww, "- Place the TIM in the box on the sley" + Utils.nl +
                                      "- Close the tester's lid" + Utils.nl +

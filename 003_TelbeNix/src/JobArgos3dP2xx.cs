@@ -135,8 +135,12 @@ namespace TelbeNix
           // usage bookkeeping consistent with the printing path.
           mockUsage(bww, Key.CatchPsi);
           mockUsage(bww, Key.CatchFrame);
-          mockUsage(bww, Key.PrinterDevice);
-          mockUsage(bww, Key.PrinterLabel);
+          mockUsage(bww, Key.FilenameLabel);
+          mockUsage(bww, Key.PrinterName);
+          mockUsage(bww, Key.ProductName);
+          mockUsage(bww, Key.DeviceRevision);
+          mockUsage(bww, Key.PowerSupply1);
+          mockUsage(bww, Key.PowerSupply2);
           showMessage(bww, "- Place the camera in the box on the sley" + nl +
           "- Push the slay in" + nl +
           "- Close the box");

@@ -179,6 +179,12 @@ namespace TelbeNix
         Config.mockUsage( bww, Key.IdentQrCode );
         Config.mockUsage( bww, Key.Uboot_Mac );
         Config.mockUsage( bww, Key.Device_Mac );
+        Config.mockUsage( bww, Key.FilenameLabel );
+        Config.mockUsage( bww, Key.PrinterName );
+        Config.mockUsage( bww, Key.ProductName );
+        Config.mockUsage( bww, Key.DeviceRevision );
+        Config.mockUsage( bww, Key.PowerSupply1 );
+        Config.mockUsage( bww, Key.PowerSupply2 );
         Gui.showMessage( bww, "- Place the camera in the box on the sley" + nl +
                                "- Connect power, USB UART, interface cable and Ethernet" + nl +
                                "- Push the slay in" + nl +
@@ -426,6 +432,7 @@ namespace TelbeNix
     public static void showGuiStation2( BatchWorkerWindow bww)
     {
       Gui.addLabel( bww, "- Press start" );
+      Gui.addExecutor( bww, "Start", System.Windows.Input.Key.F5, executeStation2, cleanUpStation2 );
     }
 
     /// <summary>
@@ -518,6 +525,7 @@ namespace TelbeNix
       // U-Boot flash) are skipped, and only offset calibration and verification run.
       Gui.addComboBox( bww, Key.UseSmallXyTarget, "Skip position A and B", new[] { "False", "True" }, 0 );
       Gui.addLabel( bww, "- Press start" );
+      Gui.addExecutor( bww, "Start", System.Windows.Input.Key.F5, executeStation4, cleanUpStation4 );
     }
 
     /// <summary>

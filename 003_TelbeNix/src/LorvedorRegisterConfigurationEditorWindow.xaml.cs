@@ -232,7 +232,26 @@ namespace TelbeNix {
             growTrees();
         }
 
+        /// <summary>
+        /// Saves the groups of each device type and the register configurations left in the tree
+        /// to registerConfiguration.json beside the entry assembly, in the form
+        /// LorvedorTofApiHelper.loadRegisterConfiguration reads.
+        /// </summary>
         private void bttnSave_Click(object sender, RoutedEventArgs e) {
+            var deviceTypes = new Dictionary<DeviceType, List<string>>();
+            foreach (DeviceType deviceType in LorvedorTofApiHelper.getRegisterConfigurationDeviceTypes())
+                deviceTypes[deviceType] = LorvedorTofApiHelper.getRegisterConfigurationGroups(deviceType);
+            var groups = new Dictionary<string, List<object>>();
+            foreach (TreeViewItem itemGroup in treeViewRegistersByGroup.Items) {
+                var registers = new List<object>();
+                foreach (TreeViewItem itemRegister in itemGroup.Items) {
+                    var r = (LorvedorRegisterConfiguration)itemRegister.Tag;
+                    registers.Add(new { r.address, r.name, r.description, r.signed, r.masks, r.factors });
+                }
+                groups[(string)itemGroup.Tag] = registers;
+            }
+            string path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "registerConfiguration.json");
+            System.IO.File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(new { deviceTypes, groups }, Newtonsoft.Json.Formatting.Indented));
         }
     }
 }

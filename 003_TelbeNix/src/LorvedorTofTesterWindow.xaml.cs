@@ -393,14 +393,12 @@ namespace TelbeNix
                     // Each line is "z x y amplitude", separated by single spaces. Repeated spaces
                     // produce empty fields and the parse fails.
                     var splits = line.Split(' ');
-                    // Dots are replaced with commas, so parsing only works under a culture whose
-                    // decimal separator is a comma. Under other cultures a value such as 1.5 is
-                    // read as 15 or fails.
-                    z[curPixel] = double.Parse(splits[0].Replace(".", ","));
+                    // Values use a dot as decimal separator, whatever the current culture.
+                    z[curPixel] = double.Parse(splits[0], System.Globalization.CultureInfo.InvariantCulture);
                     // X and Y are negated when loaded, while Z and amplitude are kept as they are.
-                    x[curPixel] = -double.Parse(splits[1].Replace(".", ","));
-                    y[curPixel] = -double.Parse(splits[2].Replace(".", ","));
-                    a[curPixel] = double.Parse(splits[3].Replace(".", ","));
+                    x[curPixel] = -double.Parse(splits[1], System.Globalization.CultureInfo.InvariantCulture);
+                    y[curPixel] = -double.Parse(splits[2], System.Globalization.CultureInfo.InvariantCulture);
+                    a[curPixel] = double.Parse(splits[3], System.Globalization.CultureInfo.InvariantCulture);
                     ++curPixel;
                 }
             } catch (Exception ex) {
@@ -655,129 +653,9 @@ namespace TelbeNix
                     // The file type is chosen from the file name alone, using a .bin extension
                     // plus a "geommodel" or "lenscalib" substring, compared case-insensitively.
                     if(openFileDialog.FileName.ToLowerInvariant().EndsWith(".bin") && openFileDialog.FileName.ToLowerInvariant().Contains("geommodel")) {
-                        int i = 0;
-                        byte[] file = System.IO.File.ReadAllBytes(openFileDialog.FileName);
-                        ushort vendorId = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        ushort productId = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        ushort modelId = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        ushort hwConfig = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        ushort resolution = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        ushort width = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        ushort height = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        ushort unit = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        ushort createdYear = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        ushort flags = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        // The header ends with 42 reserved bytes. The 16-bit header CRC covers
-                        // bytes 0 up to this offset, 62 bytes in all.
-                        i += 3 * 14;
-                        CRCTool crctool = new CRCTool();
-                        var crcShort = crctool.crctable16(file, 0, i);
-                        ushort refCrcShort = BitConverter.ToUInt16(file, i);
-                        i += 2;
-                        if (refCrcShort != crcShort) {
-                            throw new TestFailedException("header crc mismatch", null);
-                        }
-                        float camMatrixX = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float camMatrixY = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float ccdToLensDist = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float delaycorrectionValue = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float durationCorrectedPulse = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float hFov = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float opticalAxisX = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float opticalAxisY = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float radialK0 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float radialK1 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float radialK2 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float radialK3 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float radialK4 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float radialK5 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float relMaxWinValue = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float relMinWinValue = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float shtFovX = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float shtFovY = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float tangentialP0 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float tangentialP1 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float vFov = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float reservedValue0 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float reservedValue1 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float reservedValue2 = BitConverter.ToSingle(file, i);
-                        i += 4;
-                        float[] warpedMap1 = new float[12];
-                        for (int j = 0; j < 12; j++) {
-                            warpedMap1[j] = BitConverter.ToSingle(file, i);
-                            i += 4;
-                        }
-                        float[] warpedMap2 = new float[12];
-                        for (int j = 0; j < 12; j++) {
-                            warpedMap2[j] = BitConverter.ToSingle(file, i);
-                            i += 4;
-                        }
-                        float[] zNormMap1 = new float[12];
-                        for (int j = 0; j < 12; j++) {
-                            zNormMap1[j] = BitConverter.ToSingle(file, i);
-                            i += 4;
-                        }
-                        float[] zNormMap2 = new float[12];
-                        for (int j = 0; j < 12; j++) {
-                            zNormMap2[j] = BitConverter.ToSingle(file, i);
-                            i += 4;
-                        }
-                        CRCTool crctool32 = new CRCTool();
-                        crctool32.Init(CRCTool.CRCCode.CRC_32);
-                        // A CRC-32 covers the whole file from byte 0 through the last map value,
-                        // so a header change also breaks this check.
-                        uint crc32 = (uint)crctool32.crctablefast(file, 0, i);
-                        uint refCrc32 = BitConverter.ToUInt32(file, i);
-                        i += 4;
-                        if (refCrc32 != crc32) {
-                            throw new TestFailedException("header crc mismatch", null);
-                        }
-                        // Intrinsic data is only set when flag bit 0 is set. Bit 2 selects the
-                        // form with four radial coefficients; otherwise three radial coefficients
-                        // plus the window limits are used. Without bit 0, nothing is loaded and
-                        // nothing is reported.
-                        if ((flags & 1) > 0) {
-                            if ((flags & 4) > 0) {
-                                lorvedorTofApi_.intData = new IntrinsicData((int) width, (int) height, camMatrixX, camMatrixY, ccdToLensDist, delaycorrectionValue, radialK0, radialK1,
-                                    radialK2, radialK3, float.NaN, float.NaN, float.NaN, float.NaN, 0, double.NaN);
-                            } else {
-                                lorvedorTofApi_.intData = new IntrinsicData((int) width, (int) height, camMatrixX, camMatrixY, ccdToLensDist, delaycorrectionValue, radialK0, radialK1,
-                                    radialK2, float.NaN, float.NaN, float.NaN, relMaxWinValue, relMinWinValue, 0, double.NaN);
-                            }
-                        }
+                        // Read in the layout File.writeGeomModel writes; only the ToF intrinsics are used.
+                        File.readGeomModel(null, openFileDialog.FileName, out IntrinsicData intDataTof, out _, out _, out _);
+                        lorvedorTofApi_.intData = intDataTof;
                     } else if(openFileDialog.FileName.ToLowerInvariant().EndsWith(".bin") && openFileDialog.FileName.ToLowerInvariant().Contains("lenscalib")) {
                         ushort xRes, yRes, hwConf, lensId;
                         double[,] valuesX, valuesY, valuesZ;

@@ -206,14 +206,13 @@ namespace TelbeNix
             try
             {
                 process.CloseMainWindow();
-                // Close only releases the handle and does not end the process. Exceptions from
-                // either call lead to the kill fallback.
-                process.Close();
+                // Exceptions from either call lead to the kill fallback.
+                process.Kill();
                 if (logEn == LogEn.On) Log.appendOk(bww);
             }
             catch
             {
-                if (processName == null)
+                if (processName != null)
                 {
                     if (logEn == LogEn.On) Log.appendResult(bww, "Failed, killing process " + (processName ?? "<???>"));
                     try

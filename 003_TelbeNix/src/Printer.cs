@@ -11,23 +11,23 @@ namespace TelbeNix
     {
         internal static void printCameraLabel(BatchWorkerWindow bww, string jalrovikSnr, string pon, int sequentialNr, string macAddress)
         {
-            // The path is built as current directory + "\" + inputDirectory + configured file
-            // name. inputDirectory must therefore end with a separator or be empty.
-            string batFile = Directory.GetCurrentDirectory() + "\\" + bww.inputDirectory + Config.s(Extras.Key.PcBatchPrinter, bww);
-            LabelPrinter.printCameraLabel(batFile, Config.s(Extras.Key.PdfLabelTemplate, bww), jalrovikSnr, pon, sequentialNr, macAddress,
-                Config.s(Extras.Key.PrinterManufacturerInfo, bww), Config.s(Extras.Key.PrinterVersionInfo, bww),
-                Config.s(Extras.Key.PrinterFccInfo, bww), Config.s(Extras.Key.PrinterTelecInfo, bww));
+            // The label file name is taken relative to inputDirectory, which is taken relative to
+            // the current directory unless it is absolute.
+            string labelFile = Path.Combine(Directory.GetCurrentDirectory(), bww.inputDirectory, Config.s(Extras.Key.FilenameLabel, bww));
+            LabelPrinter.printCameraLabel(labelFile, Config.s(Extras.Key.PrinterName, bww), jalrovikSnr, pon, sequentialNr, macAddress,
+                Config.s(Extras.Key.ProductName, bww), Config.s(Extras.Key.DeviceRevision, bww),
+                Config.s(Extras.Key.PowerSupply1, bww), Config.s(Extras.Key.PowerSupply2, bww));
         }
 
         /// <summary>
-        /// Module labels use the same batch printer and template as camera labels, but carry only
-        /// the version info.
+        /// Module labels use the same printer and label file as camera labels, but carry only
+        /// the device revision.
         /// </summary>
         internal static void printModuleLabel(BatchWorkerWindow bww, string pon, int sequentialNr)
         {
-            string batFile = Directory.GetCurrentDirectory() + "\\" + bww.inputDirectory + Config.s(Extras.Key.PcBatchPrinter, bww);
-            LabelPrinter.printModuleLabel(batFile, Config.s(Extras.Key.PdfLabelTemplate, bww), pon, sequentialNr,
-                Config.s(Extras.Key.PrinterVersionInfo, bww));
+            string labelFile = Path.Combine(Directory.GetCurrentDirectory(), bww.inputDirectory, Config.s(Extras.Key.FilenameLabel, bww));
+            LabelPrinter.printModuleLabel(labelFile, Config.s(Extras.Key.PrinterName, bww), pon, sequentialNr,
+                Config.s(Extras.Key.DeviceRevision, bww));
         }
     }
 }

@@ -55,8 +55,8 @@ namespace TelbeNix {
         }
 
         /// <summary>
-        /// Wired on the window, grid, text and button, so one keystroke can reach this more than
-        /// once as it bubbles unless a lower handler marks it handled.
+        /// Wired on the window, grid, text and button; the first handler marks the keystroke
+        /// handled, so it is taken once as it bubbles.
         /// </summary>
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
@@ -133,6 +133,7 @@ namespace TelbeNix {
                     qrCode += e.Key.ToString();
                     break;
             }
+            e.Handled = true;
         }
 
         private void Window_Activated(object sender, EventArgs e)

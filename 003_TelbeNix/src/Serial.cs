@@ -50,9 +50,10 @@ namespace TelbeNix
             }
         }
                         
-        // scan serial ports to find one with teh serialPort prompt after we hit ctrl-c
-        internal static SerialPort open(BatchWorkerWindow bww, List<string> portnamesToExclude, out string prompt)
+        // scan the given serial ports to find one with teh serialPort prompt after we hit ctrl-c
+        internal static SerialPort open(BatchWorkerWindow bww, List<string> portnamesToTry, out string prompt)
         {
+            var portnamesToExclude = new List<string>();
             var serialPort = new SerialPort();
             serialPort.BaudRate = 115200;
             serialPort.DataBits = 8;
@@ -73,7 +74,7 @@ namespace TelbeNix
                     portname = null;
                     foreach (var n in portnames)
                     {
-                        if (!portnamesToExclude.Contains(n))
+                        if (portnamesToTry.Contains(n) && !portnamesToExclude.Contains(n))
                         {
                             portname = n;
                             break;
