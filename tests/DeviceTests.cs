@@ -17,7 +17,9 @@ public class GdiPlusFirst : Xunit.Sdk.XunitTestFramework
 }
 
 // JalveTia as the program creates it, against the camera stand-in (stubs/LorvedorTofApi) and the
-// LabJack stand-in. The camera is one device, so these tests run one after another.
+// LabJack stand-in. The camera is one device, so these tests run one after another; every new
+// JalveTia reloads the static register configuration, hence the collection.
+[Collection("JalveTia")]
 public class DeviceTests : IDisposable
 {
     readonly Api api = new Api();

@@ -4,6 +4,8 @@ using System.Linq;
 using JalveTia;
 using Xunit;
 
+// Shares the static register configuration with DeviceTests, whose JalveTia reloads it.
+[Collection("JalveTia")]
 public class JalveTiaBasicsTests
 {
     [Fact]

@@ -115,6 +115,8 @@ namespace CyveTro
             config.useFrameArrived = true;
             config.bltstreamFilename = text(Extras.Key.BltstreamFilename);
             config.infoEventFilename = text(Extras.Key.InfoEventFilename);
+            // The LFU is a serial device beside the camera; its port is handed on here.
+            api_.lfuPortName = extras_.get(Extras.Key.LfuPortName, "");
             return api_.open(config);
         }
 
