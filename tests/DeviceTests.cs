@@ -203,6 +203,9 @@ public class DeviceTests : IDisposable
         Assert.Contains("Total frame count: 000000000002", File.ReadAllText(saved));
 
         LorvedorChannel color = frame.channels[2];
+        LorvedorChannel.getMinMax(new[] { color }, out double colorMin, out double colorMax);
+        Assert.Equal(new[] { color.min, color.max }, new[] { colorMin, colorMax });
+        Assert.NotEqual(colorMin, colorMax);
         byte[] bgr = color.calcColorData(LorvedorColorPalette.Rgb24, 0, 0, null).Where((v, i) => i % 4 != 3).ToArray();
         string png = Path.Combine(dir, "c.png"), jpg = Path.Combine(dir, "c.jpg");
         Assert.Equal(Status.Ok, LorvedorFrame.saveToPngFile(bgr, color.xRes, color.yRes, png));

@@ -854,33 +854,34 @@ namespace JalveTia
 
                     foreach (var channel in channels)
                     {
-                        byte mincolR, mincolG, mincolB;
-                        // Only each channel's packed minimum is decomposed here. Both the
-                        // component minima and maxima are taken from those minimum colours.
+                        byte mincolR, mincolG, mincolB, maxcolR, maxcolG, maxcolB;
+                        // Each channel's packed minimum and maximum are decomposed; the component
+                        // minima come from the minimum colours, the maxima from the maximum colours.
                         LorvedorTofApiHelper.toRgb(channel.min, out mincolR, out mincolG, out mincolB);
+                        LorvedorTofApiHelper.toRgb(channel.max, out maxcolR, out maxcolG, out maxcolB);
                         if(mincolR < minR)
                         {
                             minR = mincolR;
                         }
-                        if (mincolR > maxR)
+                        if (maxcolR > maxR)
                         {
-                            maxR = mincolR;
+                            maxR = maxcolR;
                         }
                         if (mincolG < minG)
                         {
                             minG = mincolG;
                         }
-                        if (mincolG > maxG)
+                        if (maxcolG > maxG)
                         {
-                            maxG = mincolG;
+                            maxG = maxcolG;
                         }
                         if (mincolB < minB)
                         {
                             minB = mincolB;
                         }
-                        if (mincolB > maxB)
+                        if (maxcolB > maxB)
                         {
-                            maxB = mincolB;
+                            maxB = maxcolB;
                         }
                     }
                     if (minR == 255 || minG == 255 || minB == 255)
