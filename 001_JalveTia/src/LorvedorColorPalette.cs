@@ -24,7 +24,6 @@ namespace JalveTia
         Interpolation,
         Jet,
         grayWhiteOnZero_,
-        gray_,
         None,
     }
 }

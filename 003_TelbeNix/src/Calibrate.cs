@@ -367,7 +367,7 @@ namespace TelbeNix {
 			extras.setList( Extras.Key.VisualizerViewChannel, viewChannels );
 			extras.setList( Extras.Key.VisualizerViewIp      , new[] { "" , "" } );
 			extras.setList( Extras.Key.VisualizerViewSub     , subChannels );
-			extras.setList( Extras.Key.VisualizerColorPalette, new[] { LorvedorColorPalette.gray_, LorvedorColorPalette.gray_ } );
+			extras.setList( Extras.Key.VisualizerColorPalette, new[] { LorvedorColorPalette.Monochrome, LorvedorColorPalette.Monochrome } );
 			extras.setList( Extras.Key.VisualizerFilterFlags , new[] { "default", "default" });
 			extras.setList( Extras.Key.VisualizerBrightenHist, new[] { ColorMapAdaption.fixedOnZero_, ColorMapAdaption.fixedOnZero_ } );
 			extras.setList( Extras.Key.VisualizerBrightenFlag, new[] { false, false } );
@@ -848,7 +848,7 @@ namespace TelbeNix {
 				extras.setList( Extras.Key.VisualizerViewChannel, viewChannels );
 				extras.setList( Extras.Key.VisualizerViewIp      , new[] { "" , "" } );
 				extras.setList( Extras.Key.VisualizerViewSub     , subChannels );
-				extras.setList( Extras.Key.VisualizerColorPalette, new[] { LorvedorColorPalette.gray_, LorvedorColorPalette.gray_ } );
+				extras.setList( Extras.Key.VisualizerColorPalette, new[] { LorvedorColorPalette.Monochrome, LorvedorColorPalette.Monochrome } );
 				extras.setList( Extras.Key.VisualizerFilterFlags , new[] { "default", "default" });
 				extras.setList( Extras.Key.VisualizerBrightenHist, new[] { ColorMapAdaption.fixedOnZero_, ColorMapAdaption.fixedOnZero_ } );
 				extras.setList( Extras.Key.VisualizerBrightenFlag, new[] { false, false } );
@@ -1051,7 +1051,7 @@ namespace TelbeNix {
 			extras.set( Extras.Key.VisualizerViewChannel, "ViewPixels" );
 			extras.set( Extras.Key.VisualizerViewIp      , "" );
 			extras.set( Extras.Key.VisualizerViewSub     , ChannelId.Z );
-			extras.set( Extras.Key.VisualizerColorPalette, LorvedorColorPalette.gray_ );
+			extras.set( Extras.Key.VisualizerColorPalette, LorvedorColorPalette.Monochrome );
 			extras.set( Extras.Key.VisualizerFilterFlags , "default" );
 			extras.set( Extras.Key.VisualizerBrightenHist, ColorMapAdaption.fixedOnZero_ );
 			extras.set( Extras.Key.VisualizerBrightenFlag, false );
@@ -1341,7 +1341,7 @@ namespace TelbeNix {
 			extras.setList( Extras.Key.VisualizerViewChannel, new[] { "ViewPixels", "ViewPixels", "ViewPixels", "ViewPixels" } );
 			extras.setList( Extras.Key.VisualizerViewIp      , new[] { "" , "" , "" , "" } );
 			extras.setList( Extras.Key.VisualizerViewSub     , new[] { "0", "1", "2", "3" } );
-			extras.setList( Extras.Key.VisualizerColorPalette, new[] { LorvedorColorPalette.gray_, LorvedorColorPalette.gray_, LorvedorColorPalette.gray_, LorvedorColorPalette.gray_ } );
+			extras.setList( Extras.Key.VisualizerColorPalette, new[] { LorvedorColorPalette.Monochrome, LorvedorColorPalette.Monochrome, LorvedorColorPalette.Monochrome, LorvedorColorPalette.Monochrome } );
 			extras.setList( Extras.Key.VisualizerFilterFlags , new[] { "default", "default", "default", "default" });
 			extras.setList( Extras.Key.VisualizerBrightenHist, new[] { ColorMapAdaption.fixedOnZero_, ColorMapAdaption.fixedOnZero_, ColorMapAdaption.fixedOnZero_, ColorMapAdaption.fixedOnZero_ } );
 			extras.setList( Extras.Key.VisualizerBrightenFlag, new[] { false, false, false, false } );
@@ -1619,7 +1619,7 @@ namespace TelbeNix {
 			extras.setList( Extras.Key.VisualizerViewChannel, new[] { "ViewPixels", "ViewPixels" } );
 			extras.setList( Extras.Key.VisualizerViewIp      , new[] { "" , "" } );
 			extras.setList( Extras.Key.VisualizerViewSub     , new[] { "0", "1" } );
-			extras.setList( Extras.Key.VisualizerColorPalette, new[] { LorvedorColorPalette.gray_, LorvedorColorPalette.gray_ } );
+			extras.setList( Extras.Key.VisualizerColorPalette, new[] { LorvedorColorPalette.Monochrome, LorvedorColorPalette.Monochrome } );
 			extras.setList( Extras.Key.VisualizerFilterFlags , new[] { "default", "default" });
 			extras.setList( Extras.Key.VisualizerBrightenHist, new[] { ColorMapAdaption.fixedOnZero_, ColorMapAdaption.fixedOnZero_ } );
 			extras.setList( Extras.Key.VisualizerBrightenFlag, new[] { false, false } );
