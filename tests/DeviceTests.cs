@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using CyveTro.Tests;
 using JalveTia;
 using Xunit;
 using Api = global::JalveTia.JalveTia;
@@ -222,7 +223,7 @@ public class DeviceTests : IDisposable
         Assert.Equal(DeviceType.Argos3dP320, api.getDeviceInfo().deviceType);
     }
 
-    [Fact]
+    [X64Fact]
     public void LensParametersAreAPinholeLensOfTheFrameResolution()
     {
         open();

@@ -298,10 +298,6 @@ namespace JalveTia {
             FanTimeMax,
             StatusRegisterContent,
 
-            /// <summary>
-            /// The members from here on are event keys for lens calibration and triggers, not
-            /// settings read from the file.
-            /// </summary>
             // Window placement keys of 002, 005 and 008 (VelviDor, NorneRex, EVK75123 tools).
             WindowLeft,
             WindowTop,
@@ -318,6 +314,10 @@ namespace JalveTia {
             obsWidth,
             obsHeight,
 
+            /// <summary>
+            /// The members from here on are event keys for lens calibration and triggers, not
+            /// settings read from the file.
+            /// </summary>
             LensCalibCapture,           // string event key for lensCalibration
             LensCalibCaptureAndCalibrate,
             LensCalibNextRgbResolution,
@@ -514,8 +514,6 @@ namespace JalveTia {
             Intrinsic_BoardWidth,
             Intrinsic_SquareSizeMm,
             JobIdentPon,
-            LabelPrinterLableName,
-            LabelPrinterPrinterName,
             Lenscalib_Version,
             LogDirStation1,
             LorvedorColorPalette,
@@ -551,16 +549,8 @@ namespace JalveTia {
             PanTilt_ExtrinsicTargetDPosMm,
             PanTilt_FarDistanceObjMm,
             PanTilt_NearDistanceObjMm,
-            PcBatchPrinter,
-            PdfLabelTemplate,
             PhaseGainNormalShifts,
             PixelGroup_Whole,
-            PrinterDevice,
-            PrinterFccInfo,
-            PrinterLabel,
-            PrinterManufacturerInfo,
-            PrinterTelecInfo,
-            PrinterVersionInfo,
             ProdBatchId,
             ProgrammierungBf537KlRunCr,
             ProgrammierungKlRunCr,

@@ -13,8 +13,6 @@ using System.Windows;
 using System.Windows.Forms;
 using static JalveTia.JalveTia;
 using System.Collections;
-using Emgu.CV.Stitching;
-using Emgu.CV.XObjdetect;
 using Communication.IO.Tools;
 
 namespace TelbeNix {

@@ -24,5 +24,5 @@ namespace Emgu.CV.CvEnum
     public enum CalibCgType { AsymmetricGrid = 2 }
 
     [Flags]
-    public enum TermCritType { Iter = 1, Eps = 2 }
+    internal enum TermCritType { Iter = 1, Eps = 2 }
 }

@@ -104,7 +104,7 @@ namespace Emgu.CV
         public void CopyTo(IOutputArray dst) => CvData.Out(dst, cv_.Clone());
 
         public Image<TColor, TDepth> ToImage<TColor, TDepth>(bool tryShareData = false)
-            where TColor : struct, IColor where TDepth : new()
+            where TColor : struct where TDepth : new()
         {
             var img = new Image<TColor, TDepth>(Cols, Rows);
             ((ICvData)img).FromCv(cv_);
@@ -177,16 +177,16 @@ namespace Emgu.CV
     }
 
     /// <summary>
-    /// An image held in managed memory, Data is [rows, cols, channels]. Constructed from
-    /// (width, height); indexed [row, col].
+    /// A one-channel (Gray, the only colour the project uses) image held in managed memory, Data is
+    /// [rows, cols, 1]. Constructed from (width, height); indexed [row, col].
     /// </summary>
-    public class Image<TColor, TDepth> : IInputOutputArray, ICvData where TColor : struct, IColor where TDepth : new()
+    public class Image<TColor, TDepth> : IInputOutputArray, ICvData where TColor : struct where TDepth : new()
     {
         private TDepth[,,] data_;
 
         public Image(int width, int height)
         {
-            data_ = new TDepth[height, width, new TColor().Dimension];
+            data_ = new TDepth[height, width, 1];
         }
 
         public int Rows => data_.GetLength(0);
@@ -194,22 +194,8 @@ namespace Emgu.CV
 
         public TColor this[int row, int col]
         {
-            get
-            {
-                var v = new double[4];
-                for (int c = 0; c < data_.GetLength(2); c++)
-                    v[c] = Convert.ToDouble(data_[row, col, c]);
-                var color = new TColor();
-                color.MCvScalar = new Structure.MCvScalar(v[0], v[1], v[2], v[3]);
-                return color;
-            }
-            set
-            {
-                var s = value.MCvScalar;
-                var v = new double[] { s.V0, s.V1, s.V2, s.V3 };
-                for (int c = 0; c < data_.GetLength(2); c++)
-                    data_[row, col, c] = (TDepth)Convert.ChangeType(v[c], typeof(TDepth));
-            }
+            get { return (TColor)(object)new Structure.Gray(Convert.ToDouble(data_[row, col, 0])); }
+            set { data_[row, col, 0] = (TDepth)Convert.ChangeType(((Structure.Gray)(object)value).Intensity, typeof(TDepth)); }
         }
 
         /// <summary>A Mat holding a copy of the pixels.</summary>

@@ -1,16 +1,6 @@
 // Stand-in for Emgu CV (the .NET wrapper of OpenCV): only the types and members this project
 // calls, each handing the work on to OpenCvSharp4. The value types here are plain structs that
 // load no native code.
-namespace Emgu.CV
-{
-    /// <summary>A colour of an Image: its channel count and values.</summary>
-    public interface IColor
-    {
-        int Dimension { get; }
-        Structure.MCvScalar MCvScalar { get; set; }
-    }
-}
-
 namespace Emgu.CV.Structure
 {
     public struct MCvPoint3D32f
@@ -29,21 +19,12 @@ namespace Emgu.CV.Structure
         public MCvPoint3D64f(double x, double y, double z) { X = x; Y = y; Z = z; }
     }
 
-    public struct MCvScalar
-    {
-        public double V0;
-        public double V1;
-        public double V2;
-        public double V3;
-        public MCvScalar(double v0, double v1 = 0, double v2 = 0, double v3 = 0) { V0 = v0; V1 = v1; V2 = v2; V3 = v3; }
-    }
-
     /// <summary>Stop after max_iter iterations or when a step changes less than epsilon.</summary>
     public struct MCvTermCriteria
     {
-        public CvEnum.TermCritType type;
-        public int max_iter;
-        public double epsilon;
+        internal CvEnum.TermCritType type;
+        internal int max_iter;
+        internal double epsilon;
         public MCvTermCriteria(int maxIteration, double eps)
         {
             type = CvEnum.TermCritType.Iter | CvEnum.TermCritType.Eps;
@@ -53,15 +34,9 @@ namespace Emgu.CV.Structure
     }
 
     /// <summary>One-channel colour.</summary>
-    public struct Gray : IColor
+    public struct Gray
     {
         public double Intensity;
         public Gray(double intensity) { Intensity = intensity; }
-        public int Dimension => 1;
-        public MCvScalar MCvScalar
-        {
-            get { return new MCvScalar(Intensity); }
-            set { Intensity = value.V0; }
-        }
     }
 }

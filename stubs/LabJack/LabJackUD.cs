@@ -4,8 +4,8 @@
 // lines FIO0-7, EIO0-7, CIO0-3; channels 0-15 can be analog inputs. Each line keeps the level on
 // its wire: a digital output drives 0 V or 3.3 V and the level stays when the line becomes an
 // input, so a digital input reads back (level above 1.2 V is 1) and an analog input reads the
-// level in volts. Counter 0 and 1 sit on the pins from TIMER_COUNTER_PIN_OFFSET on and count
-// falling edges of their pin. Enum values are this stand-in's own.
+// level in volts. Counter 0 sits on the pin TIMER_COUNTER_PIN_OFFSET and counts falling edges
+// of that pin. Enum values are this stand-in's own.
 using System;
 using System.Collections.Generic;
 
@@ -81,8 +81,8 @@ namespace LabJack.LabJackUD
         static readonly double[] level_ = new double[Lines];
         static readonly bool[] output_ = new bool[Lines];
         static readonly bool[] analog_ = new bool[Lines];
-        static readonly bool[] counterEnabled_ = new bool[2];
-        static readonly uint[] count_ = new uint[2];
+        static bool counterEnabled_;
+        static uint count_;
         static int pinOffset_ = 4;
         static readonly HashSet<int> handles_ = new HashSet<int>();
         static int nextHandle_ = 1;
@@ -125,8 +125,8 @@ namespace LabJack.LabJackUD
                         }
                         return LJUDERROR.INVALID_CHANNEL_NUMBER;
                     case IO.GET_COUNTER:
-                        if (channel < 0 || channel > 1) return LJUDERROR.INVALID_CHANNEL_NUMBER;
-                        value = count_[channel];
+                        if (channel != 0) return LJUDERROR.INVALID_CHANNEL_NUMBER;
+                        value = count_;
                         return LJUDERROR.NOERROR;
                 }
                 if (channel < 0 || channel >= Lines) return LJUDERROR.INVALID_CHANNEL_NUMBER;
@@ -169,7 +169,7 @@ namespace LabJack.LabJackUD
                             output_[i] = false;
                             analog_[i] = false;
                         }
-                        counterEnabled_[0] = counterEnabled_[1] = false;
+                        counterEnabled_ = false;
                         pinOffset_ = 4;
                         return LJUDERROR.NOERROR;
                     case IO.PUT_CONFIG:
@@ -178,8 +178,8 @@ namespace LabJack.LabJackUD
                         pinOffset_ = (int)value;
                         return LJUDERROR.NOERROR;
                     case IO.PUT_COUNTER_ENABLE:
-                        if (channel < 0 || channel > 1) return LJUDERROR.INVALID_CHANNEL_NUMBER;
-                        counterEnabled_[channel] = value != 0;
+                        if (channel != 0) return LJUDERROR.INVALID_CHANNEL_NUMBER;
+                        counterEnabled_ = value != 0;
                         return LJUDERROR.NOERROR;
                 }
                 if (channel < 0 || channel >= Lines) return LJUDERROR.INVALID_CHANNEL_NUMBER;
@@ -191,12 +191,9 @@ namespace LabJack.LabJackUD
                         output_[channel] = true;
                         double old = level_[channel];
                         level_[channel] = value != 0 ? High : 0;
-                        for (int i = 0; i < 2; i++)
+                        if (counterEnabled_ && pinOffset_ == channel && old > Threshold && level_[channel] <= Threshold)
                         {
-                            if (counterEnabled_[i] && counterPin(i) == channel && old > Threshold && level_[channel] <= Threshold)
-                            {
-                                count_[i]++;
-                            }
+                            count_++;
                         }
                         return LJUDERROR.NOERROR;
                     case IO.PUT_ANALOG_ENABLE_BIT:
@@ -207,12 +204,6 @@ namespace LabJack.LabJackUD
                 }
                 return LJUDERROR.INVALID_IO_TYPE;
             }
-        }
-
-        // Enabled counters take the pins from the offset on, in order.
-        static int counterPin(int counter)
-        {
-            return pinOffset_ + (counter == 1 && counterEnabled_[0] ? 1 : 0);
         }
     }
 }

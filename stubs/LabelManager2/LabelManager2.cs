@@ -64,7 +64,7 @@ namespace LabelManager2
         /// <summary>Appends the label as text to "template.printed.txt" beside the template.</summary>
         public void PrintDocument(int quantity)
         {
-            string text = "Printer: " + Printer.Name + "," + Printer.Port + Environment.NewLine
+            string text = "Printer: " + Printer.Name + Environment.NewLine
                         + "Quantity: " + quantity + Environment.NewLine
                         + string.Concat(Variables.all.Select(v => v.Key + "=" + v.Value.Value + Environment.NewLine))
                         + Environment.NewLine;
@@ -96,12 +96,10 @@ namespace LabelManager2
     public class Printer
     {
         public string Name { get; private set; } = new PrinterSettings().PrinterName;
-        public string Port { get; private set; } = "";
 
         public void SwitchTo(string printerName, string port, bool invertLongSide)
         {
             Name = printerName;
-            Port = port;
         }
     }
 

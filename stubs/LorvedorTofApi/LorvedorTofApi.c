@@ -36,8 +36,8 @@ enum { UNITLESS = 0, MILLIMETER = 3 };
 enum { R_MODE0 = 0x01, R_STATUS = 0x03, R_INTTIME = 0x05, R_DEVTYPE = 0x06, R_FWINFO = 0x08, R_MODFREQ = 0x09,
        R_FRAMERATE = 0x0A, R_SERIAL_LO = 0x0C, R_SERIAL_HI = 0x0D, R_FRAMECOUNTER = 0x0E, R_LEDTEMP = 0x1B,
        R_MAINTEMP = 0x1C, R_MAC = 0x35, R_UPTIME_LO = 0x40, R_UPTIME_HI = 0x41, R_ETH_MAC = 0x241, R_ETH_IP = 0x244,
-       R_ETH_SNM = 0x246, R_ETH_GW = 0x248, R_TCP_DATA_PORT = 0x249, R_TCP_CTRL_PORT = 0x24A, R_UDP_IP = 0x24B,
-       R_UDP_PORT = 0x24D };
+       R_ETH_SNM = 0x246, R_ETH_GW = 0x248, R_TCP_DATA_PORT = 0x24A, R_TCP_CTRL_PORT = 0x24B, R_UDP_IP = 0x24C,
+       R_UDP_PORT = 0x24E };
 /* FlashTarget values of the files that the update calls write */
 enum { FT_APPLICATION = 1, FT_WIGGLING = 7, FT_FPN = 12, FT_FPPN = 13, FT_COUNT = 64 };
 
