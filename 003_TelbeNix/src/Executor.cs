@@ -96,6 +96,7 @@ namespace TelbeNix {
                 try {
                     Log.init(bww_);
 
+                    bww_.extrasInputUsed_ = new Extras(); // nothing read in an earlier run counts
                     // With no input directory, the job gets only the GUI inputs.
                     bww_.extrasInput_ = bww_.inputDirectory != "" ? Extras.parseConfigFile(Path.Combine(bww_.inputDirectory, "job.cfg")) : new Extras();
 

@@ -196,10 +196,10 @@ namespace TelbeNix {
 		}
 
 		/// <summary>
-		/// The input directory is prepended before logging, so the log shows the full path.
+		/// The input directory is combined with a relative name before logging, so the log shows the full path.
 		/// </summary>
 		internal static IntrinsicData readIntrinsicData( BatchWorkerWindow bww, string filename ) {
-			filename = bww.inputDirectory + filename;
+			filename = Path.Combine( bww.inputDirectory, filename );
 			Log.beginAction( bww, "Reading intrinsic calibration results from " + filename );
 			string jsonString = System.IO.File.ReadAllText( filename );
 			IntrinsicData intData = JsonConvert.DeserializeObject<IntrinsicData>( jsonString );
@@ -216,7 +216,7 @@ namespace TelbeNix {
 		}
 
 		internal static ExtrinsicData readExtrinsicResult( BatchWorkerWindow bww, string filename ) {
-			filename = bww.inputDirectory + filename;
+			filename = Path.Combine( bww.inputDirectory, filename );
 			Log.beginAction( bww, "Reading extrinsic calibration results from " + filename );
 			string jsonString = System.IO.File.ReadAllText( filename );
 			ExtrinsicData extData = JsonConvert.DeserializeObject<ExtrinsicData>( jsonString );

@@ -162,6 +162,12 @@ namespace TelbeNix
         justInserted2 = result == MessageBoxResult.Yes;
       }
 
+      // The label is printed from the database values, so these inputs are marked as used on both
+      // branches.
+      Config.mockUsage( bww, Key.IdentString );
+      Config.mockUsage( bww, Key.IdentQrCode );
+      Config.mockUsage( bww, Key.Uboot_Mac );
+      Config.mockUsage( bww, Key.Device_Mac );
       if ( justInserted2 )
       {
         Printer.printCameraLabel( bww, serialNrString, ponScanned, serialNr, macString );
@@ -175,10 +181,6 @@ namespace TelbeNix
       {
         // Printing uses these keys. When printing is skipped they are marked as used so that both
         // branches use the same set of keys.
-        Config.mockUsage( bww, Key.IdentString );
-        Config.mockUsage( bww, Key.IdentQrCode );
-        Config.mockUsage( bww, Key.Uboot_Mac );
-        Config.mockUsage( bww, Key.Device_Mac );
         Config.mockUsage( bww, Key.FilenameLabel );
         Config.mockUsage( bww, Key.PrinterName );
         Config.mockUsage( bww, Key.ProductName );

@@ -663,11 +663,11 @@ namespace TelbeNix {
       jobStart(bww, outDirectory, filenamePrefix, null);
       Log.beginAction(bww, "Parse inputs");
       var tofLensId = Config.get<int>(Key.TofLensId, bww, 0);
-      var tofJsonFilename = Config.get<string>(Key.TofIntrinsicfilename, bww);
-      var tofExtrinsicFilename = Config.get<string>(Key.TofExtrinsicFilename, bww);
+      var tofJsonFilename = Config.get<string>(Key.TofIntrinsicfilename, bww, null);
+      var tofExtrinsicFilename = Config.get<string>(Key.TofExtrinsicFilename, bww, null);
       var rgbLensId = Config.get<int>(Key.RgbLensId, bww, 0);
-      var rgbJsonFilename = Config.get<string>(Key.RgbIntrinsicFilename, bww);
-      var rgbExtrinsicFilename = Config.get<string>(Key.RgbExtrinsicFilename, bww);
+      var rgbJsonFilename = Config.get<string>(Key.RgbIntrinsicFilename, bww, null);
+      var rgbExtrinsicFilename = Config.get<string>(Key.RgbExtrinsicFilename, bww, null);
       IntrinsicData tofIntrinsicData = null;
       IntrinsicData rgbIntrinsicData = null;
       ExtrinsicData tofExtrinsicData = null;

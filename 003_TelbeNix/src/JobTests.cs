@@ -32,9 +32,9 @@ namespace TelbeNix
             OpenFileDialog dialog = new OpenFileDialog();
             dialog.Filter = "Geom Model (*.bin)|*.bin";
             dialog.CheckFileExists = true;
-            // Closing the dialog, or anything else that does not return true, aborts the job with
-            // an exception.
-            if (dialog.ShowDialog() != true) { throw new Exception("Canceled"); }
+            // The dialog is shown on the window's thread: the job thread is no STA thread. Closing
+            // the dialog, or anything else that does not return true, aborts the job with an exception.
+            if (bww.Dispatcher.Invoke(() => dialog.ShowDialog()) != true) { throw new Exception("Canceled"); }
 
             IntrinsicData geomModelIntrinsicsTof;
             IntrinsicData geomModelIntrinsicsRgb;

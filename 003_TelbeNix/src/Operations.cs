@@ -223,7 +223,7 @@ namespace TelbeNix
                     catch { Log.appendResult(bww, "Failed"); }
                 }
                 // try see if there are processes witht he found name and close them
-                Process[] procs = Process.GetProcessesByName(process.ProcessName);
+                Process[] procs = Process.GetProcessesByName(processName);
                 if (procs.Length > 0)
                 {
                     if (logEn == LogEn.On) Log.appendResult(bww, "Failed, killing " + procs.Length + " by that name");
@@ -239,7 +239,7 @@ namespace TelbeNix
                 }
                 else
                 {
-                    if (logEn == LogEn.On) Log.appendResult(bww, "Failed, and no process found under the name " + process.ProcessName);
+                    if (logEn == LogEn.On) Log.appendResult(bww, "Failed, and no process found under the name " + (processName ?? "<???>"));
                 }
             }
         }
