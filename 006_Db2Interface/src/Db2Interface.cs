@@ -239,7 +239,9 @@ namespace Db2_Interface
            try
            {
                // the exception here probably due to timeout
-               responseString = new StreamReader(((HttpWebResponse)request_.GetResponse()).GetResponseStream()).ReadToEnd();
+               using (var response = (HttpWebResponse)request_.GetResponse())
+               using (var reader = new StreamReader(response.GetResponseStream()))
+                   responseString = reader.ReadToEnd();
            }
            catch(Exception e)
            {
@@ -332,7 +334,9 @@ namespace Db2_Interface
            try
            {
                // the exception here probably due to timeout
-               responseString = new StreamReader(((HttpWebResponse)request_.GetResponse()).GetResponseStream()).ReadToEnd();
+               using (var response = (HttpWebResponse)request_.GetResponse())
+               using (var reader = new StreamReader(response.GetResponseStream()))
+                   responseString = reader.ReadToEnd();
            }
            catch(Exception e)
            {
