@@ -21,6 +21,7 @@ namespace VelviDor
         private DispatcherTimer timerStopDimming_;
         private DispatcherTimer timerDoDimming_;
         private int dimm_ = 0;
+        private const double coveredDistanceMm = 300; // a hand nearer than this covers the sensor
     
         #endregion
         
@@ -52,9 +53,11 @@ namespace VelviDor
         
             timerStopDimming_ = new DispatcherTimer();
             timerStopDimming_.Tick += timerStopDimming_Tick;
+            timerStopDimming_.Interval = new TimeSpan(0, 0, 0, 0, 500); // dimming ends 500 ms after the hand is gone
         
             timerDoDimming_ = new DispatcherTimer();
             timerDoDimming_.Tick += timerDoDimming_Tick;
+            timerDoDimming_.Interval = new TimeSpan(0, 0, 0, 0, 100); // one step of 2 % each 100 ms
         
             var dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Tick += timerPoll_Tick;
@@ -78,8 +81,37 @@ namespace VelviDor
             ((DispatcherTimer)sender).Stop();
         }
         
+        /// <summary>
+        /// A half of the distance image is covered when more than half of its pixels are nearer
+        /// than coveredDistanceMm: left dims brighter, right darker, as long as it stays covered.
+        /// </summary>
         private void timerPoll_Tick(object sender, EventArgs e)
         {
+            var channels = btlTofApiExt_.getCurrentFrame()?.retain(JalveTia.ChannelId.Distance).channels;
+            if (channels == null || channels.Count == 0)
+            {
+                return;
+            }
+            JalveTia.LorvedorChannel distance = channels[0];
+            double toMm = distance.unit == JalveTia.Unit.Meter ? 1000 : 1;
+            int left = 0, right = 0;
+            for (int i = 0; i < distance.data.Count; i++)
+            {
+                double d = distance.data[i] * toMm;
+                if (d > 1 && d < coveredDistanceMm)
+                {
+                    if (i % distance.xRes < distance.xRes / 2) left++; else right++;
+                }
+            }
+            int half = distance.data.Count / 2;
+            int side = left > half / 2 ? 1 : right > half / 2 ? -1 : 0;
+            if (side != 0)
+            {
+                dimm_ = side;
+                timerDoDimming_.Start();
+                timerStopDimming_.Stop(); // restarted: it ends the dimming only after the hand is gone
+                timerStopDimming_.Start();
+            }
         }
         
         private void timerStopDimming_Tick(object sender, EventArgs e)

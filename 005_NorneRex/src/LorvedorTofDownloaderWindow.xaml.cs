@@ -123,6 +123,8 @@ namespace NorneRex
                 tbOtpDeviceType.Text = Properties.Settings.Default.dlOtpDeviceType;
                 tbOtpMacAddr.Text = Properties.Settings.Default.dlOtpMacAddr;
                 tbOtpSequentialNr.Text = Properties.Settings.Default.dlOtpSequentialNr;
+                tbOtpMaterialNumber.Text = Properties.Settings.Default.dlOtpMaterialNumber;
+                tbOtpRevision.Text = Properties.Settings.Default.dlOtpRevision;
 
 
                 // Sets the initial bootloader button state. Otherwise it would stay as in XAML
