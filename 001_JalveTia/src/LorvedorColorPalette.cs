@@ -20,10 +20,11 @@ namespace JalveTia
         SaturationHueHueValue,//!< rgb Color Palette hsv saturation hue hue value
         RedOrangeGreen,
         GreenOrangeRed,
-        HEATMAP,
-        Interpolation,
-        Jet,
-        grayWhiteOnZero_,
-        None,
+        // Names of 003 for palettes drawn above.
+        HEATMAP = RedYellowGreenCyanBlue,
+        Interpolation = RedYellowGreenCyanBlue,
+        Jet = RedYellowGreenCyanBlue,
+        grayWhiteOnZero_ = Monochrome,
+        None = GreenOrangeRed + 1,
     }
 }

@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using JalveTia;
@@ -9,8 +11,14 @@ using JalveTia;
 namespace NorneRex
 {
     /// <summary>
-    /// Shows one channel of the api's frames and hosts register rows below it. Extras: ChannelId
-    /// (the channel to show; without it the frame's first channel), ColorMode (palette),
+    /// Shows channels of the api's frames side by side, with their crosshair and chessboard corner
+    /// metadata, and hosts register rows below them. Extras: the channels, one view each
+    /// (ChannelId, VisualizerViewSub, VisualizerChannelId, ChannelIdVideoStream,
+    /// Visualizer_ChannelId or Visualizer_StreamName: ChannelId names or channel indexes; a channel
+    /// not in the frame, or none given, shows the frame's first channel), their palettes in the
+    /// same order (ColorMode, VisualizerColorPalette, VisualizerPalette, LorvedorColorPalette,
+    /// Visualizer_Palette or Visualizer_ColorMap), RareCamCropLeft, RareCamCropTop,
+    /// RareCamCropRight and RareCamCropBottom (crop as fractions of the resolution),
     /// ColorMapMin and ColorMapMax (colour range; without them each frame's own min and max),
     /// VisualizerPosX, VisualizerPosY, VisualizerWidth, VisualizerHeight. The same Extras give the
     /// first register row its RegisterName, RegisterAutoGetInterval and RegisterHex.
@@ -20,8 +28,8 @@ namespace NorneRex
         ILorvedorTofApi lorvedorTofApi_;
         Extras extras_;
         ProgramMode programMode_;
-        ChannelId channelId_;
-        LorvedorColorPalette colorPalette_;
+        List<string> channelNames_;
+        List<LorvedorColorPalette> colorPalettes_;
         int drawing_;
 
         public LorvedorTofVisualizerWindow(ILorvedorTofApi lorvedorTofApi, Extras extras)
@@ -30,8 +38,14 @@ namespace NorneRex
 
             lorvedorTofApi_ = lorvedorTofApi;
             extras_ = extras;
-            channelId_ = extras.get(Extras.Key.ChannelId, ChannelId.Unknown);
-            colorPalette_ = extras.get(Extras.Key.ColorMode, LorvedorColorPalette.Default);
+            channelNames_ = new[] { Extras.Key.ChannelId, Extras.Key.VisualizerViewSub, Extras.Key.VisualizerChannelId, Extras.Key.ChannelIdVideoStream, Extras.Key.Visualizer_ChannelId, Extras.Key.Visualizer_StreamName }
+                .SelectMany(key => extras.getList(key, new List<string>())).DefaultIfEmpty("").ToList();
+            colorPalettes_ = new[] { Extras.Key.ColorMode, Extras.Key.VisualizerColorPalette, Extras.Key.VisualizerPalette, Extras.Key.LorvedorColorPalette, Extras.Key.Visualizer_Palette, Extras.Key.Visualizer_ColorMap }
+                .SelectMany(key => extras.getList(key, new List<LorvedorColorPalette>())).ToList();
+            foreach (string channelName in channelNames_)
+            {
+                gridViews.Children.Add(new Image());
+            }
 
             Left = extras.get(Extras.Key.VisualizerPosX, Left);
             Top = extras.get(Extras.Key.VisualizerPosY, Top);
@@ -100,35 +114,81 @@ namespace NorneRex
                 return;
             }
 
-            LorvedorChannel channel = frame.channels.FirstOrDefault(c => channelId_ == ChannelId.Unknown || c.id == channelId_);
-            byte[] pixels = null;
-            if (channel != null && channel.xRes > 0 && channel.yRes > 0)
+            try
             {
-                double min = extras_.get(Extras.Key.ColorMapMin, channel.min);
-                double max = extras_.get(Extras.Key.ColorMapMax, channel.max);
-                pixels = channel.calcColorData(colorPalette_, min, max,
-                    LorvedorTofApiHelper.getColorMapping(channel.id, lorvedorTofApi_.deviceType, null, null));
-            }
-
-            Dispatcher.BeginInvoke(new Action(() =>
-            {
-                if (pixels != null)
+                var channels = new LorvedorChannel[channelNames_.Count];
+                var pixels = new byte[channelNames_.Count][];
+                for (int i = 0; i < channels.Length; i++)
                 {
-                    WriteableBitmap bitmap = img0.Source as WriteableBitmap;
-                    if (bitmap == null || bitmap.PixelWidth != channel.xRes || bitmap.PixelHeight != channel.yRes)
+                    ChannelId channelId;
+                    LorvedorChannel channel = (int.TryParse(channelNames_[i], out int index) ? frame.channels.ElementAtOrDefault(index)
+                        : Enum.TryParse(channelNames_[i], out channelId) ? frame.channels.FirstOrDefault(c => c.id == channelId) : null) ?? frame.channels.FirstOrDefault();
+                    if (channel != null && channel.xRes > 0 && channel.yRes > 0)
                     {
-                        bitmap = new WriteableBitmap(channel.xRes, channel.yRes, 96, 96, PixelFormats.Bgr32, null);
-                        img0.Source = bitmap;
+                        // The metadata keeps the coordinates of the uncropped channel.
+                        double left = extras_.get(Extras.Key.RareCamCropLeft, 0.0), top = extras_.get(Extras.Key.RareCamCropTop, 0.0);
+                        int x0 = (int)(channel.xRes * left), y0 = (int)(channel.yRes * top);
+                        if (extras_.containsKey(Extras.Key.RareCamCropLeft))
+                        {
+                            channel = channel.cutToRoi(left, top, extras_.get(Extras.Key.RareCamCropRight, 1.0), extras_.get(Extras.Key.RareCamCropBottom, 1.0));
+                        }
+                        double min = extras_.get(Extras.Key.ColorMapMin, channel.min);
+                        double max = extras_.get(Extras.Key.ColorMapMax, channel.max);
+                        byte[] pic = channel.calcColorData(colorPalettes_.ElementAtOrDefault(i), min, max,
+                            LorvedorTofApiHelper.getColorMapping(channel.id, lorvedorTofApi_.deviceType, null, null));
+                        foreach (LorvedorMetadata metadata in channel.metadata)
+                        {
+                            if (metadata.id == MetadataId.CrossHair)
+                            {
+                                metadata.parseCrosshair(out var point, out var color);
+                                LorvedorFrame.drawCrossHair(ref pic, channel.xRes, channel.yRes, (int)point.X - x0, (int)point.Y - y0, color.ToArgb());
+                            }
+                            else if (metadata.id == MetadataId.ChessboardCorners)
+                            {
+                                metadata.parseChessboardCorners(out var points, out var color);
+                                foreach (var point in points)
+                                {
+                                    LorvedorFrame.drawPoint(ref pic, channel.xRes, channel.yRes, (int)point.X - x0, (int)point.Y - y0, color.ToArgb());
+                                }
+                            }
+                        }
+                        pixels[i] = pic;
                     }
-                    bitmap.WritePixels(new Int32Rect(0, 0, channel.xRes, channel.yRes), pixels, 4 * channel.xRes, 0);
-                    lbChannel.Content = channel.id;
+                    channels[i] = channel;
                 }
-                else
+
+                Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    lbChannel.Content = "No channel " + channelId_;
-                }
+                    try
+                    {
+                        for (int i = 0; i < channels.Length; i++)
+                        {
+                            if (pixels[i] != null)
+                            {
+                                Image image = (Image)gridViews.Children[i];
+                                WriteableBitmap bitmap = image.Source as WriteableBitmap;
+                                if (bitmap == null || bitmap.PixelWidth != channels[i].xRes || bitmap.PixelHeight != channels[i].yRes)
+                                {
+                                    bitmap = new WriteableBitmap(channels[i].xRes, channels[i].yRes, 96, 96, PixelFormats.Bgr32, null);
+                                    image.Source = bitmap;
+                                }
+                                bitmap.WritePixels(new Int32Rect(0, 0, channels[i].xRes, channels[i].yRes), pixels[i], 4 * channels[i].xRes, 0);
+                            }
+                        }
+                        lbChannel.Content = string.Join("  ", channels.Select((channel, i) => pixels[i] != null ? channel.id.ToString() : "No channel " + channelNames_[i]));
+                    }
+                    finally
+                    {
+                        drawing_ = 0;
+                    }
+                }));
+            }
+            catch
+            {
+                // However the drawing ends, the next frame is drawn again.
                 drawing_ = 0;
-            }));
+                throw;
+            }
         }
     }
 }
