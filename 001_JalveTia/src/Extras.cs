@@ -346,9 +346,6 @@ namespace JalveTia {
             Corner2,
             Corner3,
             Corner4,
-            CustomerFrameRate,
-            CustomerIntegrationTime,
-            CustomerModulationFrequency,
             CypressFirmwarePath,
             Db_PonChangeDateTime,
             DeviceInTest,
@@ -431,13 +428,11 @@ namespace JalveTia {
             FppnFrameModeRegisterName,
             FppnFrameModeRegisterValue,
             FppnIntegrationTime,
-            FppnIntegrationTimeList,
             FppnTargetBottomPos,
             FppnTargetLeftPos,
             FppnTargetRightPos,
             FppnTargetTopPos,
             FrameRateFocus,
-            FrameRateT,
             FromSequentialNumber,
             GeomModel_RgbLensId,
             GeomModel_TofLensId,
@@ -507,7 +502,6 @@ namespace JalveTia {
             InputDir,
             IntegrationTimeFocus,
             IntegrationTimeFocusRgb,
-            IntegrationTimeT,
             IntrinsicIsFisheye,
             IntrinsicResultFilename,
             Intrinsic_BoardHeight,
@@ -527,7 +521,6 @@ namespace JalveTia {
             MinDistanceMm,
             MockingJob6adjustFocus,
             ModulationFrequency,
-            ModulationFrequencyList,
             MskRegResultCoding,
             OffsetCalibrationDesiredOffsetGrayscale,
             OffsetCalibrationDesiredOffsetGrayscaleMaxError,
@@ -535,7 +528,6 @@ namespace JalveTia {
             OffsetCalibrationFramePeriodMs,
             OffsetCalibrationIntegrationTimeUs,
             OffsetFrequencyFactor,
-            OffsetIntegrationTimeList,
             OffsetTargetDistance,
             Offsetvalue_FrameRate,
             Offsetvalue_IntegrationTimes,
@@ -580,10 +572,6 @@ namespace JalveTia {
             RegCheckStartValuesRaw,
             RegMapEndFile,
             RegToMask,
-            Regcheck_Maximums,
-            Regcheck_Minimums,
-            Regcheck_Names,
-            Regcheck_ValueNames,
             Regcheckend_Addresses,
             Regcheckend_Masks,
             Regcheckend_ValueRaws,
@@ -617,8 +605,6 @@ namespace JalveTia {
             SensorTest_Uniform_FrameRate,
             SensorTest_Uniform_Roi_X_0,
             SensorTest_Uniform_Roi_X_128,
-            SharpnessRef,
-            SharpnessRgbTarget,
             SharpnessTargetRgb,
             SharpnessTargetRgbFactor,
             SharpnessTargetTof,
@@ -710,11 +696,26 @@ namespace JalveTia {
             origMaxZ,
             origMinAmpl,
             origMinZ,
-            prodConf_productName,
             resultDirectoryGeneral,
             trigger,
             triggerDelay,
             txCurrents,
+            // Second names of keys above: each sets and reads the value of the key it names.
+            CustomerFrameRate = BasicsFrameRate,
+            CustomerIntegrationTime = BasicsIntegrationTime,
+            CustomerModulationFrequency = BasicsModulationFrequency,
+            ModulationFrequencyList = ModulationFrequencies,
+            FppnIntegrationTimeList = FppnIntegrationTimes,
+            OffsetIntegrationTimeList = OffsetIntegrationTimes,
+            Regcheck_Names = RegisterCheckNames,
+            Regcheck_ValueNames = RegisterCheckValueNames,
+            Regcheck_Minimums = RegisterCheckMins,
+            Regcheck_Maximums = RegisterCheckMaxes,
+            prodConf_productName = ProductName,
+            IntegrationTimeT = IntegrationTimeFocus,
+            FrameRateT = FrameRateFocus,
+            SharpnessRef = SharpnessTargetTof,
+            SharpnessRgbTarget = SharpnessTargetRgb,
         }
 
         /********************************************************************************/
@@ -780,6 +781,14 @@ namespace JalveTia {
 
         /********************************************************************************/
 
+        /// <summary>
+        /// A key name given as text (config-file tag, command line) is stored and looked up under
+        /// the name Key.ToString gives for its value, so two names of one key reach one value.
+        /// </summary>
+        static readonly Dictionary<string, string> tags_ =
+            Enum.GetNames(typeof(Key)).ToDictionary(n => n, n => Enum.Parse(typeof(Key), n).ToString());
+        static string tag(string key) => tags_.TryGetValue(key, out string t) ? t : key;
+
         public void set<T>(Key key, T value) {
             set(key.ToString(), value);
         }
@@ -787,7 +796,7 @@ namespace JalveTia {
             lock (dataLock_) {
                 // The value is stored through its string conversion; setList joins items with ";"
                 // so getList and getListOfList can split them again.
-                data_[key] = (string)Convert.ChangeType(value, typeof(string));
+                data_[tag(key)] = (string)Convert.ChangeType(value, typeof(string));
             }
         }
 
@@ -803,7 +812,7 @@ namespace JalveTia {
                     stringList.Add((string)Convert.ChangeType(value, typeof(string)));
                 }
                 // Items that contain ";" themselves cannot be read back as separate items.
-                data_[key] = string.Join(";", stringList);
+                data_[tag(key)] = string.Join(";", stringList);
             }
         }
 
@@ -874,7 +883,7 @@ namespace JalveTia {
             lock (dataLock_) {
                 // A stored null counts as absent, so the getter throws KeyNotFoundException rather
                 // than trying to convert it.
-                if (data_.TryGetValue(key, out string v) && v != null) {
+                if (data_.TryGetValue(tag(key), out string v) && v != null) {
                     return stringToType<T>(v, key);
                 }
                 throw new KeyNotFoundException($"getExtra<{typeof(T).Name}>: '{key}' not found");
@@ -899,7 +908,7 @@ namespace JalveTia {
 
         public List<T> getList<T>(string key) {
             lock (dataLock_) {
-                if (data_.TryGetValue(key, out string v) && v != null) {
+                if (data_.TryGetValue(tag(key), out string v) && v != null) {
                     // Empty entries are dropped, so "1;;2" gives [1,2] and an empty value gives an
                     // empty list rather than an error.
                     string[] vArr = v.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
@@ -934,7 +943,7 @@ namespace JalveTia {
 
         public List<List<T>> getListOfList<T>(string key) {
             lock (dataLock_) {
-                if (data_.TryGetValue(key, out string v) && v != null) {
+                if (data_.TryGetValue(tag(key), out string v) && v != null) {
                     List<List<T>> values = new List<List<T>>();
                     // Two semicolons separate the inner lists, one semicolon separates the items,
                     // e.g. "1;2;;3" gives [[1,2],[3]]. Empty pieces are not dropped here, unlike
@@ -987,8 +996,8 @@ namespace JalveTia {
 
         public void remove(string key) {
             lock (dataLock_) {
-                if (data_.Keys.Contains(key)) {
-                    data_.Remove(key);
+                if (data_.Keys.Contains(tag(key))) {
+                    data_.Remove(tag(key));
                 }
             }
         }
@@ -1011,7 +1020,7 @@ namespace JalveTia {
         }
 
         public bool containsKey(string key) {
-            return data_.ContainsKey(key);
+            return data_.ContainsKey(tag(key));
         }
     }
 }

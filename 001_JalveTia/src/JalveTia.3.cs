@@ -449,16 +449,19 @@ namespace JalveTia
         /// No channel - used to remove all channels
         /// </summary>
         None = int.MaxValue,
-        // Channel names of 003 (TelbeNix); each has its own id.
-        Pixels = 1 << 18,
-        Rgb = 1 << 19,
+        // Channel names of 003 (TelbeNix). The ToF image its focus and chessboard jobs read is
+        // the amplitude (the image at index 1 of a distance/amplitude/colour frame).
+        Pixels = Amplitude,
+        TOF = Amplitude,
+        Tof_Distance = Amplitude,
+        PostprocessedTof = Amplitude,
+        Rgb = Color,
+        RGB = Color,
+        Colour = Color,
+        // Own ids: Sum marks the channel verifyBoxesZ builds itself; Factory is what the Spartan6
+        // FPN job keeps of a CalibrationFpn frame, which no 001 channel names.
         Sum = 1 << 20,
         Factory = 1 << 21,
-        TOF = 1 << 22,
-        RGB = 1 << 23,
-        Tof_Distance = 1 << 28,
-        PostprocessedTof = 1 << 29,
-        Colour = 1 << 30,
     }
 
     public enum Unit

@@ -407,15 +407,8 @@ namespace TelbeNix
 			if (logEn == LogEn.On) Log.appendResult(bww, register.getDescriptionWithValues());
 		}
 
-		/// <summary>
-		/// modulationFrequencyKhz is the modulation frequency in kHz, for callers that give it so;
-		/// it stands in for modFreq (Hz).
-		/// </summary>
-		internal static void setBasics(BatchWorkerWindow bww, float? imgFrequency = null, FrameMode? frameMode = null, uint? modFreq = null, uint? intTime = null, float? offset = null, LogEn logEn = LogEn.On, uint? modulationFrequencyKhz = null)
+		internal static void setBasics(BatchWorkerWindow bww, float? imgFrequency = null, FrameMode? frameMode = null, uint? modFreq = null, uint? intTime = null, float? offset = null, LogEn logEn = LogEn.On)
 		{
-			if (modulationFrequencyKhz != null)
-				modFreq = modulationFrequencyKhz * 1000;
-
 			if (imgFrequency != null)
 			{
 				if (logEn == LogEn.On) Log.beginAction(bww, "Setting frame rate to " + imgFrequency);

@@ -268,7 +268,7 @@ namespace TelbeNix {
             Log.beginAction(bww, "Reset device");//for loading new flash values
             resetTimTester(bww);
             Bta.connect(bww);
-            Bta.setBasics(bww, modulationFrequencyKhz: modulationFrequency);
+            Bta.setBasics(bww, modFreq: modulationFrequency);
             Check.registersMaskedValue(bww, Key.RegCheckEndAddresses, Key.RegCheckEndMasks, Key.RegCheckEndValuesRaw, "#regcheckend");
 
             Log.beginAction(bww, "Verify FPN");
@@ -367,7 +367,7 @@ namespace TelbeNix {
 
             Bta.connect(bww, openBltstream: true, resetDevice: true);
             Check.registersMaskedValue(bww, Key.RegCheckStartAddresses, Key.RegCheckStartMasks, Key.RegCheckStartValuesRaw, "#regcheckstart");
-            Bta.setBasics(bww, modulationFrequencyKhz: modulationFrequency);
+            Bta.setBasics(bww, modFreq: modulationFrequency);
 
             // When focusing is mocked, the focus keys are still marked as used so configuration
             // bookkeeping stays consistent.
@@ -437,7 +437,7 @@ namespace TelbeNix {
             // frequency is then set again because the reset drops runtime settings.
             resetTimTester(bww);
             Bta.connect(bww);
-            Bta.setBasics(bww, modulationFrequencyKhz: modulationFrequency);
+            Bta.setBasics(bww, modFreq: modulationFrequency);
 
             Log.beginAction(bww, "Write registers to bltreg file");
             // FreezeRegisters is set to 1 while the map is dumped to file and cleared afterwards,

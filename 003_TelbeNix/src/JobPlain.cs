@@ -129,8 +129,9 @@ namespace TelbeNix
             Bta.connect(bww);
 
             Log.beginAction(bww, "Parse inputs");
-            // These keys differ from the ones the focus form offers. They are parsed here, but the
-            // values are not used afterwards in this method.
+            // These are the form's focus inputs under their other key names (aliases). They are
+            // parsed here, which marks them used whichever channel is chosen; adjustFocus reads the
+            // ones its branch needs.
             double intTimeT = Config.getInput<double>(bww, Extras.Key.IntegrationTimeT);
             double fpsT = Config.getInput<double>(bww, Extras.Key.FrameRateT);
             double sharpnessRef = Config.getInput<double>(bww, Extras.Key.SharpnessRef);

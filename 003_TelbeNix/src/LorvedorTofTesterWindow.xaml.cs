@@ -254,7 +254,7 @@ namespace TelbeNix
 
         private void bttnToggleVideoMode_Click(object sender, RoutedEventArgs e) {
             LorvedorRegister ctrlReg;
-            Status status = lorvedorTofApi_.readRegister(LorvedorRegisterName.FrameCtrl, out ctrlReg);
+            Status status = lorvedorTofApi_.readRegister(LorvedorRegisterName.Mode0, out ctrlReg);
             if (status != Status.Ok) {
                 MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
@@ -272,13 +272,13 @@ namespace TelbeNix
 
         private void bttnSoftwareTrigger_Click(object sender, RoutedEventArgs e) {
             LorvedorRegister ctrlReg;
-            Status status = lorvedorTofApi_.readRegister(LorvedorRegisterName.FrameCtrl, out ctrlReg);
+            Status status = lorvedorTofApi_.readRegister(LorvedorRegisterName.Mode0, out ctrlReg);
             if (status != Status.Ok) {
                 MessageBox.Show(status.ToString(), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
 
-            // The register is read first so that the other FrameCtrl fields keep their current
+            // The register is read first so that the other Mode0 fields keep their current
             // values when it is written back.
             ctrlReg["SoftwareTrigger"] = 1;
             status = lorvedorTofApi_.writeRegister(ctrlReg);
@@ -617,7 +617,7 @@ namespace TelbeNix
             }
             // Frames are trimmed to the distance channel before averaging, so the saved reference
             // frame holds distance only.
-            LorvedorFrame.retain(framesAvg, ChannelId.Distance); // Keep distance channel only
+            framesAvg = LorvedorFrame.retain(framesAvg, ChannelId.Distance); // Keep distance channel only
             LorvedorFrame avgDist;
             LorvedorFrame medianDist;
             int[][] numSamples;
