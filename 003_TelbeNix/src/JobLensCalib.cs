@@ -500,7 +500,7 @@ namespace TelbeNix {
           if (channel.id == ChannelId.TOF) {
             // Only ToF images are brightened before corner detection. RGB images go to the
             // detector unchanged.
-            channel.brightenRadial(5, 0.5, 0.5);
+            channel = channel.brightenRadial(5, 0.5, 0.5);
           }
           if (channel.xRes != firstChannel.xRes
               || channel.yRes != firstChannel.yRes
