@@ -253,6 +253,19 @@ public class DeviceTests : IDisposable
     }
 
     [Fact]
+    public void ABenchPinNameOfTheP3xxJobDrivesTheLabJackLineItNames()
+    {
+        // F_94_... is a name of LabJackE1: what the job drives through it is read on that line.
+        foreach (double level in new double[] { 1, 0 })
+        {
+            Assert.Equal(Status.Ok, api.writeRegister("F_94_ElnovexTofCmn_Ch0004_Wert", new double[] { 0, 1, 0, level }));
+            Assert.Equal(Status.Ok, api.writeRegister("LabJackE1", new double[] { 0, 1, 1, 0 }));
+            Assert.Equal(Status.Ok, api.readRegister("LabJackE1", out LorvedorRegister pin));
+            Assert.Equal(level, pin["Value"]);
+        }
+    }
+
+    [Fact]
     public void CallsWhileDisconnectedGiveAnErrorStatus()
     {
         Assert.Equal(Status.NotConnected, api.setIntegrationTime(100));
