@@ -21,7 +21,7 @@ namespace VelviDor
         private DispatcherTimer timerStopDimming_;
         private DispatcherTimer timerDoDimming_;
         private int dimm_ = 0;
-        private const double coveredDistanceMm = 300; // a hand nearer than this covers the sensor
+        private const double COVERED_DISTANCE_MM = 300; // a hand nearer than this covers the sensor
     
         #endregion
         
@@ -83,7 +83,7 @@ namespace VelviDor
         
         /// <summary>
         /// A half of the distance image is covered when more than half of its pixels are nearer
-        /// than coveredDistanceMm: left dims brighter, right darker, as long as it stays covered.
+        /// than COVERED_DISTANCE_MM: left dims brighter, right darker, as long as it stays covered.
         /// </summary>
         private void timerPoll_Tick(object sender, EventArgs e)
         {
@@ -98,13 +98,28 @@ namespace VelviDor
             for (int i = 0; i < distance.data.Count; i++)
             {
                 double d = distance.data[i] * toMm;
-                if (d > 1 && d < coveredDistanceMm)
+                if (d > 1 && d < COVERED_DISTANCE_MM)
                 {
-                    if (i % distance.xRes < distance.xRes / 2) left++; else right++;
+                    if (i % distance.xRes < distance.xRes / 2)
+                    {
+                        left++;
+                    }
+                    else
+                    {
+                        right++;
+                    }
                 }
             }
             int half = distance.data.Count / 2;
-            int side = left > half / 2 ? 1 : right > half / 2 ? -1 : 0;
+            int side = 0;
+            if (left > half / 2)
+            {
+                side = 1;
+            }
+            else if (right > half / 2)
+            {
+                side = -1;
+            }
             if (side != 0)
             {
                 dimm_ = side;

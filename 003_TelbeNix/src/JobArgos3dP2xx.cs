@@ -123,6 +123,9 @@ namespace TelbeNix
           var mbr = showMessage(bww, "- Do you want to print a new label?", MessageBoxButton.YesNo);
           printLabel = mbr == MessageBoxResult.Yes;
         }
+        // Nothing on either branch reads these keys, so they are marked as used on both.
+        mockUsage(bww, Key.CatchPsi);
+        mockUsage(bww, Key.CatchFrame);
         if (printLabel) {
           printCameraLabel(bww, snr, pon, seqNr, mac);
           showMessage(bww, "- Stick the printed label on the camera" + nl +
@@ -133,8 +136,6 @@ namespace TelbeNix
         else {
           // These keys are never used when no label is printed. Marking them as used keeps the
           // usage bookkeeping consistent with the printing path.
-          mockUsage(bww, Key.CatchPsi);
-          mockUsage(bww, Key.CatchFrame);
           mockUsage(bww, Key.FilenameLabel);
           mockUsage(bww, Key.PrinterName);
           mockUsage(bww, Key.ProductName);

@@ -11,8 +11,8 @@ using JalveTia;
 namespace NorneRex
 {
     /// <summary>
-    /// Shows channels of the api's frames side by side, with their crosshair and chessboard corner
-    /// metadata, and hosts register rows below them. Extras: the channels, one view each
+    /// Shows channels of the api's frames side by side, with their crosshair, chessboard corner and
+    /// rectangle metadata, and hosts register rows below them. Extras: the channels, one view each
     /// (ChannelId, VisualizerViewSub, VisualizerChannelId, ChannelIdVideoStream,
     /// Visualizer_ChannelId or Visualizer_StreamName: ChannelId names or channel indexes; a channel
     /// not in the frame, or none given, shows the frame's first channel), their palettes in the
@@ -120,35 +120,49 @@ namespace NorneRex
                 var pixels = new byte[channelNames_.Count][];
                 for (int i = 0; i < channels.Length; i++)
                 {
-                    ChannelId channelId;
-                    LorvedorChannel channel = (int.TryParse(channelNames_[i], out int index) ? frame.channels.ElementAtOrDefault(index)
-                        : Enum.TryParse(channelNames_[i], out channelId) ? frame.channels.FirstOrDefault(c => c.id == channelId) : null) ?? frame.channels.FirstOrDefault();
+                    LorvedorChannel channel = null;
+                    if (int.TryParse(channelNames_[i], out int index))
+                    {
+                        channel = frame.channels.ElementAtOrDefault(index);
+                    }
+                    else if (Enum.TryParse(channelNames_[i], out ChannelId channelId))
+                    {
+                        channel = frame.channels.FirstOrDefault(c => c.id == channelId);
+                    }
+                    channel = channel ?? frame.channels.FirstOrDefault();
                     if (channel != null && channel.xRes > 0 && channel.yRes > 0)
                     {
-                        // The metadata keeps the coordinates of the uncropped channel.
-                        double left = extras_.get(Extras.Key.RareCamCropLeft, 0.0), top = extras_.get(Extras.Key.RareCamCropTop, 0.0);
-                        int x0 = (int)(channel.xRes * left), y0 = (int)(channel.yRes * top);
                         if (extras_.containsKey(Extras.Key.RareCamCropLeft))
                         {
-                            channel = channel.cutToRoi(left, top, extras_.get(Extras.Key.RareCamCropRight, 1.0), extras_.get(Extras.Key.RareCamCropBottom, 1.0));
+                            channel = channel.cutToRoi(extras_.get(Extras.Key.RareCamCropLeft, 0.0), extras_.get(Extras.Key.RareCamCropTop, 0.0), extras_.get(Extras.Key.RareCamCropRight, 1.0), extras_.get(Extras.Key.RareCamCropBottom, 1.0));
                         }
                         double min = extras_.get(Extras.Key.ColorMapMin, channel.min);
                         double max = extras_.get(Extras.Key.ColorMapMax, channel.max);
-                        byte[] pic = channel.calcColorData(colorPalettes_.ElementAtOrDefault(i), min, max,
-                            LorvedorTofApiHelper.getColorMapping(channel.id, lorvedorTofApi_.deviceType, null, null));
+                        byte[] pic = channel.calcColorData(colorPalettes_.ElementAtOrDefault(i), min, max, LorvedorTofApiHelper.getColorMapping(channel.id, lorvedorTofApi_.deviceType, null, null));
                         foreach (LorvedorMetadata metadata in channel.metadata)
                         {
                             if (metadata.id == MetadataId.CrossHair)
                             {
                                 metadata.parseCrosshair(out var point, out var color);
-                                LorvedorFrame.drawCrossHair(ref pic, channel.xRes, channel.yRes, (int)point.X - x0, (int)point.Y - y0, color.ToArgb());
+                                LorvedorFrame.drawCrossHair(ref pic, channel.xRes, channel.yRes, (int)point.X, (int)point.Y, color.ToArgb());
                             }
                             else if (metadata.id == MetadataId.ChessboardCorners)
                             {
                                 metadata.parseChessboardCorners(out var points, out var color);
                                 foreach (var point in points)
                                 {
-                                    LorvedorFrame.drawPoint(ref pic, channel.xRes, channel.yRes, (int)point.X - x0, (int)point.Y - y0, color.ToArgb());
+                                    LorvedorFrame.drawPoint(ref pic, channel.xRes, channel.yRes, (int)point.X, (int)point.Y, color.ToArgb());
+                                }
+                            }
+                            else if (metadata.id == MetadataId.Rectangle)
+                            {
+                                // The outline runs through the four corners in their order and closes back to the first.
+                                metadata.parseRectangle(out var points, out var color);
+                                for (int p = 0; p < points.Count; p++)
+                                {
+                                    var from = points[p];
+                                    var to = points[(p + 1) % points.Count];
+                                    LorvedorFrame.drawLine(ref pic, channel.xRes, channel.yRes, (int)from.X, (int)from.Y, (int)to.X, (int)to.Y, color.ToArgb());
                                 }
                             }
                         }
