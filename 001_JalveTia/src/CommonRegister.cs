@@ -1221,7 +1221,7 @@ namespace JalveTia
                 case RegisterAddress.TempDevConfig08:
                 case RegisterAddress.TempDevConfig09:
                     init(ra, new string[] { "enablePen", "EnableLedSegment1", "EnableLedSegment2", "EnableLedSegment3", "EnableLedSegment4", "FanOverride", "x" },
-                        new ulong[] { 1 << 0, 1 << 1, 1 << 2, 1 << 3, 1 << 4, 1 << 5, 0xFFF8 },
+                        new ulong[] { 1 << 0, 1 << 1, 1 << 2, 1 << 3, 1 << 4, 1 << 5, 0xFFC0 },
                         new bool[] { false, false, false, false, false, false, false },
                         new double[] { 1, 1, 1, 1, 1, 1, 1 });
                     break;
