@@ -215,8 +215,8 @@ namespace JalveTia {
 
     public static Matrix<byte> toMatGrayUint8(this LorvedorChannel channel) {
       Matrix<byte> mat = new Matrix<byte>(channel.yRes,channel.xRes);
-      int min = (int)channel.min;
-      int max = (int)channel.max;
+      double min = channel.min;
+      double max = channel.max;
       if (Double.IsNaN(min)) min=0;
       if (Double.IsNaN(max)) max=min+1;
       // Equal min and max would make the scaling below divide by zero, so the range is forced to
@@ -236,9 +236,9 @@ namespace JalveTia {
       } else {
         for (int y=0; y<channel.yRes; y++) {
           for (int x=0; x<channel.xRes; x++) {
-            // Integer scaling of min..max onto 0..255. With min 10 and max 20, a value of 15 gives
+            // Scaling of min..max onto 0..255. With min 10 and max 20, a value of 15 gives
             // 5*255/10 = 127.
-            mat.Data[y,x] = (byte)(((int)(cData[x+y*channel.xRes]-min))*255/(max-min));
+            mat.Data[y,x] = (byte)((cData[x+y*channel.xRes]-min)*255/(max-min));
           }
         }
       }
