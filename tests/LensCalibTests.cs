@@ -116,10 +116,10 @@ namespace CyveTro.Tests
         {
             const int w = 64, h = 48;
             var d = Known(false, w, h); // centre (322, 238) lies outside: every pixel looks up-left
+            // Written before anything has read the directions, as the lens calibration job does.
+            var bin = d.getLenscalib(7, true);
             Assert.Equal(w, d.vectors.Count);
             Assert.Equal(h, d.vectors[0].Count);
-
-            var bin = d.getLenscalib(7, true);
             Assert.Equal(50 + 6 * w * h + 4, bin.Length);
             Func<int, int> u16 = i => BitConverter.ToUInt16(bin, 2 * i);
             Assert.Equal(new[] { 61457, 45485, 1, 7, 7, w, h, 2 }, Enumerable.Range(0, 8).Select(u16));

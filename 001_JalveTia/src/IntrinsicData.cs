@@ -560,9 +560,10 @@ namespace JalveTia
         /// <returns>Lens calib as byte array</returns>
         public byte[] getLenscalib(int hardwareConfig, bool coordsysCamera)
         {
-            // Reads vectors_ directly, so the table must already exist, either from the vectors
-            // constructor or from an earlier read of vectors or fovHor. min and max run over all
-            // three components of every direction.
+            // Reads vectors_ directly and builds the table first if it does not exist yet. min
+            // and max run over all three components of every direction.
+            if (vectors_ == null)
+                createVectors();
             double min = Double.MaxValue;
             double max = Double.MinValue;
             foreach (var xVecs in vectors_)
