@@ -443,13 +443,13 @@ namespace JalveTia
                 {
                     return this;
                 }
-                // Start values are clamped to [0, res], and end values are clamped to [start,
-                // res].
-                roiStartX = Math.Min(xRes, Math.Max(0, roiStartX));
-                roiStartY = Math.Min(yRes, Math.Max(0, roiStartY));
+                // Start values are clamped to [0, res - 1], and end values are clamped to [start,
+                // res - 1].
+                roiStartX = Math.Min(xRes - 1, Math.Max(0, roiStartX));
+                roiStartY = Math.Min(yRes - 1, Math.Max(0, roiStartY));
                 // An end value is never less than its start value, so the result is at least 1x1.
-                roiEndX = Math.Min(xRes, Math.Max(roiStartX, roiEndX));
-                roiEndY = Math.Min(yRes, Math.Max(roiStartY, roiEndY));
+                roiEndX = Math.Min(xRes - 1, Math.Max(roiStartX, roiEndX));
+                roiEndY = Math.Min(yRes - 1, Math.Max(roiStartY, roiEndY));
                 int newXRes = roiEndX - roiStartX + 1;
                 int newYRes = roiEndY - roiStartY + 1;
                 double[] dataROI = new double[newXRes * newYRes];
@@ -768,9 +768,9 @@ namespace JalveTia
             {
                 for (int y = 0; y < yRes; y++)
                 {
-                    // With an odd width the loop never touches the middle column. That column
-                    // keeps its zero from the new array instead of its original value.
-                    for (int x = 0; x < xRes / 2; x++)
+                    // With an odd width the loop also visits the middle column, which maps onto
+                    // itself.
+                    for (int x = 0; x < (xRes + 1) / 2; x++)
                     {
                         newData[x + y * xRes] = -data_[xRes - 1 - x + y * xRes];
                         newData[xRes - 1 - x + y * xRes] = -data_[x + y * xRes];
@@ -781,7 +781,7 @@ namespace JalveTia
             {
                 for (int y = 0; y < yRes; y++)
                 {
-                    for (int x = 0; x < xRes / 2; x++)
+                    for (int x = 0; x < (xRes + 1) / 2; x++)
                     {
                         newData[x + y * xRes] = data_[xRes - 1 - x + y * xRes];
                         newData[xRes - 1 - x + y * xRes] = data_[x + y * xRes];
@@ -1108,7 +1108,7 @@ namespace JalveTia
             int numSteps = (int)Math.Floor(rangeMax) - (int)Math.Ceiling(rangeMin) + 1;
             // Bars are at least 4 pixels wide. For example, dataXRes = 200 allows 50 bars, and
             // fewer are used when there are fewer mappings plus integer steps.
-            int newDataXRes = Math.Min(dataXRes / 4, numMappings + numSteps); // at least 4 pixels width per bar
+            int newDataXRes = Math.Max(numMappings, Math.Min(dataXRes / 4, numMappings + numSteps)); // at least 4 pixels width per bar
             newDataXRes += 2; // overstepping lower and upper limit
 
             dataHisto = new HistoData[newDataXRes];
