@@ -215,6 +215,18 @@ public class DeviceTests : IDisposable
             Assert.Equal(Color.FromArgb((int)(frame.frameCounter & 0xff), 5, 7).ToArgb(), bmp.GetPixel(5, 7).ToArgb());
         using (var bmp = new Bitmap(jpg))
             Assert.Equal(new Size(160, 120), bmp.Size);
+        // A crop to the right edge (end 1.0) keeps 159 columns, whose rows don't fill whole 4-byte
+        // steps of the bitmap; the JPG keeps each pixel in its place all the same.
+        LorvedorChannel cropped = color.cutToRoi(0.01, 0.0, 1.0, 1.0);
+        Assert.Equal(new[] { 159, 120 }, new[] { cropped.xRes, cropped.yRes });
+        bgr = cropped.calcColorData(LorvedorColorPalette.Rgb24, 0, 0, null).Where((v, i) => i % 4 != 3).ToArray();
+        Assert.Equal(Status.Ok, LorvedorFrame.saveToJpgFile(bgr, cropped.xRes, cropped.yRes, jpg));
+        using (var bmp = new Bitmap(jpg))
+            foreach (var p in new[] { new Point(20, 10), new Point(140, 110) })
+            {
+                Color c = bmp.GetPixel(p.X, p.Y);
+                Assert.True(Math.Abs(c.G - (p.X + 1)) <= 6 && Math.Abs(c.B - p.Y) <= 6, p + " holds " + c);
+            }
 
         openStream(saved);
         Assert.Equal(new[] { ChannelId.Distance, ChannelId.Amplitude, ChannelId.Color }, api.getNextFrame(3000).channels.Select(c => c.id).ToArray());

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -487,11 +488,11 @@ namespace JalveTia {
 		public static Status saveToJpgFile(byte[] colorData, int xRes, int yRes, string filename) {
 			try {
 				Bitmap bmOut = new Bitmap(xRes, yRes, PixelFormat.Format24bppRgb);
-				// The bitmap is 24 bits per pixel, and colorData is copied as one block. This
-				// matches the layout only when the stride equals xRes * 3, that is, when xRes * 3
-				// is a multiple of 4.
+				// The bitmap is 24 bits per pixel, and colorData is copied row by row, since each
+				// bitmap row may be padded so that the stride is a multiple of 4.
 				BitmapData dataOut = bmOut.LockBits(new Rectangle(0, 0, xRes, yRes), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-				Marshal.Copy(colorData, 0, dataOut.Scan0, colorData.Length);
+				for(int row = 0; row < yRes; row++)
+					Marshal.Copy(colorData, row * xRes * 3, IntPtr.Add(dataOut.Scan0, row * dataOut.Stride), xRes * 3);
 				bmOut.UnlockBits(dataOut);
 				bmOut.Save(filename, ImageFormat.Jpeg);
 				return Status.Ok;
@@ -573,16 +574,18 @@ namespace JalveTia {
 						l.Add("NaN NaN NaN NaN");
 				} else {
 					if(colors == null) {
-						// Numbers are joined with the current culture, so the decimal separator
-						// follows the system locale.
-						l.Add(channels_[xChannelNr].data[i] + " "
-							+ channels_[yChannelNr].data[i] + " "
-							+ channels_[zChannelNr].data[i]);
+						// Numbers are joined with the invariant culture, so the decimal separator
+						// is always a point.
+						l.Add(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}",
+							channels_[xChannelNr].data[i],
+							channels_[yChannelNr].data[i],
+							channels_[zChannelNr].data[i]));
 					} else {
-						l.Add(channels_[xChannelNr].data[i] + " "
-							+ channels_[yChannelNr].data[i] + " "
-							+ channels_[zChannelNr].data[i] + " "
-							+ colors[i]);
+						l.Add(string.Format(CultureInfo.InvariantCulture, "{0} {1} {2} {3}",
+							channels_[xChannelNr].data[i],
+							channels_[yChannelNr].data[i],
+							channels_[zChannelNr].data[i],
+							colors[i]));
 					}
 				}
 			}
