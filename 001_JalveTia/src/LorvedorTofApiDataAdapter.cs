@@ -69,6 +69,8 @@ namespace JalveTia {
                 throw new NotSupportedException();
             }
         }
+        private readonly Queue<LorvedorFrame> pendingFrames_ = new Queue<LorvedorFrame>();
+        private bool draining_;
         /// <summary>
         /// Statistics and delivery run on the thread pool, so feed returns at once without waiting
         /// for frameArrived handlers.
@@ -78,13 +80,29 @@ namespace JalveTia {
             if (frame == null) {
                 return;
             }
-            // Each frame is its own work item, so frames fed in quick succession can finish out of
-            // order. frame_ then ends up holding whichever finished last, and the statistics
-            // queues are fed from several threads, which is why they are locked.
+            // Frames are queued and drained by a single work item at a time, so they are
+            // processed one after another in the order they were fed.
+            lock (pendingFrames_) {
+                pendingFrames_.Enqueue(frame);
+                if (draining_) {
+                    return;
+                }
+                draining_ = true;
+            }
             ThreadPool.QueueUserWorkItem(c => {
-                // Statistics come before base.feed, which is where frame_ is replaced.
-                feedStatistics(frame);
-                base.feed(frame);
+                while (true) {
+                    LorvedorFrame next;
+                    lock (pendingFrames_) {
+                        if (pendingFrames_.Count == 0) {
+                            draining_ = false;
+                            return;
+                        }
+                        next = pendingFrames_.Dequeue();
+                    }
+                    // Statistics come before base.feed, which is where frame_ is replaced.
+                    feedStatistics(next);
+                    base.feed(next);
+                }
             });
         }
         /// <summary>
