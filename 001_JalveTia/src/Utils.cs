@@ -152,9 +152,9 @@ namespace JalveTia
         public static List<PointF> toPointF(IEnumerable<IEnumerable<float>> listOfList)
         {
             var result = new List<PointF>();
-            // Each element is cast to List<float>, so any other sequence type throws
-            // InvalidCastException. Every item needs exactly two entries.
-            foreach (List<float> item in listOfList)
+            // Each element is copied into a List<float>, so any sequence type is accepted.
+            // Every item needs exactly two entries.
+            foreach (List<float> item in listOfList.Select(e => e.ToList()))
             {
                 if (item.Count != 2)
                 {
