@@ -232,7 +232,7 @@ namespace JalveTia {
 				case RegisterAddress.CosArray1Q5Coef:
 					init(ra
                         , new string[] { ra + "", "x", "EvenQuadMap0", "x"}
-						, new ulong[] { 0x00FFFF, 0x010000, 0xE00000, 0xF00000 }
+						, new ulong[] { 0x00FFFF, 0x010000, 0x0E0000, 0xF00000 }
 						, new bool[] { false, false, false, false }
 						, new double[] { 1, 1, 1, 1 });
 					break;
@@ -321,7 +321,7 @@ namespace JalveTia {
 				case RegisterAddress.Reg33:
 					init(ra
                         , new string[] { "SysClkFreq", "IllumDutyCycle1", "x"}
-						, new ulong[] { 0x00003F, 0x0003C0, 0xFFFFF8 }
+						, new ulong[] { 0x00003F, 0x0003C0, 0xFFFC00 }
 						, new bool[] { false, false, false }
 						, new double[] { 1, 1, 1 });
 					break;
