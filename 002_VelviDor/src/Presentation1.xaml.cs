@@ -157,6 +157,9 @@ namespace VelviDor
             {
                 LorvedorColorPalette? lastColorMode = null;
                 ChannelId? lastChannelId = null;
+                double? lastDistance = null;
+                float? lastScaleMin = null;
+                float? lastScaleMax = null;
 
                 while (true)
                 {
@@ -296,14 +299,18 @@ namespace VelviDor
                         }
                     }));
 
-                    // The scale bar and its marker are redrawn only when the channel or palette
-                    // differs from the last drawn frame.
-                    if (lastChannelId == channel.id && lastColorMode == colorMode_)
+                    // The scale bar and its marker are redrawn only when the channel, palette,
+                    // distance or range differs from the last drawn frame.
+                    if (lastChannelId == channel.id && lastColorMode == colorMode_ && lastDistance == currentDistance
+                        && lastScaleMin == scaleMin_ && lastScaleMax == scaleMax_)
                     {
                         continue;
                     }
                     lastChannelId = channel.id;
                     lastColorMode = colorMode_;
+                    lastDistance = currentDistance;
+                    lastScaleMin = scaleMin_;
+                    lastScaleMax = scaleMax_;
 
                     if (channel.id != ChannelId.Color)
                     {
