@@ -262,6 +262,8 @@ namespace VelviDor
                     detectObjects();
                     detectSecurityZoneViolations();
 
+                    brushSecurityZoneViolation_?.Dispose();
+                    brushSecurityZoneViolationMono_?.Dispose();
                     brushSecurityZoneViolation_ = new SolidBrush(Color.FromArgb(75, 255, 128, 128));
                     brushSecurityZoneViolationMono_ = new SolidBrush(Color.FromArgb(75, 255, 0, 0));
 
@@ -269,14 +271,22 @@ namespace VelviDor
                     var hBmp0 = IntPtr.Zero;
                     if (bmp0 != null)
                     {
-                        hBmp0 = drawOverlays(bmp0, penBorderLineMono_, brushSecurityZoneViolationMono_, colorIntruderMono_, penObjectMono_, penObjectBoundaryMono_).GetHbitmap();
+                        using (Bitmap overlay0 = drawOverlays(bmp0, penBorderLineMono_, brushSecurityZoneViolationMono_, colorIntruderMono_, penObjectMono_, penObjectBoundaryMono_))
+                        {
+                            hBmp0 = overlay0.GetHbitmap();
+                        }
+                        bmp0.Dispose();
                     }
 
                     Bitmap bmp1 = frame.channels[1].generateBmp(LorvedorColorPalette.Monochrome, 100, 3500, JalveTia.LorvedorTofApiHelper.getColorMapping(frame.channels[1].id, jalveTia_.deviceType, null, null));
                     var hBmp1 = IntPtr.Zero;
                     if (bmp1 != null)
                     {
-                        hBmp1 = drawOverlays(bmp1, penBorderLine_, brushSecurityZoneViolation_, colorIntruder_, penObject_, penObjectBoundary_).GetHbitmap();
+                        using (Bitmap overlay1 = drawOverlays(bmp1, penBorderLine_, brushSecurityZoneViolation_, colorIntruder_, penObject_, penObjectBoundary_))
+                        {
+                            hBmp1 = overlay1.GetHbitmap();
+                        }
+                        bmp1.Dispose();
                     }
 
                     // Invoke blocks until the UI has built BitmapSources from the HBITMAPs, so the
