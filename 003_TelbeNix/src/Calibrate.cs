@@ -535,12 +535,12 @@ namespace TelbeNix {
 						}
 
 						// The first frame of each lensconf fixes its resolution. A later mismatch
-						// in both axes rewrites the resolution register from lensconfs[0] and
-						// retries.
+						// in both axes rewrites the resolution register from the active lensconf
+						// and retries.
 						if ( resolutions[lensconfIndex].X == 0 && resolutions[lensconfIndex].Y == 0 ) {
 							resolutions[lensconfIndex] = new Point( channel.xRes, channel.yRes );
 						} else if ( resolutions[lensconfIndex].X != channel.xRes && resolutions[lensconfIndex].Y != channel.yRes ) {
-							resolutionRegister["Resolution"] = (double)lensconfs[0].resolution;
+							resolutionRegister["Resolution"] = (double)lensconfs[lensconfIndex].resolution;
 							Bta.writeRegister( bww, resolutionRegister, true, LogEn.Off );
 							#pragma warning disable CS0612
 							Bta.setBasics( bww, null, FrameMode.Rgb1, null, null, null );
@@ -758,12 +758,12 @@ namespace TelbeNix {
 
 						if ( DateTime.Now > nextViewerUpdate ) {
 
-							// Adds the stored corner overlays of every other lensconf whose
-							// channel resolution matches its recorded one. The active lensconf is
-							// added separately below.
+							// Adds the stored corner overlays of every lensconf on another channel
+							// whose resolution matches its recorded one. The active lensconf's
+							// channel, taken out of the frame above, is added separately below.
 							for (var i=0; i<lensconfs.Count; i++)
 							{
-								if (i==lensconfIndexBefore)
+								if (i==lensconfIndexBefore || lensconfs[i].channelId == lensconfs[lensconfIndexBefore].channelId)
 									continue;
 
 								var c = frame.channels[frame.indexOf( lensconfs[i].channelId ) ];
@@ -1308,6 +1308,7 @@ namespace TelbeNix {
 					}
 				} catch ( Exception ) {
 					Utils.beep( 1000, 1000 );
+					throw;
 				}
 			}
 
@@ -1705,6 +1706,7 @@ namespace TelbeNix {
 							return;
 						}
 					}
+					Gui.clearTriggerPressed( bww );
 
 				} else {
 					// visualize
