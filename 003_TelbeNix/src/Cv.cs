@@ -54,7 +54,7 @@ namespace TelbeNix
             }
             else
             {
-                matSrcZoomed = new Matrix<byte>(zoom * matSrc.Cols, zoom * matSrc.Rows);
+                matSrcZoomed = new Matrix<byte>(zoom * matSrc.Rows, zoom * matSrc.Cols);
                 CvInvoke.Resize(matSrc, matSrcZoomed, new System.Drawing.Size(0, 0), zoom, zoom, Inter.Linear);
             }
 
@@ -122,7 +122,7 @@ namespace TelbeNix
             }
             else
             {
-                matSrcZoomed = new Matrix<byte>(zoom * matSrc.Cols, zoom * matSrc.Rows);
+                matSrcZoomed = new Matrix<byte>(zoom * matSrc.Rows, zoom * matSrc.Cols);
                 CvInvoke.Resize(matSrc, matSrcZoomed, new System.Drawing.Size(0, 0), zoom, zoom, Inter.Linear);
             }
 
