@@ -346,11 +346,10 @@ namespace TelbeNix {
                 lorvedorTofVisualizerWindow = new LorvedorTofVisualizerWindow(lorvedorTofApi, extras);
                 lorvedorTofVisualizerWindow.Show();
                 lorvedorTofVisualizerWindow.Activate();
+                // The window is added to the list inside Invoke, on the UI thread.
+                // closeWindow and closeAllWindows change this list on the UI thread as well.
+                windows_.Add(lorvedorTofVisualizerWindow);
             });
-            // The window is added to the list after Invoke returns, on the caller's thread.
-            // closeWindow and closeAllWindows change this list on the UI thread, and nothing locks
-            // it.
-            windows_.Add(lorvedorTofVisualizerWindow);
             return lorvedorTofVisualizerWindow;
         }
 
@@ -531,7 +530,7 @@ namespace TelbeNix {
                 if (jobExecutorTemp == null && triggerTemp == null)
                     break;
                 if (jobExecutorTemp != null) {
-                    if (jobExecutorTemp.hotkey == hotkey)
+                    if (hotkey != Key.None && jobExecutorTemp.hotkey == hotkey)
                         throw new Exception("A job execute button with hotkey " + hotkey + " already exists");
                 }
                 if (triggerTemp != null) {
