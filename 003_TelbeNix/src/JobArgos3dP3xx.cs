@@ -302,7 +302,7 @@ namespace TelbeNix
       // line.
       Bta.connect( bww, LabJack.Pin.OutPowerDeviceCommon, 0, LabJack.Pin.OutPowerDeviceCommon, Config.i( Key.Uboot_PowerOnHoldOff, bww ), 60, false, false ); // Connect
       Bta.flashDeviceInfo( bww, devType, ponScanned, serialNr, macString, deviceRevision );
-      Bta.flashUpdate( bww, FlashTarget.SensCal, ubootBin );
+      Bta.flashUpdate( bww, FlashTarget.Uboot, ubootBin );
 
       // Measure currents without lasers
       LabJack.writeDigital( bww, LabJack.Pin.OutRangeConfig0CurrentMeasurement, true );
