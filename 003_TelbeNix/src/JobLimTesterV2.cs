@@ -669,64 +669,66 @@ namespace TelbeNix {
                 }
                 throw e;
             } finally {
-                // The header is written only when the file is new. Its 21 columns must stay in the
-                // same order as the three row builders below.
-                if (!System.IO.File.Exists(csvPath))
-                    {
-                    // Create a file to write to.
-                    string createText = "Date; Time; SequentialNr; CurrentInitial; VoltageInitial; PhotodiodeInitial; CurrentNoModulation; VoltageNoModulation; PhotodiodeNoModulation; CurrentDefault; VoltageDefault; CurrentOld; PhotodiodeSegmentsAll; PhotodiodeSegment1; PhotodiodeSegment2; PhotodiodePENoff; PhotodiodeLaserPower; ContinuousModulationTimeout; TemperatureDifference; FanOnTime; Result";
-                    System.IO.File.AppendAllText(csvPath, createText + Utils.nl);
+                if( csvPath.Length > 0 ) {
+                    // The header is written only when the file is new. Its 21 columns must stay
+                    // in the same order as the three row builders below.
+                    if (!System.IO.File.Exists(csvPath))
+                        {
+                        // Create a file to write to.
+                        string createText = "Date; Time; SequentialNr; CurrentInitial; VoltageInitial; PhotodiodeInitial; CurrentNoModulation; VoltageNoModulation; PhotodiodeNoModulation; CurrentDefault; VoltageDefault; CurrentOld; PhotodiodeSegmentsAll; PhotodiodeSegment1; PhotodiodeSegment2; PhotodiodePENoff; PhotodiodeLaserPower; ContinuousModulationTimeout; TemperatureDifference; FanOnTime; Result";
+                        System.IO.File.AppendAllText(csvPath, createText + Utils.nl);
+                        }
+
+                    // All three rows are the same apart from their final status. A new column
+                    // has to be added to the header and to all three rows.
+                    if( testAborted ) {
+                        string text = Date.ToShortDateString() + ";" + Date.ToLongTimeString() + ";" + sequentialNumber.ToString() 
+                        + "-" + tempSeqNum.ToString("D6") + ";" + currentInital.ToString() + ";" + voltageInital.ToString() + ";" 
+                        + photodiodeInital.ToString() + ";" + currentNoModulation.ToString() + ";" + voltageNoModulation.ToString()
+                        + ";" + photodiodeNoModulation.ToString() + ";" + currentDefault.ToString() + ";" + voltageDefault.ToString()
+                        + ";" + oldPower.ToString() + ";" + photodiodeSegAll.ToString() + ";" + photodiodeSeg1.ToString()
+                        + ";" +  photodiodeSeg2.ToString() + ";" + photodiodePENoff.ToString() + ";" + photodiodeLaserPower.ToString() 
+                        + ";" + continuousModulationTimeout.ToString() + ";" + Tdifference.ToString() + ";" + fanOnTime.ToString()
+                        + "; CANCELED";
+                        System.IO.File.AppendAllText( csvPath, text + Utils.nl);
+                        Log.beginAction( bww, "TEST CANCELED" );
                     }
+                    else if( testCompleted ) {
 
-                // All three rows are the same apart from their final status. A new column has to
-                // be added to the header and to all three rows.
-                if( testAborted ) {
-                    string text = Date.ToShortDateString() + ";" + Date.ToLongTimeString() + ";" + sequentialNumber.ToString() 
-                    + "-" + tempSeqNum.ToString("D6") + ";" + currentInital.ToString() + ";" + voltageInital.ToString() + ";" 
-                    + photodiodeInital.ToString() + ";" + currentNoModulation.ToString() + ";" + voltageNoModulation.ToString()
-                    + ";" + photodiodeNoModulation.ToString() + ";" + currentDefault.ToString() + ";" + voltageDefault.ToString()
-                    + ";" + oldPower.ToString() + ";" + photodiodeSegAll.ToString() + ";" + photodiodeSeg1.ToString()
-                    + ";" +  photodiodeSeg2.ToString() + ";" + photodiodePENoff.ToString() + ";" + photodiodeLaserPower.ToString() 
-                    + ";" + continuousModulationTimeout.ToString() + ";" + Tdifference.ToString() + ";" + fanOnTime.ToString()
-                    + "; CANCELED";
-                    System.IO.File.AppendAllText( csvPath, text + Utils.nl);
-                    Log.beginAction( bww, "TEST CANCELED" );
-                }
-                else if( testCompleted ) {
+                        string text = Date.ToShortDateString() + ";" + Date.ToLongTimeString() + ";" + sequentialNumber.ToString() 
+                        + "-" + tempSeqNum.ToString("D6") + ";" + currentInital.ToString() + ";" + voltageInital.ToString() + ";" 
+                        + photodiodeInital.ToString() + ";" + currentNoModulation.ToString() + ";" + voltageNoModulation.ToString()
+                        + ";" + photodiodeNoModulation.ToString() + ";" + currentDefault.ToString() + ";" + voltageDefault.ToString()
+                        + ";" + oldPower.ToString() + ";" + photodiodeSegAll.ToString() + ";" + photodiodeSeg1.ToString()
+                        + ";" +  photodiodeSeg2.ToString() + ";" + photodiodePENoff.ToString() + ";" + photodiodeLaserPower.ToString() 
+                        + ";" + continuousModulationTimeout.ToString() + ";" + Tdifference.ToString() + ";" + fanOnTime.ToString()
+                        + "; PASS";
+                        System.IO.File.AppendAllText( csvPath, text + Utils.nl);
+                        //Number update
+                        Log.beginAction( bww, "Incrementing sequential number");
+                        // The sequential number is incremented for both PASS and FAIL, so every tested
+                        // module uses up one number. A cancelled run keeps its number.
+                        bww.incrementGuiInput( Key.IluTestSerialNumberInt );
+                        Log.appendOk( bww );
+                        Log.beginAction(bww, "TEST FINISHED WITH RESULT: PASS");
 
-                    string text = Date.ToShortDateString() + ";" + Date.ToLongTimeString() + ";" + sequentialNumber.ToString() 
-                    + "-" + tempSeqNum.ToString("D6") + ";" + currentInital.ToString() + ";" + voltageInital.ToString() + ";" 
-                    + photodiodeInital.ToString() + ";" + currentNoModulation.ToString() + ";" + voltageNoModulation.ToString()
-                    + ";" + photodiodeNoModulation.ToString() + ";" + currentDefault.ToString() + ";" + voltageDefault.ToString()
-                    + ";" + oldPower.ToString() + ";" + photodiodeSegAll.ToString() + ";" + photodiodeSeg1.ToString()
-                    + ";" +  photodiodeSeg2.ToString() + ";" + photodiodePENoff.ToString() + ";" + photodiodeLaserPower.ToString() 
-                    + ";" + continuousModulationTimeout.ToString() + ";" + Tdifference.ToString() + ";" + fanOnTime.ToString()
-                    + "; PASS";
-                    System.IO.File.AppendAllText( csvPath, text + Utils.nl);
-                    //Number update
-                    Log.beginAction( bww, "Incrementing sequential number");
-                    // The sequential number is incremented for both PASS and FAIL, so every tested
-                    // module uses up one number. A cancelled run keeps its number.
-                    bww.incrementGuiInput( Key.IluTestSerialNumberInt );
-                    Log.appendOk( bww );
-                    Log.beginAction(bww, "TEST FINISHED WITH RESULT: PASS");
+                    } else {
 
-                } else {
-
-                    string text = Date.ToShortDateString() + ";" + Date.ToLongTimeString() + ";" + sequentialNumber.ToString() 
-                    + "-" + tempSeqNum.ToString("D6") + ";" + currentInital.ToString() + ";" + voltageInital.ToString() + ";" 
-                    + photodiodeInital.ToString() + ";" + currentNoModulation.ToString() + ";" + voltageNoModulation.ToString()
-                    + ";" + photodiodeNoModulation.ToString() + ";" + currentDefault.ToString() + ";" + voltageDefault.ToString()
-                    + ";" + oldPower.ToString() + ";" + photodiodeSegAll.ToString() + ";" + photodiodeSeg1.ToString()
-                    + ";" +  photodiodeSeg2.ToString() + ";" + photodiodePENoff.ToString() + ";" + photodiodeLaserPower.ToString() 
-                    + ";" + continuousModulationTimeout.ToString() + ";" + Tdifference.ToString() + ";" + fanOnTime.ToString()
-                    + "; FAIL";
-                    System.IO.File.AppendAllText( csvPath, text + Utils.nl);
-                    //Number update
-                    Log.beginAction( bww, "Incrementing sequential number");
-                    bww.incrementGuiInput( Key.IluTestSerialNumberInt );
-                    Log.appendOk( bww );
-                    Log.beginAction(bww, "TEST FINISHED WITH RESULT: FAIL");
+                        string text = Date.ToShortDateString() + ";" + Date.ToLongTimeString() + ";" + sequentialNumber.ToString() 
+                        + "-" + tempSeqNum.ToString("D6") + ";" + currentInital.ToString() + ";" + voltageInital.ToString() + ";" 
+                        + photodiodeInital.ToString() + ";" + currentNoModulation.ToString() + ";" + voltageNoModulation.ToString()
+                        + ";" + photodiodeNoModulation.ToString() + ";" + currentDefault.ToString() + ";" + voltageDefault.ToString()
+                        + ";" + oldPower.ToString() + ";" + photodiodeSegAll.ToString() + ";" + photodiodeSeg1.ToString()
+                        + ";" +  photodiodeSeg2.ToString() + ";" + photodiodePENoff.ToString() + ";" + photodiodeLaserPower.ToString() 
+                        + ";" + continuousModulationTimeout.ToString() + ";" + Tdifference.ToString() + ";" + fanOnTime.ToString()
+                        + "; FAIL";
+                        System.IO.File.AppendAllText( csvPath, text + Utils.nl);
+                        //Number update
+                        Log.beginAction( bww, "Incrementing sequential number");
+                        bww.incrementGuiInput( Key.IluTestSerialNumberInt );
+                        Log.appendOk( bww );
+                        Log.beginAction(bww, "TEST FINISHED WITH RESULT: FAIL");
+                    }
                 }
 
 
