@@ -269,11 +269,11 @@ namespace TelbeNix
             // The current common integration time is saved first. The FPPN time is set only while
             // the sampling-point script runs, and the saved time is restored afterwards.
             uint integrationTimeAll = getAllEqualIntegrationTime(bww);
-            MlxHelper.setIntegrationTime(bww.lorvedorTofApi, fppnIntegrationTime);
+            Check.status(bww, MlxHelper.setIntegrationTime(bww.lorvedorTofApi, fppnIntegrationTime), "in MlxHelper.setIntegrationTime");
             // The script is started from the WaitForDistanceDriftExe setting. This call blocks
             // until the external process exits.
             callSamplingPointScript(bww, filenameOptSharpExe);
-            MlxHelper.setIntegrationTime(bww.lorvedorTofApi, integrationTimeAll);
+            Check.status(bww, MlxHelper.setIntegrationTime(bww.lorvedorTofApi, integrationTimeAll), "in MlxHelper.setIntegrationTime");
 
             Bta.writeRegister(bww, 0xfb, 4800);
             Bta.writeRegister(bww, 0x22, 7761);
