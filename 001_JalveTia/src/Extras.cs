@@ -382,6 +382,7 @@ namespace JalveTia {
             FilenameFirmware,
             FilenameLensCalibBin,
             FilenameRegisterCheckEnd,
+            FilenameRegisterCheckStart,
             FilenameWigglingBin,
             Flags,
             Flash_Filenames,

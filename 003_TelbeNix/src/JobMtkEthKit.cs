@@ -42,9 +42,8 @@ namespace TelbeNix
 
             Log.beginAction(bww, "Parse inputs");
             DeviceType deviceType = Config.getInput<DeviceType>(bww, Key.DeviceType);
-            // This reads the same FilenameRegisterCheckEnd key as the end map below, so the start
-            // and end flashes use the same file.
-            string filenameRegisterCheckStart = Config.getInput<string>(bww, Key.FilenameRegisterCheckEnd);
+            // This reads the start register map file, which is flashed before the range check.
+            string filenameRegisterCheckStart = Config.getInput<string>(bww, Key.FilenameRegisterCheckStart);
 
             List<uint> calibrationFrequencies = Config.getInputList<uint>(bww, Key.ModulationFrequencies);
             List<uint> offsetIntegrationTimes = Config.getInputList<uint>(bww, Key.OffsetIntegrationTimes);
