@@ -24,8 +24,8 @@ namespace TelbeNix {
         /// address are exposed so the group's SortDescriptions can sort rows by them.
         /// </summary>
         private class RegisterConfigurationItem : TreeViewItem {
-            internal int address { get; set; }
-            internal String name {
+            public int address { get; set; }
+            public String name {
                 get {
                     return tbName.Text;
                 }
