@@ -388,7 +388,7 @@ internal class PanTiltCam {
 
                         Utils.beep(800, 3000);
 
-                        stop();
+                        move(0, 0, false);
 
                         Log.beginAction(bww_, "EVENT WHERE TARGET RECUPERATION took longer than 5 seconds");
 
