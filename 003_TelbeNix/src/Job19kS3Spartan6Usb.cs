@@ -397,7 +397,7 @@ namespace TelbeNix {
                 try {
                     double avgPixel = Check.pixelAverage(bww, frame, sensorMinAmplitude, sensorMaxAmplitude, 0, "#sensortestamp2");
                     Check.pixelValues(bww, frame, avgPixel, sensorMaxAmplitudeDeviation, 0, "#sensortestamp3");
-                } catch {
+                } catch (TestFailedException) {
                     Gui.showMessage(bww, "The amplitude is not right. The camera might be in a bad position. Confirm in order to repeat the amplitude test.", MessageBoxButton.OKCancel);
                     continue;
                 }

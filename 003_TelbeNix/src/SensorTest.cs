@@ -112,7 +112,7 @@ namespace TelbeNix {
                     double avgPixelAverage = Check.pixelAverage(bww, averageFrames, amplitudeMid, dMax, 0, "#sensortestamp2");
                     Check.pixelValues(bww, averageFrames, avgPixelAverage, dMax, 0, "#sensortestamp3");
                 }
-                catch
+                catch (TestFailedException)
                 {
                     // The OK/Cancel result is ignored here, so the loop continues whichever button
                     // is pressed.
