@@ -20,7 +20,7 @@ namespace TelbeNix
         const string promptLinuxLogin = @"\w+ login: ";
         const string promptLinuxPassword = @"Password:";
         // prompt running as root
-        const string promptBash = @"root@\w+ .+\$ ";
+        const string promptBash = @"root@[\w-]+:.+#";
         // message telling that u-boot will autoload via tftp, can be canceled with ctrl-c       
         const string promptAutoboot = @"Hit any key to stop autoboot:";
 
@@ -131,7 +131,7 @@ namespace TelbeNix
                     // Any of the three prompts is accepted. The returned text tells the caller
                     // whether the device is in U-Boot, at the login or at a root shell, which is
                     // what reset expects.
-                    prompt = readUntilPrompt(bww, serialPort, 15, @"(\w+ U-Boot ?>|\w+ login: |root@\w+ .+\$ )", true, logEn:LogEn.On); 
+                    prompt = readUntilPrompt(bww, serialPort, 15, @"(\w+ U-Boot ?>|\w+ login: |root@[\w-]+:.+#)", true, logEn:LogEn.On); 
                 }
                 catch(TestFailedException e)
                 { 
@@ -181,10 +181,17 @@ namespace TelbeNix
                 // this method stops the worker. It sets hitCtrlStopped once it has left its loop.
                 ThreadPool.QueueUserWorkItem((object c) =>
                 {
-                    while (hitCtrlC)
+                    try
                     {
-                        write(bww, serialPort, "\x03", LogEn.Off);
-                        Thread.Sleep(150);
+                        while (hitCtrlC)
+                        {
+                            write(bww, serialPort, "\x03", LogEn.Off);
+                            Thread.Sleep(150);
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        // the port is gone; the reading side reports the failure
                     }
                     hitCtrlStopped = true;
                 });
@@ -218,7 +225,18 @@ namespace TelbeNix
                 }
 
                 bool endReached;
-                var line = readLine(bww, serialPort, timeoutReadLine, out endReached);
+                string line;
+                try
+                {
+                    line = readLine(bww, serialPort, timeoutReadLine, out endReached);
+                }
+                catch (Exception)
+                {
+                    hitCtrlC = false;
+                    while (hitCtrlStopped == false)
+                        Thread.Sleep(50);
+                    throw;
+                }
                 // An empty line is a read timeout with nothing received, or a bare line feed. It
                 // is not stored.
                 if (line == "")
