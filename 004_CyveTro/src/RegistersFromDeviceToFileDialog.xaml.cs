@@ -59,64 +59,69 @@ namespace CyveTro
                 return;
             }
 
-            string str = "";
-            // Header columns are padded to 70 and 90 characters so they line up with the padded
-            // data rows below.
-            str += "# addr     value (hex)        value (intepreted decimal)".PadRight(70);
-            str += "register name"; str = str.PadRight(90);
-            str += "register description" + Environment.NewLine;
-            sw.WriteLine(str);
-
             int successfulCount = 0;
             int skippedCount = 0;
-            for (int i = first_; i <= last_; i++)
+            bool readFailed = false;
+            try
             {
-                LorvedorTofRegister reg = jalveTia_.registerAddressToLorvedorTofRegister(i);
-                if (reg == null)
-                {
-                    skippedCount++;
-                    continue;
-                }
-                // The Invoke is synchronous, so the lambda sees the current i and reg before the
-                // loop moves on.
-                Dispatcher.Invoke(new Action(() => {
-                    string label = "Addresses from " + first_ + " to " + last_;
-                    label += Environment.NewLine + "0x" + i.ToString("x4");
-                    if (reg.getRegisterName() != LorvedorTofRegisterName.UNDEFINED) label += " " + reg.getRegisterName();
-                    lbCaption.Text = label;
-                }));
-
-                // A failed read ends the loop early, but the file is still closed and the finish
-                // message still reports success with the rows written so far.
-                if (jalveTia_.readRegister(ref reg) != Status.Ok) break;
-
-                // Rows start with the address and the hex raw value. Everything after the "#" is a
-                // comment to the file parser, so this file can be read back by the file-to-device
-                // dialog.
-                str = "0x" + i.ToString("x4") + "     0x" + reg.rawValue.ToString("x8") + "     #   " + reg.ToString();
-                str = str.PadRight(70);
-                if (reg.getRegisterName() != LorvedorTofRegisterName.UNDEFINED)
-                {
-                    str += reg.getRegisterName();
-                    str = str.PadRight(90);
-                    str += reg.getDescription();
-                }
+                string str = "";
+                // Header columns are padded to 70 and 90 characters so they line up with the padded
+                // data rows below.
+                str += "# addr     value (hex)        value (intepreted decimal)".PadRight(70);
+                str += "register name"; str = str.PadRight(90);
+                str += "register description" + Environment.NewLine;
                 sw.WriteLine(str);
-                successfulCount++;
 
-                Dispatcher.Invoke(new Action(() => {
-                    // Progress counts addresses over the inclusive range. For example, first 0 and
-                    // last 9 at i 4 gives 50. Skipped addresses do not update the bar.
-                    pbProgress.Value = 100 * (i - first_ + 1) / (last_ - first_ + 1);
-                }));
+                for (int i = first_; i <= last_; i++)
+                {
+                    LorvedorTofRegister reg = jalveTia_.registerAddressToLorvedorTofRegister(i);
+                    if (reg == null)
+                    {
+                        skippedCount++;
+                        continue;
+                    }
+                    // The Invoke is synchronous, so the lambda sees the current i and reg before the
+                    // loop moves on.
+                    Dispatcher.Invoke(new Action(() => {
+                        string label = "Addresses from " + first_ + " to " + last_;
+                        label += Environment.NewLine + "0x" + i.ToString("x4");
+                        if (reg.getRegisterName() != LorvedorTofRegisterName.UNDEFINED) label += " " + reg.getRegisterName();
+                        lbCaption.Text = label;
+                    }));
+
+                    // A failed read ends the loop early. The file is still closed and the finish
+                    // message reports the failure with the rows written so far.
+                    if (jalveTia_.readRegister(ref reg) != Status.Ok) { readFailed = true; break; }
+
+                    // Rows start with the address and the hex raw value. Everything after the "#" is a
+                    // comment to the file parser, so this file can be read back by the file-to-device
+                    // dialog.
+                    str = "0x" + i.ToString("x4") + "     0x" + reg.rawValue.ToString("x8") + "     #   " + reg.ToString();
+                    str = str.PadRight(70);
+                    if (reg.getRegisterName() != LorvedorTofRegisterName.UNDEFINED)
+                    {
+                        str += reg.getRegisterName();
+                        str = str.PadRight(90);
+                        str += reg.getDescription();
+                    }
+                    sw.WriteLine(str);
+                    successfulCount++;
+
+                    Dispatcher.Invoke(new Action(() => {
+                        // Progress counts addresses over the inclusive range. For example, first 0 and
+                        // last 9 at i 4 gives 50. Skipped addresses do not update the bar.
+                        pbProgress.Value = 100 * (i - first_ + 1) / (last_ - first_ + 1);
+                    }));
+                }
+            }
+            finally
+            {
+                // Closing flushes the writer, also when the window is closed mid-run.
+                sw.Close();
             }
 
-            // Closing flushes the writer. If the window is closed mid-run, the abort skips this
-            // line.
-            sw.Close();
-
             Dispatcher.Invoke(new Action(() => {
-                string str1 = "Finished successfully.";
+                string str1 = readFailed ? "Stopped: a register could not be read from the device." : "Finished successfully.";
                 str1 += Environment.NewLine + successfulCount + " register values written from device to file.";
                 if (skippedCount > 0) str1 += Environment.NewLine + skippedCount + " registers were skipped.";
                 MessageBox.Show(str1, "Error", MessageBoxButton.OK, MessageBoxImage.Information);
