@@ -73,6 +73,7 @@ namespace NorneRex
                 tbAutoGet_TextChanged(null, null);
             }
             programMode_ = programMode;
+            tbAutoGet_TextChanged(null, null);
         }
 
         public Extras getExtras()
@@ -221,7 +222,7 @@ namespace NorneRex
                 autoGetTimer_ = null;
             }
 
-            if (autoGetInterval > 0)
+            if (autoGetInterval > 0 && programMode_ != ProgramMode.Live)
             {
                 // Clamp to 1 ms, so an interval like 0.0001 cannot truncate to a 0 ms period.
                 if (autoGetInterval < 0.001f)
