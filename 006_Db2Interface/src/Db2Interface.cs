@@ -187,6 +187,7 @@ namespace Db2_Interface
            request_.Headers.Add("Accept-Language", "de-AT");
            request_.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 6.1; WOW64; Trident/7.0; SLCC2; .NET CLR 2.0.50727; .NET CLR 3.5.30729; .NET CLR 3.0.30729; Media Center PC 6.0; .NET4.0C; .NET4.0E; InfoPath.3)";
            request_.Headers.Add("Accept-Encoding", "gzip, deflate");
+           request_.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
            request_.Accept = "application/x-ms-application, image/jpeg, application/xaml+xml, image/gif, image/pjpeg, application/x-ms-xbap, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, */*";
            request_.KeepAlive = true;
 
@@ -285,6 +286,7 @@ namespace Db2_Interface
            request_.Headers.Add("Accept-Language", "de-AT");
            request_.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 6.1; WOW64; Trident/7.0; SLCC2; .NET CLR 2.0.50727; .NET CLR 3.5.30729; .NET CLR 3.0.30729; Media Center PC 6.0; .NET4.0C; .NET4.0E; InfoPath.3)";
            request_.Headers.Add("Accept-Encoding", "gzip, deflate");
+           request_.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
            request_.Accept = "application/x-ms-application, image/jpeg, application/xaml+xml, image/gif, image/pjpeg, application/x-ms-xbap, application/vnd.ms-excel, application/vnd.ms-powerpoint, application/msword, */*";
            request_.KeepAlive = true;
 
