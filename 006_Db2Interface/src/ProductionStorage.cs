@@ -96,24 +96,25 @@ namespace Db2_Interface
                 CommandType = CommandType.Text
             };
             command.Parameters.Add(jalrovikSnrParam);
-            OleDbDataReader reader = command.ExecuteReader();
-
-            if (!reader.HasRows)
+            using (OleDbDataReader reader = command.ExecuteReader())
             {
-                throw (new System.Exception("Db2Interface::getSysafenSnr: jalrovikSnr " + jalrovikSnr + " not found in SYSAFEN db"));
-            }
+                if (!reader.HasRows)
+                {
+                    throw (new System.Exception("Db2Interface::getSysafenSnr: jalrovikSnr " + jalrovikSnr + " not found in SYSAFEN db"));
+                }
 
-            if (!reader.Read())
-            {
-                throw (new System.Exception("Db2Interface::getSysafenSnr: jalrovikSnr " + jalrovikSnr + " can't be read from SYSAFEN db"));
-            }
+                if (!reader.Read())
+                {
+                    throw (new System.Exception("Db2Interface::getSysafenSnr: jalrovikSnr " + jalrovikSnr + " can't be read from SYSAFEN db"));
+                }
 
-            // The column order of the SELECT decides these indexes; keep them in step.
-            pon = reader.GetString(0);
-            sequentialNr = reader.GetInt32(1);
-            // The MAC is stored as a signed 64-bit value and reinterpreted bit for bit as
-            // unsigned.
-            mac = (UInt64)reader.GetInt64(2);
+                // The column order of the SELECT decides these indexes; keep them in step.
+                pon = reader.GetString(0);
+                sequentialNr = reader.GetInt32(1);
+                // The MAC is stored as a signed 64-bit value and reinterpreted bit for bit as
+                // unsigned.
+                mac = (UInt64)reader.GetInt64(2);
+            }
         }
 
         /// <summary>
