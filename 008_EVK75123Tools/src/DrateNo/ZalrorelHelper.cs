@@ -138,7 +138,7 @@ namespace DrateNo {
             }
             // The R field is bits 9 to 11 of tN_mode with an offset of 3, so it covers 3 to 10.
             // Only nDiv is varied here; rDiv is kept.
-            var rMin = (int)((regTmode.rawValue & 0b11100000000) >> 9) + 3;
+            var rMin = (int)((regTmode.rawValue & 0b111000000000) >> 9) + 3;
             List<ModFreq> res = new List<ModFreq>();
             for (int nDiv = 3; nDiv <= 10; nDiv++) {
                 ModFreq mf;
@@ -183,7 +183,7 @@ namespace DrateNo {
                 rDiv = nDiv = 0;
                 return Status.Unknown;
             }
-            rDiv = (int)((regTmode.rawValue & 0b11100000000) >> 9) + 3;
+            rDiv = (int)((regTmode.rawValue & 0b111000000000) >> 9) + 3;
             // The N field is bits 6 to 8 of tN_mode, also offset by 3.
             nDiv = (int)((regTmode.rawValue & 0b111000000) >> 6) + 3;
 
@@ -199,6 +199,10 @@ namespace DrateNo {
         /// </summary>
         public static Status setModulationFrequency(ILorvedorTofApi lorvedorTofApi, uint modulationFrequency, out int rDiv, out int nDiv) {
             var mfs = getAllPossibleModulationFrequencies(lorvedorTofApi);
+            if (mfs == null) {
+                nDiv = rDiv = 0;
+                return Status.Unknown;
+            }
             int minDiff = int.MaxValue;
             int minInd = -1;
             for (int i = 0; i< mfs.Count; i++) {
