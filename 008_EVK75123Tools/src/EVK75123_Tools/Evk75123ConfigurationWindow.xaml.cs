@@ -1200,7 +1200,7 @@ namespace EVK75123_Tools {
             for (double i = 1.0; i <= 1.4; i = i + 0.2) {
                 comboMixhVoltage.Items.Add(i.ToString());
             }
-            comboMixhVoltage.Items.Add("1,5");
+            comboMixhVoltage.Items.Add((1.5).ToString());
             for (double i = 1.6; i <= 2.2; i = i + 0.2) {
                 comboMixhVoltage.Items.Add(i.ToString());
             }
