@@ -6,7 +6,7 @@ using Xunit;
 using Api = global::JalveTia.JalveTia;
 using Key = JalveTia.Extras.Key;
 
-// 003 names channels and keys other than 001 does; each such name is an alias of the 001 member.
+// TelbeNix names channels and keys other than JalveTia does; each such name is an alias of the JalveTia member.
 [Collection("JalveTia")]
 public class ChannelAndKeyAliasTests
 {

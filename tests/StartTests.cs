@@ -18,7 +18,7 @@ namespace CyveTro.Tests
             string root = AppDomain.CurrentDomain.BaseDirectory;
             while (!System.IO.File.Exists(Path.Combine(root, "CyveTro.sln")))
                 root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
-            string startupUri = (string)XDocument.Load(Path.Combine(root, "004_CyveTro", "src", "App.xaml")).Root.Attribute("StartupUri");
+            string startupUri = (string)XDocument.Load(Path.Combine(root, "CyveTro", "src", "App.xaml")).Root.Attribute("StartupUri");
 
             var exe = Assembly.LoadFrom(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CyveTro.exe"));
             using (var reader = new ResourceReader(exe.GetManifestResourceStream("CyveTro.g.resources")))

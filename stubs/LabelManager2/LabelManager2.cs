@@ -1,5 +1,5 @@
 // Stand-in for LabelManager2, the COM library of the label program (ProgID Lppx2.Application) that
-// 007_LabelPrinter drives; only the members LabelPrinter.cs calls. It opens the template, keeps the
+// LabelPrinter drives; only the members LabelPrinter.cs calls. It opens the template, keeps the
 // variables and the printer, and PrintDocument writes the filled-in label as text beside the template.
 using System;
 using System.Collections.Generic;

@@ -1,9 +1,9 @@
 /*
- * Stand-in for the camera's native library LorvedorTofApi.dll, which 001_JalveTia/src/LorvedorTofApi.cs
+ * Stand-in for the camera's native library LorvedorTofApi.dll, which JalveTia/src/LorvedorTofApi.cs
  * imports. It simulates one camera in memory: a register map with a non-volatile copy, frames made
  * from a counter at the configured frame rate, device info, flash memory, lens parameters,
  * serialized frames, grabbing to a bltstream file and playing such a file back. It opens no socket
- * and calls no address. Written from the callers in 001_JalveTia; structs are laid out as
+ * and calls no address. Written from the callers in JalveTia; structs are laid out as
  * LorvedorTofApi.cs declares them. Built by LorvedorTofApi.targets into libLorvedorTofApi.so.
  */
 #include <stdint.h>

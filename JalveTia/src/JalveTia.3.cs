@@ -449,7 +449,7 @@ namespace JalveTia
         /// No channel - used to remove all channels
         /// </summary>
         None = int.MaxValue,
-        // Channel names of 003 (TelbeNix). The ToF image its focus and chessboard jobs read is
+        // Channel names of TelbeNix. The ToF image its focus and chessboard jobs read is
         // the amplitude (the image at index 1 of a distance/amplitude/colour frame).
         Pixels = Amplitude,
         TOF = Amplitude,
@@ -459,7 +459,7 @@ namespace JalveTia
         RGB = Color,
         Colour = Color,
         // Own ids: Sum marks the channel verifyBoxesZ builds itself; Factory is what the Spartan6
-        // FPN job keeps of a CalibrationFpn frame, which no 001 channel names.
+        // FPN job keeps of a CalibrationFpn frame, which no JalveTia channel names.
         Sum = 1 << 20,
         Factory = 1 << 21,
     }
@@ -660,7 +660,7 @@ namespace JalveTia
         patch_curr_ptr,
         patch_ctrl,
         patch_check_reg,
-        // Device registers named by 003 (TelbeNix).
+        // Device registers named by TelbeNix.
         AFE_HDR_CTRL,
         Cfg,
         ClearBufferStatus,
@@ -1065,7 +1065,7 @@ namespace JalveTia
     }
 
     /// <summary>
-    /// Pan-tilt head commands as 003 writes them into the PanTilt register's Command field. The
+    /// Pan-tilt head commands as TelbeNix writes them into the PanTilt register's Command field. The
     /// values are those of JalveTia.PanTiltCommand, which reads that field; a pan and a tilt
     /// command can be ORed into one diagonal move.
     /// </summary>

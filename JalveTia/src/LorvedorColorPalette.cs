@@ -20,7 +20,7 @@ namespace JalveTia
         SaturationHueHueValue,//!< rgb Color Palette hsv saturation hue hue value
         RedOrangeGreen,
         GreenOrangeRed,
-        // Names of 003 for palettes drawn above.
+        // Names of TelbeNix for palettes drawn above.
         HEATMAP = RedYellowGreenCyanBlue,
         Interpolation = RedYellowGreenCyanBlue,
         Jet = RedYellowGreenCyanBlue,

@@ -298,7 +298,7 @@ namespace JalveTia {
             FanTimeMax,
             StatusRegisterContent,
 
-            // Window placement keys of 002, 005 and 008 (VelviDor, NorneRex, EVK75123 tools).
+            // Window placement keys of VelviDor, NorneRex and the EVK75123 tools.
             WindowLeft,
             WindowTop,
             WindowWidth,
@@ -330,7 +330,7 @@ namespace JalveTia {
             Trigger4,
             Trigger5,
             Trigger6,
-            // Keys of 003 (TelbeNix): batch worker command line, job configuration files and the
+            // Keys of TelbeNix: batch worker command line, job configuration files and the
             // visualizer settings its jobs hand over.
             AllowedIntegrationTimeDeviation,
             BasicsFrameRate,
