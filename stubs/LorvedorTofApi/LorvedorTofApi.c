@@ -14,11 +14,11 @@
 #include <time.h>
 #include <unistd.h>
 
-/* Status values (JalveTia.3.cs) */
+/* Status values (ApiTypes.cs) */
 enum { OK = 0, INFORMATION = 1, INVALID_PARAMETER = -0x8000, ILLEGAL_OPERATION = -0x7fff, TIMEOUT = -0x7ffe,
        DEVICE_UNREACHABLE = -0x7ffd, INVALID_VERSION = -0x7ffb, OUT_OF_MEMORY = -0x7ff9, NOT_SUPPORTED = -0x7ff8,
        OUT_OF_RANGE = -0x7ff3 };
-/* ChannelId, DataFormat and Unit values (JalveTia.3.cs) */
+/* ChannelId, DataFormat and Unit values (ApiTypes.cs) */
 enum { CH_DIST = 1, CH_AMP = 2, CH_X = 4, CH_Y = 8, CH_Z = 16, CH_FLAGS = 64, CH_P0 = 128, CH_P90 = 256,
        CH_P180 = 512, CH_P270 = 1024, CH_COLOR = 4096, CH_BALANCE = 1 << 16, CH_INTENSITY = 1 << 17 };
 enum { DF_UINT16 = 18, DF_UINT32 = 20, DF_SINT16 = 34, DF_RGB24 = 67 };
