@@ -174,7 +174,7 @@ namespace Label_Printer
                 return false;
 
             PrinterSystem printerSys = app.PrinterSystem();
-            Strings available_printers = printerSys.Printers(enumKindOfPrinters.lppxPrinterKindReally);
+            Strings available_printers = printerSys.Printers(enumKindOfPrinters.lppxAllPrinters);
             // If the document already targets this printer, nothing is switched and the printer
             // list is never read.
             if (doc.Printer.Name == printerName)
@@ -192,16 +192,16 @@ namespace Label_Printer
                 int ix = tmp.LastIndexOf(',');
                 if (ix != -1 && tmp.Substring(0, ix) == printerName)
                 {
-                    bool invertLongSide = false;
-                    string units = tmp.Substring(ix + 1);
+                    bool directAccess = false;
+                    string portName = tmp.Substring(ix + 1);
                     // A leading "->" on the port part is removed before SwitchTo gets the port,
-                    // and it sets the invertLongSide flag.
-                    if (units.StartsWith("->"))
+                    // and it sets the directAccess flag.
+                    if (portName.StartsWith("->"))
                     {
-                        units = units.Substring(2);
-                        invertLongSide = true;
+                        portName = portName.Substring(2);
+                        directAccess = true;
                     }
-                    doc.Printer.SwitchTo(printerName, units, invertLongSide);
+                    doc.Printer.SwitchTo(printerName, portName, directAccess);
                     Marshal.ReleaseComObject(available_printers);
                     Marshal.ReleaseComObject(printerSys);
 

@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace LabelManager2
 {
-    public enum enumKindOfPrinters { lppxPrinterKindReally }
+    public enum enumKindOfPrinters { lppxAllPrinters }
 
     public class ApplicationClass : Application { }
 
@@ -97,7 +97,7 @@ namespace LabelManager2
     {
         public string Name { get; private set; } = new PrinterSettings().PrinterName;
 
-        public void SwitchTo(string printerName, string port, bool invertLongSide)
+        public void SwitchTo(string printerName, string port, bool directAccess)
         {
             Name = printerName;
         }
