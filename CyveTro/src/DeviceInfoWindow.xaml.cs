@@ -123,19 +123,19 @@ namespace CyveTro
                 // set the GUI
                 this.Dispatcher.Invoke(() =>
                 {
-                    lb1.Content = deviceType;
-                    lb2.Content = serialNr;
-                    lb3.Content = firmwareVersion;
-                    lb5.Content = mode0Register;
-                    lb6.Content = statusRegister;
-                    lb8.Content = uptime;
-                    lb9.Content = macAddr;
-                    lb11.Content = deviceIp;
-                    lb12.Content = subnetMask;
-                    lb13.Content = gateway;
-                    lb14.Content = tcpControlPort;
-                    lb15.Content = udpDataIp;
-                    lb16.Content = udpDataPort;
+                    lbDeviceType.Content = deviceType;
+                    lbSerialNumber.Content = serialNr;
+                    lbFirmwareVersion.Content = firmwareVersion;
+                    lbMode0Register.Content = mode0Register;
+                    lbStatusRegister.Content = statusRegister;
+                    lbUptime.Content = uptime;
+                    lbMacAddress.Content = macAddr;
+                    lbIpAddress.Content = deviceIp;
+                    lbSubnetMask.Content = subnetMask;
+                    lbGateway.Content = gateway;
+                    lbTcpControlPort.Content = tcpControlPort;
+                    lbUdpDataIp.Content = udpDataIp;
+                    lbUdpDataPort.Content = udpDataPort;
                 });
 
                 // do a ping...
@@ -146,12 +146,12 @@ namespace CyveTro
                     // and either outcome only appends a note to the device type label.
                     PingReply reply = ping.Send(deviceIp, 1000);
                     if (reply != null && reply.Status == IPStatus.Success)
-                        this.Dispatcher.Invoke(() => { lb1.Content += " (ping " + reply.RoundtripTime + "ms)"; });
+                        this.Dispatcher.Invoke(() => { lbDeviceType.Content += " (ping " + reply.RoundtripTime + "ms)"; });
                     else
-                        this.Dispatcher.Invoke(() => { lb1.Content += " (no ping!?)"; });
+                        this.Dispatcher.Invoke(() => { lbDeviceType.Content += " (no ping!?)"; });
                 } catch
                 {
-                    this.Dispatcher.Invoke(() => { lb1.Content += " (ping exception!?)"; });
+                    this.Dispatcher.Invoke(() => { lbDeviceType.Content += " (ping exception!?)"; });
                 }
 
                 // factory mac addr
@@ -230,10 +230,10 @@ namespace CyveTro
                 // set the GUI
                 this.Dispatcher.Invoke(() =>
                 {
-                    lb4.Content = firmwareBuildDate;
-                    lb10.Content = macAddrFactory;
-                    lb17.Content = assemblyDate;
-                    lb18.Content = cpldVersion;
+                    lbFirmwareBuildDate.Content = firmwareBuildDate;
+                    lbFactoryMacAddress.Content = macAddrFactory;
+                    lbAssemblyDate.Content = assemblyDate;
+                    lbCpldVersion.Content = cpldVersion;
                 });
             });
 

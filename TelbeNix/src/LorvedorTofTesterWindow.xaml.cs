@@ -140,7 +140,7 @@ namespace TelbeNix
             lorvedorTofApi_.connectionModeChangedEvent -= connectionModeChanged;
         }
 
-        private void button2_Click(object sender, RoutedEventArgs e) {
+        private void bttnWritePwd_Click(object sender, RoutedEventArgs e) {
             if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdEnablePassword, 0x4877) != Status.Ok) {
                 MessageBox.Show("Error writing pwd: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -150,7 +150,7 @@ namespace TelbeNix
         /// This handler runs on the UI thread, so the window stays unresponsive for up to about 2
         /// seconds while the flash result is polled.
         /// </summary>
-        private void button5_Click(object sender, RoutedEventArgs e) {
+        private void bttnDeleteRegMap2_Click(object sender, RoutedEventArgs e) {
             if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdExec, 0xC2AE) != Status.Ok) {
                 MessageBox.Show("Error deleting reg map from flash: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
@@ -180,14 +180,14 @@ namespace TelbeNix
             }
         }
 
-        private void button6_Click(object sender, RoutedEventArgs e) {
+        private void bttnWritePwd2_Click(object sender, RoutedEventArgs e) {
             if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdEnablePassword, 0x9C65) != Status.Ok) {
                 MessageBox.Show("Error writing pwd: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
             }
         }
 
-        private void button3_Click(object sender, RoutedEventArgs e) {
+        private void bttnSaveRegMap_Click(object sender, RoutedEventArgs e) {
             if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdExec, 0x19D6) != Status.Ok) {
                 MessageBox.Show("Error saving reg map: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
@@ -215,7 +215,7 @@ namespace TelbeNix
             }
         }
 
-        private void button4_Click(object sender, RoutedEventArgs e) {
+        private void bttnDeleteRegMap_Click(object sender, RoutedEventArgs e) {
             if (lorvedorTofApi_.writeRegister(LorvedorRegisterName.CmdExec, 0x31F5) != Status.Ok) {
                 MessageBox.Show("Error deleting reg map from flash: Connection issue", "Failed to connect", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
