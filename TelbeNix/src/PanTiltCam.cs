@@ -157,7 +157,7 @@ internal class PanTiltCam {
         Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltCam: setPreset: open COM" + serialPort_ + ": " + s);
 
-        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 3, index, 0 });
+        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)global::JalveTia.JalveTia.PanTiltCommand.SetPreset, index, 0 });
         Check.status(bww_, s, "PanTiltCam: setPreset: write 2: " + s);
 
         Log.beginAction(bww_, "PanTiltCam: setPreset " + index);
@@ -176,7 +176,7 @@ internal class PanTiltCam {
         Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltCam: gotoPreset: open COM" + serialPort_ + ": " + s);
 
-        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 7, index, 0 });
+        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)global::JalveTia.JalveTia.PanTiltCommand.GoToPreset, index, 0 });
         Check.status(bww_, s, "PanTiltCam: goToPreset: write 2: " + s);
     }
 
@@ -542,12 +542,12 @@ internal class PanTiltCam {
 
         if (cmdX == JalveTia.PanTiltCommand.STOP_PAN_TILT || cmdY == JalveTia.PanTiltCommand.STOP_PAN_TILT) {
 
-            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 0 /*stop*/, 0, 0 });
+            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)JalveTia.PanTiltCommand.STOP_PAN_TILT, 0, 0 });
             Check.status(bww_, s, "PanTiltCam: move: write 1: " + address_ + ": " + s);
 
             Thread.Sleep(2);
 
-            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 0 /*stop*/, 0, 0 });
+            s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)JalveTia.PanTiltCommand.STOP_PAN_TILT, 0, 0 });
             Check.status(bww_, s, "PanTiltCam: move: write 5: " + address_ + ": " + s);
 
             // upd forces the other axis's move to be re-sent after a stop, even when unchanged.

@@ -38,7 +38,7 @@ internal class PanTiltTarget {
         Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltTarget: setPreset: open COM" + serialPort_ + ": " + s);
 
-        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 3, index, 0 });
+        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)global::JalveTia.JalveTia.PanTiltCommand.SetPreset, index, 0 });
         Check.status(bww_, s, "PanTiltTarget: setPreset: write 2: " + s);
     }
 
@@ -47,7 +47,7 @@ internal class PanTiltTarget {
         Status s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTiltPortname, new double[] { serialPort_ });
         Check.status(bww_, s, "PanTiltTarget: goToPreset: open COM" + serialPort_ + ": " + s);
 
-        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, 7, index, 0 });
+        s = bww_.lorvedorTofApi.writeRegister(LorvedorRegisterName.PanTilt, new double[] { address_, (int)global::JalveTia.JalveTia.PanTiltCommand.GoToPreset, index, 0 });
         Check.status(bww_, s, "PanTiltTarget: goToPreset: write 2: " + s);
     }
 
