@@ -24,8 +24,8 @@ public class JalveTiaBasicsTests
         Extras extras = Extras.parseConfigFile(file);
         Assert.Equal(10002, extras.get<int>(Extras.Key.UdpDataPort));
         Assert.Equal(new[] { 5000, 10000, 20000 }, extras.getList<int>("ModulationFrequencies"));
-        var lol = extras.getListOfList<double>("VerifyZRefPoints");
-        Assert.Equal(new[] { 4.0, 5, 6 }, lol[1]);
+        var listOfLists = extras.getListOfList<double>("VerifyZRefPoints");
+        Assert.Equal(new[] { 4.0, 5, 6 }, listOfLists[1]);
         Assert.Equal("C:\\some dir\\file.bltstream", extras.get<string>("BltstreamFilename"));
         Assert.Equal(31, extras.get<int>("RegisterCheckMaxs"));
         Assert.Equal(DeviceType.Argos3dP320, extras.get<DeviceType>("SomeDeviceType"));

@@ -713,7 +713,7 @@ namespace JalveTia
 
             try
             {
-                #region zxcv
+                #region LabJack write by I/O and mode
                 if (register["I/O"] == 0)
                 {//Output
                     switch ((int)register["Mode"])
@@ -1233,40 +1233,40 @@ namespace JalveTia
                 {
                     Thread.Sleep(250);
 
-                    double strng;
+                    double lfuStatus;
                     double position_;
-                    r = lfuReadStatus(serialPort, out strng, out position_);
+                    r = lfuReadStatus(serialPort, out lfuStatus, out position_);
                     if (r != Status.Ok)
                     {
                         lfuCloseSerialPort(serialPort);
                         return r;
                     }
 
-                    if (strng % 10 == 1)
+                    if (lfuStatus % 10 == 1)
                     {
                         lfuCloseSerialPort(serialPort);
                         raiseInfoEvent(Status.RegisterLocalError, "Positiver Endschalter");
                         return Status.RegisterLocalError;
                     }
-                    if (strng % 10 == 2)
+                    if (lfuStatus % 10 == 2)
                     {
                         lfuCloseSerialPort(serialPort);
                         raiseInfoEvent(Status.RegisterLocalError, "Negativer Endschalter");
                         return Status.RegisterLocalError;
                     }
-                    if (strng % 10 == 3)
+                    if (lfuStatus % 10 == 3)
                     {
                         lfuCloseSerialPort(serialPort);
                         raiseInfoEvent(Status.RegisterLocalError, "Max Poslimit erreicht");
                         return Status.RegisterLocalError;
                     }
-                    if (strng % 10 == 4)
+                    if (lfuStatus % 10 == 4)
                     {
                         lfuCloseSerialPort(serialPort);
                         raiseInfoEvent(Status.RegisterLocalError, "Min Poslimit erreicht");
                         return Status.RegisterLocalError;
                     }
-                    if ((strng / 10) % 10 == 2) //standstill -> busy=0
+                    if ((lfuStatus / 10) % 10 == 2) //standstill -> busy=0
                     {
                         // A standstill counts as success only within 1 mm of the target, in user
                         // coordinates.
@@ -1282,13 +1282,13 @@ namespace JalveTia
                             return Status.RegisterLocalError;
                         }
                     }
-                    if ((strng / 10) % 10 == 3) //error
+                    if ((lfuStatus / 10) % 10 == 3) //error
                     {
                         lfuCloseSerialPort(serialPort);
                         raiseInfoEvent(Status.RegisterLocalError, "General error");
                         return Status.RegisterLocalError;
                     }
-                    if ((strng / 10) % 10 == 4) //disabled
+                    if ((lfuStatus / 10) % 10 == 4) //disabled
                     {
                         lfuCloseSerialPort(serialPort);
                         raiseInfoEvent(Status.RegisterLocalError, "Drive disabled");

@@ -13,8 +13,7 @@ namespace TelbeNix {
         /// <param name="bww">the current instance of the batchworker Window</param>
         /// <returns>the state of the door sensor</returns>
         internal static bool isDoorOpen(BatchWorkerWindow bww, LogEn log = LogEn.On) {
-            var isIn = LabJack.readDigital(bww, LabJack.Pin.InDoorSensor, log);
-            return isIn;
+            return LabJack.readDigital(bww, LabJack.Pin.InDoorSensor, log);
         }
         /// <summary>
         /// checks whether the pan tilt unit is powered by interfacing with the box and the labjack

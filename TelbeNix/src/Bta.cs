@@ -848,7 +848,7 @@ namespace TelbeNix
 			if (deviceType != null && sequentialNr != null && macAddress != null)
 			{
 				Log.beginAction(bww, "Flashing device info");
-				Check.truee(bww, global::JalveTia.JalveTia.deviceTypesSupported.Contains((DeviceType)deviceType), "Bta.flashDeviceInfo: DeviceType not even supported!");
+				Check.isTrue(bww, global::JalveTia.JalveTia.deviceTypesSupported.Contains((DeviceType)deviceType), "Bta.flashDeviceInfo: DeviceType not even supported!");
 				Check.minMax(bww, (int)sequentialNr, 1, 999999, "Bta.flashDeviceInfo: The sequential number is <1 or >999999!");
 				ulong macAddressUint64 = Utils.parseMac(macAddress);
 				try
@@ -913,7 +913,7 @@ namespace TelbeNix
 					{
 						// The third PON field must equal the major device revision. A mismatch
 						// aborts before any revision register is written.
-						Check.truee(bww, ulong.TryParse(pon.Split('-')[2], out ulong part3), "Bta.flashDeviceInfo: PON invalid");
+						Check.isTrue(bww, ulong.TryParse(pon.Split('-')[2], out ulong part3), "Bta.flashDeviceInfo: PON invalid");
 						Check.equal(bww, part3, major, "PON and device revision contradict!");
 					}
 					Log.beginAction(bww, "Writing device revision");

@@ -217,7 +217,7 @@ namespace TelbeNix {
 			var offsetDevConfig1            = Config.ui( Extras.Key.VerifyOffsetIntendedDistance,   bww );
 
 			var fr1 = Bta.readRegister( bww, "FrameRate" );
-			var iii = Bta.readRegister( bww, "ImageDataFormat" );
+			var imageDataFormatBackup = Bta.readRegister( bww, "ImageDataFormat" );
 			var mf1 = Bta.readRegister( bww, "ModulationFrequency" );
 			var it2 = Bta.readRegister( bww, "IntegrationTime" );
 
@@ -259,7 +259,7 @@ namespace TelbeNix {
 			}
 
 			Bta.writeRegister( bww, fr1 );
-			Bta.writeRegister( bww, iii );
+			Bta.writeRegister( bww, imageDataFormatBackup );
 			Bta.writeRegister( bww, mf1 );
 			Bta.writeRegister( bww, it2 );
 

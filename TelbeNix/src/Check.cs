@@ -128,7 +128,7 @@ namespace TelbeNix
             }
         }
 
-        internal static void truee(BatchWorkerWindow bww, bool value, string textInCaseOfError)
+        internal static void isTrue(BatchWorkerWindow bww, bool value, string textInCaseOfError)
         {
             if (!value)
             {

@@ -114,7 +114,7 @@ namespace TelbeNix {
 
                     // execute is expected to take out every parameter it reads. Whatever is left
                     // afterwards counts as unused, and the job fails on it.
-                    Check.truee(bww_, bww_.extrasInput_.isEmpty(),
+                    Check.isTrue(bww_, bww_.extrasInput_.isEmpty(),
                         "There are unused parameters given as input: " + Utils.nl +
                         string.Join(Utils.nl, bww_.extrasInput_.Keys) + Utils.nl +
                         "Config files can be commented with '#'.");
