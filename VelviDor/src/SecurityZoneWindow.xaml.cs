@@ -127,6 +127,8 @@ namespace VelviDor
             colorIntruder_ = Color.Green;
             penObject_ = null;
             penObjectBoundary_ = new Pen(Color.Red, 1);
+            brushSecurityZoneViolation_ = new SolidBrush(Color.FromArgb(75, 255, 128, 128));
+            brushSecurityZoneViolationMono_ = new SolidBrush(Color.FromArgb(75, 255, 0, 0));
 
             tbObjectMinPixleCount.Text = objectMinPixelCount_.ToString();
             tbThresholdOffset.Text = thresholdOffset_.ToString();
@@ -261,11 +263,6 @@ namespace VelviDor
                     filterIntruders();
                     detectObjects();
                     detectSecurityZoneViolations();
-
-                    brushSecurityZoneViolation_?.Dispose();
-                    brushSecurityZoneViolationMono_?.Dispose();
-                    brushSecurityZoneViolation_ = new SolidBrush(Color.FromArgb(75, 255, 128, 128));
-                    brushSecurityZoneViolationMono_ = new SolidBrush(Color.FromArgb(75, 255, 0, 0));
 
                     Bitmap bmp0 = frame.channels[0].generateBmp(LorvedorColorPalette.Monochrome, 100, 3500, JalveTia.LorvedorTofApiHelper.getColorMapping(frame.channels[0].id, jalveTia_.deviceType, null, null));
                     var hBmp0 = IntPtr.Zero;
