@@ -48,6 +48,8 @@ public class DeviceTests : IDisposable
     [Fact]
     public void OpenRaisesConnectionEventsAndReadsTheDeviceInfoAndCloseEndsTheConnection()
     {
+        Assert.Equal(Status.Ok, api.getVersion(out _, out _, out _, out string buildDateTime, out _));
+        Assert.NotEmpty(buildDateTime);
         var events = new List<Tuple<bool, DeviceType>>();
         api.connectionModeChangedEvent += () => { lock (events) events.Add(Tuple.Create(api.isConnected, api.deviceType)); };
         Assert.False(api.isConnected);
@@ -276,6 +278,40 @@ public class DeviceTests : IDisposable
             Assert.Equal(Status.Ok, api.readRegister("LabJackE1", out LorvedorRegister pin));
             Assert.Equal(level, pin["Value"]);
         }
+    }
+
+    [Fact]
+    public void SignedMelexisSamplesOfAFrameKeepTheirSign()
+    {
+        // A bltframe of two 1x1 channels, in 12-bit and 11-bit signed format, each sample with
+        // only its sign bit set.
+        var w = new BinaryWriter(new MemoryStream());
+        w.Write(new byte[4 + 12 + 8 + 1]);
+        w.Write((byte)2);
+        foreach (var channel in new[] { (id: ChannelId.Distance, format: DataFormat.UInt16Mlx12S, sample: 0x0800),
+            (id: ChannelId.Amplitude, format: DataFormat.UInt16Mlx1C11S, sample: 0x0400) })
+        {
+            w.Write((int)channel.id); w.Write((ushort)1); w.Write((ushort)1); w.Write((int)channel.format);
+            w.Write(new byte[12]); w.Write(2); w.Write((ushort)channel.sample); w.Write(0);
+        }
+        byte[] bytes = ((MemoryStream)w.BaseStream).ToArray();
+        bytes[0] = 1;
+        string file = Path.Combine(dir, "signed.bltframe");
+        File.WriteAllBytes(file, bytes);
+        LorvedorFrame frame = LorvedorFrame.deserializeFrame(file, api);
+        Assert.Equal(new[] { -2048.0, -1024.0 }, frame.channels.Select(c => c.data[0]).ToArray());
+    }
+
+    [Fact]
+    public void PanTiltAndCrkRegistersAnswerBeforeTheirPortIsSet()
+    {
+        // Closing the pan-tilt port and clearing its response need no open port and no query.
+        Assert.Equal(Status.Ok, api.writeRegister(LorvedorRegisterName.PanTiltPortname, 0UL));
+        Assert.Equal(Status.Ok, api.writeRegister(LorvedorRegisterName.PanTiltResponse, 0UL));
+        // The Crk unit has no port name yet.
+        Assert.Equal(Status.NotConfigured, api.readRegister(LorvedorRegisterName.CrkMove, out LorvedorRegister move));
+        Assert.Equal(Status.NotConfigured, api.writeRegister(LorvedorRegisterName.CrkInit, 1UL));
+        Assert.Equal(Status.NotConfigured, api.writeRegister(LorvedorRegisterName.CrkMove, new double[] { 1, 0, 0, 0 }));
     }
 
     [Fact]

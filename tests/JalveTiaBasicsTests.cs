@@ -40,6 +40,27 @@ public class JalveTiaBasicsTests
     }
 
     [Fact]
+    public void NumbersKeepTheirDecimalPointOnACommaDecimalMachine()
+    {
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllLines(file, new[] { "VerifyOffsetTolerance 1.5" });
+            Extras extras = Extras.parseConfigFile(file);
+            File.Delete(file);
+            Assert.Equal(1.5, extras.get<double>(Extras.Key.VerifyOffsetTolerance));
+            extras.set(Extras.Key.VerifyOffsetTolerance, 2.5);
+            Assert.Equal(2.5, extras.get<double>(Extras.Key.VerifyOffsetTolerance));
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
     public void RegisterConfigurationLoadsAndRegistersAreSetAndReadByFieldNames()
     {
         string msg = LorvedorTofApiHelper.init();

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace JalveTia {
@@ -526,6 +527,7 @@ namespace JalveTia {
             OffsetCalibrationFrameCount,
             OffsetCalibrationFramePeriodMs,
             OffsetCalibrationIntegrationTimeUs,
+            OffsetDevConfig1,
             OffsetFrequencyFactor,
             OffsetTargetDistance,
             Offsetvalue_FrameRate,
@@ -787,7 +789,7 @@ namespace JalveTia {
             lock (dataLock_) {
                 // The value is stored through its string conversion; setList joins items with ";"
                 // so getList and getListOfList can split them again.
-                data_[tag(key)] = (string)Convert.ChangeType(value, typeof(string));
+                data_[tag(key)] = (string)Convert.ChangeType(value, typeof(string), CultureInfo.InvariantCulture);
             }
         }
 
@@ -800,7 +802,7 @@ namespace JalveTia {
             lock (dataLock_) {
                 List<string> stringList = new List<string>();
                 foreach (var value in values) {
-                    stringList.Add((string)Convert.ChangeType(value, typeof(string)));
+                    stringList.Add((string)Convert.ChangeType(value, typeof(string), CultureInfo.InvariantCulture));
                 }
                 // Items that contain ";" themselves cannot be read back as separate items.
                 data_[tag(key)] = string.Join(";", stringList);
@@ -840,9 +842,9 @@ namespace JalveTia {
             else
             {
                 try {
-                    // Convert.ChangeType uses the current culture, so decimal separators in stored
-                    // numbers follow the machine settings.
-                    returnValue = (T)Convert.ChangeType(value, typeof(T));
+                    // Numbers are stored and read with a decimal point, whatever the machine's
+                    // culture, as config files write them.
+                    returnValue = (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
                 }
                 catch (Exception) {
                     throw new FormatException($"getExtra<{typeof(T).Name}>: {value} can't be parsed as {typeof(T).Name} ({key})");

@@ -591,9 +591,12 @@ namespace JalveTia
                 {
                     return Status.IllegalOperation;
                 }
-                // The only allowed write is 0, which clears the stored response. The field can
-                // still be null here.
-                panTiltResponse_.rawValue = 0;
+                // The only allowed write is 0, which clears the stored response, if any query has
+                // stored one.
+                if (panTiltResponse_ != null)
+                {
+                    panTiltResponse_.rawValue = 0;
+                }
                 return Status.Ok;
             }
 
@@ -1026,10 +1029,10 @@ namespace JalveTia
             }
             
             string[] items = line.Split('|');
-            // Two fields are status|position. The position may use a dot, which is turned into a
-            // comma before parsing, so this only works in comma-decimal cultures. The raw position
-            // is then shifted by the offset and optionally inverted, the reverse of lfuGoAbs.
-            if (items.Length == 2 && double.TryParse(items[0], out status) && double.TryParse(items[1].Replace(".", ","), out position))
+            // Two fields are status|position. The position uses a decimal dot, whatever the
+            // machine's culture. The raw position is then shifted by the offset and optionally
+            // inverted, the reverse of lfuGoAbs.
+            if (items.Length == 2 && double.TryParse(items[0], out status) && double.TryParse(items[1], NumberStyles.Float, CultureInfo.InvariantCulture, out position))
             {
                 position = position - lfuOffset_["LfuOffset [mm]"];
                 if (lfuOffset_["Invert"] > 0)
@@ -1039,7 +1042,7 @@ namespace JalveTia
                 return true;
             }
             // Three fields carry a checksum and are not offset-corrected.
-            if (items.Length == 3 && double.TryParse(items[0], out status) && double.TryParse(items[1], out position) && lfuGetChecksum(items[0] + items[1]) == items[2])
+            if (items.Length == 3 && double.TryParse(items[0], out status) && double.TryParse(items[1], NumberStyles.Float, CultureInfo.InvariantCulture, out position) && lfuGetChecksum(items[0] + items[1]) == items[2])
             {
                 return true;
             }
@@ -1394,6 +1397,10 @@ namespace JalveTia
 
         Status crkInit()
         {
+            if (crkPortname_ == null)
+            {
+                return Status.NotConfigured;
+            }
             lock (crkPortname_)
             {
                 SerialPort serialPort = crkOpenSerialPort();
@@ -1417,10 +1424,13 @@ namespace JalveTia
 
         Status crkReadStatus(out int leftRight0, out int upDown0, out int leftRight1, out int upDown1)
         {
+            leftRight0 = upDown0 = leftRight1 = upDown1 = 0;//0=unbestimmt
+            if (crkPortname_ == null)
+            {
+                return Status.NotConfigured;
+            }
             lock (crkPortname_)
             {
-                leftRight0 = upDown0 = leftRight1 = upDown1 = 0;//0=unbestimmt
-
                 SerialPort serialPort = crkOpenSerialPort();
                 if (serialPort == null)
                 {
@@ -1468,6 +1478,10 @@ namespace JalveTia
         {
             Status r;
 
+            if (crkPortname_ == null)
+            {
+                return Status.NotConfigured;
+            }
             lock (crkPortname_)
             {
                 SerialPort serialPort = crkOpenSerialPort();
@@ -1747,7 +1761,7 @@ namespace JalveTia
             {
                 try
                 {
-                    serialPortPanTilt_.Close();
+                    serialPortPanTilt_?.Close();
                 }
                 catch (IOException e)
                 {
@@ -1798,9 +1812,9 @@ namespace JalveTia
                     cmd[5] = 0x00;
                     break;
             }
-            // The checksum takes the sum of bytes 1 to 5 modulo 0xff. For example, 1+0+8+0x20+0 =
+            // The checksum takes the sum of bytes 1 to 5 modulo 0x100. For example, 1+0+8+0x20+0 =
             // 41.
-            cmd[6] = (byte)((cmd[1]+cmd[2]+cmd[3]+cmd[4]+cmd[5])%0xff);
+            cmd[6] = (byte)((cmd[1]+cmd[2]+cmd[3]+cmd[4]+cmd[5])%0x100);
 
             if ((int)regPanTilt["Command"] == (int)PanTiltCommand.QueryPanPosition || (int)regPanTilt["Command"] == (int)PanTiltCommand.QueryTiltPosition)
             {
@@ -1832,7 +1846,14 @@ namespace JalveTia
                 ThreadPool.QueueUserWorkItem((object o) => {
                     lock (panTiltPortname_)
                     {
-                        serialPortPanTilt_.Write(cmd, 0, cmd.Length);
+                        try
+                        {
+                            serialPortPanTilt_.Write(cmd, 0, cmd.Length);
+                        }
+                        catch (Exception e)
+                        {
+                            raiseInfoEvent(Status.RegisterLocalError, "PanTilt: " + e.Message);
+                        }
                     }
                 });
             }

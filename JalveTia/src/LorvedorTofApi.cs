@@ -48,7 +48,7 @@ namespace JalveTia
         //get lib + FW version
         [DllImport(BTA_LIB_NAME, CallingConvention = CallingConvention.StdCall)]
         private static extern Status BTAgetVersion(ref uint verMaj, ref uint verMin, ref uint verNonFun,
-            [MarshalAs(UnmanagedType.SysUInt)]IntPtr buildDateTime, uint buildDateTimeLen,
+            [MarshalAs(UnmanagedType.SysUInt)]IntPtr buildDateTime, ref uint buildDateTimeLen,
             [MarshalAs(UnmanagedType.LPArray)]ushort[] supportedDeviceTypes,
             ref uint supportedDeviceTypesLen);
         /// <summary>
@@ -80,7 +80,7 @@ namespace JalveTia
             [MarshalAs(UnmanagedType.LPArray)]ushort[] supportedDeviceTypes, ref uint supportedDeviceTypesLen)
         {
             return BTAgetVersion(ref verMaj, ref verMin, ref verNonFun,
-            buildDateTime, buildDateTimeLen,
+            buildDateTime, ref buildDateTimeLen,
             supportedDeviceTypes, ref supportedDeviceTypesLen
             );
         }
@@ -1116,7 +1116,7 @@ namespace JalveTia
                                     for (int i = 0; i < length; i++)
                                     {
                                         short val = *p++;
-                                        *pD++ = (val & 0x0800) > 0 ? val | 0xF800 : val & 0x07FF;
+                                        *pD++ = (val & 0x0800) > 0 ? (short)(val | 0xF800) : val & 0x07FF;
                                     }
                                     break;
                                 }
@@ -1126,7 +1126,7 @@ namespace JalveTia
                                     for (int i = 0; i < length; i++)
                                     {
                                         short val = *p++;
-                                        *pD++ = (val & 0x0400) > 0 ? val | 0xFC00 : val & 0x07FF;
+                                        *pD++ = (val & 0x0400) > 0 ? (short)(val | 0xFC00) : val & 0x07FF;
                                     }
                                     break;
                                 }

@@ -376,12 +376,12 @@ int32_t BTAinitConfig(void *config) {
 }
 
 int32_t BTAgetVersion(uint32_t *verMaj, uint32_t *verMin, uint32_t *verNonFun, char *buildDateTime,
-                          uint32_t buildDateTimeLen, uint16_t *supportedDeviceTypes, uint32_t *supportedDeviceTypesLen) {
+                          uint32_t *buildDateTimeLen, uint16_t *supportedDeviceTypes, uint32_t *supportedDeviceTypesLen) {
     const char *built = __DATE__ " " __TIME__;
     if (verMaj) *verMaj = 3;
     if (verMin) *verMin = 1;
     if (verNonFun) *verNonFun = 0;
-    if (buildDateTime && buildDateTimeLen > strlen(built)) strcpy(buildDateTime, built);
+    if (buildDateTime && buildDateTimeLen && *buildDateTimeLen > strlen(built)) strcpy(buildDateTime, built);
     if (supportedDeviceTypesLen) {
         if (supportedDeviceTypes && *supportedDeviceTypesLen >= 1) supportedDeviceTypes[0] = CAM_TYPE;
         *supportedDeviceTypesLen = 1;
