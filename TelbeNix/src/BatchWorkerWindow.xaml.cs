@@ -218,11 +218,11 @@ public partial class BatchWorkerWindow : Window, WindowInterface
         {
             // The folder and job controls are locked while a job runs. In production they are also
             // locked when the settings came from the command line, unless a debugger is attached.
-            bttnBrowseResultDir.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode_ == ProgramMode.Production);
-            tbResultDirectory.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode_ == ProgramMode.Production);
-            bttnBrowseConfig.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode_ == ProgramMode.Production);
-            tbWorkingDirectory.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode_ == ProgramMode.Production);
-            comboJobs.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode_ == ProgramMode.Production);
+            bttnBrowseResultDir.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode == ProgramMode.Production);
+            tbResultDirectory.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode == ProgramMode.Production);
+            bttnBrowseConfig.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode == ProgramMode.Production);
+            tbWorkingDirectory.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode == ProgramMode.Production);
+            comboJobs.IsEnabled = !running_ && !(startedWithPredefinedSettings && !Debugger.IsAttached && programMode == ProgramMode.Production);
 
             stackFixedInputs.IsEnabled = !running_;
             stackUserInputs.IsEnabled = !running_;
@@ -235,8 +235,6 @@ public partial class BatchWorkerWindow : Window, WindowInterface
             if (keepFocus_) makeTheUserFocus();
 
             Gui.setProgramMode(programMode);
-            // programMode_ is updated only after the UI has been set. The lock checks above
-            // therefore still use the previous mode.
             this.programMode_ = programMode;
         });
     }

@@ -214,7 +214,7 @@ namespace TelbeNix {
 
 			var modulationFrequencies       = Config.uil( Extras.Key.ModulationFrequencyList,       bww );
 			var offsetIntegrationTimes      = Config.uil( Extras.Key.OffsetIntegrationTimeList,     bww );
-			var offsetDevConfig1            = Config.ui( Extras.Key.VerifyOffsetIntendedDistance,   bww );
+			var offsetDevConfig1            = Config.ui( Extras.Key.OffsetDevConfig1,               bww );
 
 			var fr1 = Bta.readRegister( bww, "FrameRate" );
 			var imageDataFormatBackup = Bta.readRegister( bww, "ImageDataFormat" );

@@ -179,9 +179,10 @@ namespace TelbeNix {
             distanceFrames = Frame.retain(bww, distanceFrames, ChannelId.Distance);
             LorvedorFrame distanceFrame = Frame.getAverageFrames(bww, distanceFrames, sensorAvgFrameCount, "#sensortestdist1");
             // The distance average must be within the configured min..max distance, and each pixel
-            // is then checked against that average.
-            double avgPixel = Check.pixelAverage(bww, distanceFrame, minDistanceMm, maxDistanceMm, sensorAvgFrameCount, "#sensortestdist2");
-            Check.pixelValues(bww, distanceFrame, avgPixel, maxDistanceMm, sensorAvgFrameCount, "#sensortestdist3");
+            // is then checked against that average, with the same tolerance in %.
+            double distanceTolerance = (maxDistanceMm - minDistanceMm) / (maxDistanceMm + minDistanceMm) * 100;
+            double avgPixel = Check.pixelAverage(bww, distanceFrame, (minDistanceMm + maxDistanceMm) / 2, distanceTolerance, sensorAvgFrameCount, "#sensortestdist2");
+            Check.pixelValues(bww, distanceFrame, avgPixel, distanceTolerance, sensorAvgFrameCount, "#sensortestdist3");
 
             Log.beginAction(bww, "Flash wiggling");
             Bta.flashUpdate(bww, FlashTarget.Wiggling, wigglingFile);
@@ -395,7 +396,7 @@ namespace TelbeNix {
                 frames = Frame.cutToRoi(bww, frames, 2, 2);
                 LorvedorFrame frame = Frame.getAverageFrames(bww, frames, 0, "#sensortestamp1");
                 try {
-                    double avgPixel = Check.pixelAverage(bww, frame, sensorMinAmplitude, sensorMaxAmplitude, 0, "#sensortestamp2");
+                    double avgPixel = Check.pixelAverage(bww, frame, (sensorMinAmplitude + sensorMaxAmplitude) / 2, (sensorMaxAmplitude - sensorMinAmplitude) / (sensorMaxAmplitude + sensorMinAmplitude) * 100, 0, "#sensortestamp2");
                     Check.pixelValues(bww, frame, avgPixel, sensorMaxAmplitudeDeviation, 0, "#sensortestamp3");
                 } catch (TestFailedException) {
                     Gui.showMessage(bww, "The amplitude is not right. The camera might be in a bad position. Confirm in order to repeat the amplitude test.", MessageBoxButton.OKCancel);
@@ -418,6 +419,7 @@ namespace TelbeNix {
             Log.beginAction(bww, "#offsetcalib2 Offset calculates as " + offsetCalibrationDesiredOffsetGrayscale.ToString("G5") + " - " +
                 avgOffsetAmplitude[0].ToString("G5") + " = " + newOffset.ToString("G5"));
             Log.appendOk(bww);
+            Bta.setBasics(bww, offset: newOffset);
 
             Log.beginAction(bww, "Write register map 'end'");
             Bta.registersFromFileToDevice(bww, registerMapEndFile);

@@ -514,8 +514,12 @@ namespace TelbeNix
             xRes = yRes = hwConf = lensId = 0;
             valuesX = valuesY = valuesZ = null;
 
+            if (file.Length < HEADER_SIZE) {
+                MessageBox.Show("File one: shorter than its header");
+                return false;
+            }
             // The last four bytes of the file are its CRC-32, so the checksum covers everything
-            // before them. A file shorter than four bytes makes this length negative and throws.
+            // before them.
             byte[] data = new byte[file.Length - 4];
             Array.Copy(file, data, data.Length);
             CRCTool tool = new CRCTool();
@@ -543,9 +547,7 @@ namespace TelbeNix
 
             hwConf = (UInt16)((file[6]) | (file[7] << 8));
             lensId = (UInt16)((file[8]) | (file[9] << 8));
-            // The resolution read here sizes every array that follows. It is not checked against
-            // the file length, so a file shorter than HEADER_SIZE + 6 * xRes * yRes bytes throws
-            // IndexOutOfRangeException during the pixel loop.
+            // The resolution read here sizes every array that follows.
             xRes = (UInt16)((file[10]) | (file[11] << 8));
             yRes = (UInt16)((file[12]) | (file[13] << 8));
 
@@ -558,6 +560,10 @@ namespace TelbeNix
             // parsed.
             if (bytesPerPixel != 2) {
                 MessageBox.Show("File one: " + bytesPerPixel + " bytes per pixel not supported. Only 2");
+                return false;
+            }
+            if (file.Length < HEADER_SIZE + 6L * xRes * yRes) {
+                MessageBox.Show("File one: too short for " + xRes + " x " + yRes + " pixels");
                 return false;
             }
 
@@ -602,17 +608,24 @@ namespace TelbeNix
         }
 
         private void bttnDistRefFrame_Click(object sender, RoutedEventArgs e) {
-            // This assumes a frame is already available; a null current frame throws here. New
-            // frames are recognised by a change in their local timestamp.
-            var lastTicksAvg = lorvedorTofApi_.getCurrentFrame().timeStampLocal.Ticks;
+            // New frames are recognised by a change in their local timestamp.
+            var currentFrame = lorvedorTofApi_.getCurrentFrame();
+            if (currentFrame == null) {
+                MessageBox.Show("no frame to average");
+                return;
+            }
+            var lastTicksAvg = currentFrame.timeStampLocal.Ticks;
             List<LorvedorFrame> framesAvg = new List<LorvedorFrame>(200);
             // This busy-waits on the UI thread until 200 distinct frames arrive, polling every 2
-            // ms. The window freezes meanwhile, and the loop never ends if the stream stops.
+            // ms. The window freezes meanwhile; when no new frame has come for 3 s, it gives up.
             while (framesAvg.Count < 200) {
                 var nextFrame = lorvedorTofApi_.getCurrentFrame();
                 if (nextFrame.timeStampLocal.Ticks != lastTicksAvg) {
                     framesAvg.Add(nextFrame);
                     lastTicksAvg = nextFrame.timeStampLocal.Ticks;
+                } else if (DateTime.Now - nextFrame.timeStampLocal > TimeSpan.FromSeconds(3)) {
+                    MessageBox.Show("The stream stopped after " + framesAvg.Count + " of 200 frames");
+                    return;
                 } Thread.Sleep(2);
             }
             // Frames are trimmed to the distance channel before averaging, so the saved reference
@@ -746,8 +759,11 @@ namespace TelbeNix
 
         private void bttnPanTiltQueryDeg_Click(object sender, RoutedEventArgs e) {
             var frame = lorvedorTofApi_.getCurrentFrame();
-            // The frame is trimmed to amplitude, so channels[0] is the amplitude image. A null
-            // current frame throws.
+            if(frame == null) {
+                MessageBox.Show("no frame to query");
+                return;
+            }
+            // The frame is trimmed to amplitude, so channels[0] is the amplitude image.
             frame = frame.retain(ChannelId.Amplitude);
             var chan = frame.channels[0];
             // The search looks for a chessboard with 5 by 4 inner corners; the same size must be
@@ -766,23 +782,24 @@ namespace TelbeNix
             var inputDialog = new InputStringDialog("Insert new PON", lorvedorTofApi_.pon);
             if (inputDialog.ShowDialog().Value) {
                 var answer = inputDialog.answer;
-                // The PON must split into exactly three parts on '-'. Only the first two are
-                // written, and a non-numeric part throws from Convert.ToUInt64.
+                // The PON must split into exactly three parts on '-', the first two numeric. Only
+                // the first two are written.
                 var str = answer.Split('-');
-                if (str.Length != 3) {
+                if (str.Length != 3 || !ulong.TryParse(str[0], out ulong part1) || !ulong.TryParse(str[1], out ulong part2)) {
                     MessageBox.Show("Not a valid PON: " + answer);
                     return;
                 }
 
-                ulong part1 = Convert.ToUInt64(str[0]);
                 // The password is written to register 34 again before each part is written. The
-                // return statuses are not checked.
-                lorvedorTofApi_.writeRegister(34, 0x5E21);
-                lorvedorTofApi_.writeRegister("ArticleNrPart1", part1);
-
-                ulong part2 = Convert.ToUInt64(str[1]);
-                lorvedorTofApi_.writeRegister(34, 0x5E21);
-                lorvedorTofApi_.writeRegister("ArticleNrPart2", part2);
+                // first failing write stops and is shown.
+                Status status = lorvedorTofApi_.writeRegister(34, 0x5E21);
+                if (status == Status.Ok) status = lorvedorTofApi_.writeRegister("ArticleNrPart1", part1);
+                if (status == Status.Ok) status = lorvedorTofApi_.writeRegister(34, 0x5E21);
+                if (status == Status.Ok) status = lorvedorTofApi_.writeRegister("ArticleNrPart2", part2);
+                if (status != Status.Ok) {
+                    MessageBox.Show(status.ToString());
+                    return;
+                }
 
                 // These writes only change registers; the factory configuration still has to be
                 // saved to flash for the new value to be kept.

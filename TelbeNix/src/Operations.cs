@@ -24,20 +24,19 @@ namespace TelbeNix
                 Bta.writeRegister(bww, cfgReg, true, LogEn.Off);
 
                 // video mode turns off only after next frame started
-                try
+                DateTime timeout = DateTime.Now.Add(TimeSpan.FromSeconds(3));
+                // The loop ends when getFrame throws once frames stop arriving; a stream that
+                // still runs after 3 s fails.
+                while (true)
                 {
-                    DateTime timeout = DateTime.Now.Add(TimeSpan.FromSeconds(3));
-                    // The loop only ends through an exception: either getFrame throws once frames
-                    // stop arriving, or the 3 s timeout throws. The catch below swallows both, so
-                    // a stream that never stops goes unreported.
-                    while (true)
+                    try
                     {
                         Bta.getFrame(bww, 500, null, LogEn.Off);
-                        if (DateTime.Now > timeout)
-                            throw new TestFailedException("Timeout: Video mode off, but stream doesn't cease");
                     }
+                    catch { break; }
+                    if (DateTime.Now > timeout)
+                        throw new TestFailedException("Timeout: Video mode off, but stream doesn't cease");
                 }
-                catch { }
 
                 if (flagVideoMode == 0) { if (logEn == LogEn.On) Log.appendResult(bww, "was already off"); }
                 else { if (logEn == LogEn.On) Log.appendOk(bww); }
