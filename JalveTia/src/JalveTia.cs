@@ -1829,7 +1829,15 @@ namespace JalveTia
                     byte[] b = new byte[7];
                     // The query reply carries the position in its two data bytes; PanTiltResponse
                     // reads it from here.
-                    serialPortPanTilt_.Read(b, 0, 7);
+                    try
+                    {
+                        serialPortPanTilt_.Read(b, 0, 7);
+                    }
+                    catch (TimeoutException e)
+                    {
+                        raiseInfoEvent(Status.Timeout, "PanTilt: " + e.Message);
+                        return Status.Timeout;
+                    }
                     panTiltResponse_ = newLorvedorRegister(LorvedorRegisterName.PanTiltResponse.ToString());
                     panTiltResponse_.rawValue = (ulong)(b[4] << 8 | b[5]);
                 }
