@@ -286,7 +286,8 @@ public class DeviceTests : IDisposable
         // A bltframe of two 1x1 channels, in 12-bit and 11-bit signed format, each sample with
         // only its sign bit set.
         var w = new BinaryWriter(new MemoryStream());
-        w.Write(new byte[4 + 12 + 8 + 1]);
+        w.Write((byte)1);
+        w.Write(new byte[3 + 12 + 8 + 1]);
         w.Write((byte)2);
         foreach (var channel in new[] { (id: ChannelId.Distance, format: DataFormat.UInt16Mlx12S, sample: 0x0800),
             (id: ChannelId.Amplitude, format: DataFormat.UInt16Mlx1C11S, sample: 0x0400) })
@@ -294,10 +295,8 @@ public class DeviceTests : IDisposable
             w.Write((int)channel.id); w.Write((ushort)1); w.Write((ushort)1); w.Write((int)channel.format);
             w.Write(new byte[12]); w.Write(2); w.Write((ushort)channel.sample); w.Write(0);
         }
-        byte[] bytes = ((MemoryStream)w.BaseStream).ToArray();
-        bytes[0] = 1;
         string file = Path.Combine(dir, "signed.bltframe");
-        File.WriteAllBytes(file, bytes);
+        File.WriteAllBytes(file, ((MemoryStream)w.BaseStream).ToArray());
         LorvedorFrame frame = LorvedorFrame.deserializeFrame(file, api);
         Assert.Equal(new[] { -2048.0, -1024.0 }, frame.channels.Select(c => c.data[0]).ToArray());
     }
@@ -309,7 +308,7 @@ public class DeviceTests : IDisposable
         Assert.Equal(Status.Ok, api.writeRegister(LorvedorRegisterName.PanTiltPortname, 0UL));
         Assert.Equal(Status.Ok, api.writeRegister(LorvedorRegisterName.PanTiltResponse, 0UL));
         // The Crk unit has no port name yet.
-        Assert.Equal(Status.NotConfigured, api.readRegister(LorvedorRegisterName.CrkMove, out LorvedorRegister move));
+        Assert.Equal(Status.NotConfigured, api.readRegister(LorvedorRegisterName.CrkMove, out LorvedorRegister _));
         Assert.Equal(Status.NotConfigured, api.writeRegister(LorvedorRegisterName.CrkInit, 1UL));
         Assert.Equal(Status.NotConfigured, api.writeRegister(LorvedorRegisterName.CrkMove, new double[] { 1, 0, 0, 0 }));
     }
